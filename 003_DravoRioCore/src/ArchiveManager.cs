@@ -139,7 +139,7 @@ public sealed class ArchiveManager
                                           "serializar la cabecera de 7zFormat.txt y un encoder " +
                                           "LZMA2 propio, que es el Paso 2b. Por ahora se puede " +
                                           "crear: " + string.Join(", ", ExtensionesDeEscritura()) + ".",
-                ArchiveFormat.Rar or ArchiveFormat.Rar5 =>
+                ArchiveFormat.Rar4 or ArchiveFormat.Rar5 =>
                     "DravoRio no crea archivos RAR: la licencia de UnRAR lo prohibe. Usa ZIP, 7z o tar.",
                 ArchiveFormat.Iso =>
                     "DravoRio lee imagenes ISO pero no las crea: eso es cosa de un grabador de discos," +

@@ -38,7 +38,7 @@ public sealed class ArchiveCorruptException : DravoRioException
   }
 
   /// <summary>entrada dañada en el archivo, cuando se conoce.</summary>
-  public required string? Entrada { get; init; }
+  public string? Entrada { get; init; }
 }
 
 /// <summary>
@@ -53,7 +53,7 @@ public sealed class WrongPasswordException : DravoRioException
   }
 
   /// <summary>archivo cuya contraseña pedimos, cuando se conoce.</summary>
-  public required string? Entrada { get; init; }
+  public string? Entrada { get; init; }
 }
 
 /// <summary>
@@ -68,7 +68,7 @@ public sealed class UnsupportedFormatException : DravoRioException
   }
 
   /// <summary>formato no reconocido al que apuntaba el contenedor (si se conoció), o el término que nombra la limitación del soporte.</summary>
-  public required string? Formato { get; init; }
+  public string? Formato { get; init; }
 }
 
 /// <summary>
@@ -83,5 +83,5 @@ public sealed class UnsafeArchiveException : DravoRioException
   }
 
   /// <summary>entrada del archivo que no se atendió.</summary>
-  public required string? Entrada { get; init; }
+  public string? Entrada { get; init; }
 }

@@ -118,6 +118,15 @@ public sealed class GlobMatcher {
     }
 
     /// <summary>
+    /// Si alguna de las máscaras casa con la ruta; sin máscaras, ninguna casa (así unas máscaras en
+    /// blanco nunca seleccionan todo).
+    /// </summary>
+    public static bool Seleccionada(string rutaEnArchivo, IReadOnlyList<GlobMatcher> mascaras) {
+        ArgumentNullException.ThrowIfNull(mascaras);
+        return mascaras.Any(m => m.Coincide(rutaEnArchivo));
+    }
+
+    /// <summary>
     /// La máscara también debe filtrar los ficheros que cuelgan de una
     /// carpeta que coincida ("logs" casa "logs/app.log").
     /// </summary>

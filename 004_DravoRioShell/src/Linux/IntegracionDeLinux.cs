@@ -1,5 +1,4 @@
 using System.Text;
-using DravoRio.Core.Files;
 
 namespace DravoRio.Shell.Linux;
 

@@ -97,7 +97,7 @@ public sealed class ArjProvider : ArchiveProviderBase
             Ruta = Path.GetFullPath(rutaArchivo),
             Formato = ArchiveFormat.Arj,
             FormatoTexto = "ARJ",
-            TamanoFisico = new FileInfo(rutaArchivo).Length,
+            TamanoFisico = Volumenes.Tamano(rutaArchivo),
             TotalArchivos = archivos,
             TotalDirectorios = carpetas,
             TamanoTotalDescomprimido = descomprimido,
@@ -150,7 +150,8 @@ public sealed class ArjProvider : ArchiveProviderBase
     {
         ArgumentException.ThrowIfNullOrEmpty(rutaArchivo);
 
-        await using var flujo = Volumenes.AbrirLectura(rutaArchivo).ConfigureAwait(false);
+        var flujo = Volumenes.AbrirLectura(rutaArchivo);
+        await using var _ = flujo.ConfigureAwait(false);
         using var lector = AbrirLector(flujo, rutaArchivo);
 
         while (Avanzar(lector, rutaArchivo))
@@ -184,7 +185,7 @@ public sealed class ArjProvider : ArchiveProviderBase
         }
         catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
         {
-            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, "ARJ");
+            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, "ARJ", hayContrasena: false);
         }
     }
 
@@ -196,7 +197,7 @@ public sealed class ArjProvider : ArchiveProviderBase
         }
         catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
         {
-            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, "ARJ");
+            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, "ARJ", hayContrasena: false);
         }
     }
 }

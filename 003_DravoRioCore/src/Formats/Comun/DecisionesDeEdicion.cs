@@ -99,7 +99,7 @@ internal static class DecisionesDeEdicion
         ArgumentNullException.ThrowIfNull(candidatos);
 
         // An unknown mode behaves as a plain update.
-        var modoReal = modo == UpdateMode.Desconocido ? UpdateMode.Actualizar : modo;
+        var modoReal = !Enum.IsDefined(modo) ? UpdateMode.Actualizar : modo;
 
         var aEscribir = new List<SourceItem>();
         var omitidas = 0;

@@ -220,8 +220,8 @@ internal static class EntradasDeSharpCompress
             CompressionType.Lzw => "LZW",
             CompressionType.Shrink => "Shrink",
             CompressionType.Explode => "Implode",
-            CompressionType.ARJLZ77 => "ARJ LZ77",
-            CompressionType.ACE => "ACE LZ77",
+            CompressionType.ArjLZ77 => "ARJ LZ77",
+            CompressionType.AceLZ77 => "ACE LZ77",
             CompressionType.Unknown => "Desconocido",
             _ => tipo.ToString(),
         };

@@ -97,7 +97,7 @@ public sealed class IsoProvider : ArchiveProviderBase
             Ruta = Path.GetFullPath(rutaArchivo),
             Formato = ArchiveFormat.Iso,
             FormatoTexto = string.IsNullOrWhiteSpace(etiqueta) ? "ISO 9660" : $"ISO 9660 '{etiqueta.Trim()}'",
-            TamanoFisico = new FileInfo(rutaArchivo).Length,
+            TamanoFisico = Volumenes.Tamano(rutaArchivo),
             TotalArchivos = archivos,
             TotalDirectorios = carpetas,
             TamanoTotalDescomprimido = total,

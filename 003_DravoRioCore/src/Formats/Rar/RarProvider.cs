@@ -96,7 +96,7 @@ public sealed class RarProvider : ArchiveProviderBase
     /// Recorre las entradas del archivo traduciendo los fallos de SharpCompress que surjan durante el recorrido.
     /// </summary>
     private static IEnumerable<RarArchiveEntry> Entradas( RarArchive archivo, string rutaArchivo, string? contrasena ) =>
-        ErroresDeSharpCompress.Recorrer( archivo.Entries, rutaArchivo, "RAR", tieneContrasena: !string.IsNullOrEmpty( contrasena ) );
+        ErroresDeSharpCompress.Recorrer( archivo.Entries, rutaArchivo, "RAR", hayContrasena: !string.IsNullOrEmpty( contrasena ) );
 
     /// <summary>
     /// Lee metadatos sin extraer nada: cuenta entradas, tamaños y métodos, lee la cabecera principal del primer
@@ -278,7 +278,7 @@ public sealed class RarProvider : ArchiveProviderBase
         {
             // Only data-damage exceptions are translated; any other exception passes through
             // unchanged.
-            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", tieneContrasena: !string.IsNullOrEmpty( contrasena ) );
+            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", hayContrasena: !string.IsNullOrEmpty( contrasena ) );
         }
     }
 
@@ -352,7 +352,7 @@ public sealed class RarProvider : ArchiveProviderBase
         }
         catch( Exception ex ) when( ErroresDeDatos.EsDanoDeDatos( ex ) )
         {
-            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", tieneContrasena: !string.IsNullOrEmpty( contrasena ) );
+            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", hayContrasena: !string.IsNullOrEmpty( contrasena ) );
         }
     }
 
@@ -367,7 +367,7 @@ public sealed class RarProvider : ArchiveProviderBase
         }
         catch( Exception ex ) when( ErroresDeDatos.EsDanoDeDatos( ex ) )
         {
-            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", tieneContrasena: !string.IsNullOrEmpty( contrasena ) );
+            throw ErroresDeSharpCompress.Traducir( ex, rutaArchivo, "RAR", hayContrasena: !string.IsNullOrEmpty( contrasena ) );
         }
     }
 
@@ -466,7 +466,7 @@ public sealed class RarProvider : ArchiveProviderBase
         }
         catch( Exception ex ) when( ErroresDeDatos.EsDanoDeDatos( ex ) )
         {
-            throw ErroresDeSharpCompress.Traducir( ex, primero, "RAR", tieneContrasena: !string.IsNullOrEmpty( contrasena ) );
+            throw ErroresDeSharpCompress.Traducir( ex, primero, "RAR", hayContrasena: !string.IsNullOrEmpty( contrasena ) );
         }
     }
 }
