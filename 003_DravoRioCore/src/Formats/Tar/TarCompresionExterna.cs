@@ -125,9 +125,11 @@ internal static class TarCompresionExterna
             {
                 return decodificador.Read(buffer);
             }
-            catch (Exception ex) when (EsDeLaBiblioteca(ex))
+            // The framework's gzip reports bad data with a misleading "unsupported method" text.
+            catch (Exception ex) when (EsDeLaBiblioteca(ex) || ex is InvalidDataException)
             {
-                throw new InvalidDataException("Los datos comprimidos estan danados: " + ex.Message, ex);
+                throw new InvalidDataException(
+                    "Los datos comprimidos estan danados" + (EsDeLaBiblioteca(ex) ? ": " + ex.Message : "."), ex);
             }
         }
 
