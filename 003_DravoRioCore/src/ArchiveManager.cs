@@ -131,7 +131,7 @@ public sealed class ArchiveManager
         var proveedor = _proveedores.FirstOrDefault(p => p.Maneja(tipo.Contenedor));
         // A provider that recognises the container but cannot create it fails the same way as
         // having no provider, with a per-format reason.
-        if (proveedor is null || !proveedor.Capacidades.PuedeCrear)
+        if (proveedor is null || !proveedor.Capacidades.PuedeCrear || !proveedor.PuedeCrearComo("." + tipo.Extension))
         {
             var razon = tipo.Contenedor switch
             {
