@@ -32,7 +32,7 @@ internal static class EntradasDeSharpCompress
         FileAttributes? atributosWindows = null;
         var enlaceSimbolico = false;
 
-        if (entrada.Attrib is { } attrib)
+        if (LeerAtributos(entrada) is { } attrib)
         {
             // The Unix mode is only trusted when this flag marks the upper half as present.
             if ((attrib & BanderaDeModoUnix) != 0)
@@ -111,6 +111,12 @@ internal static class EntradasDeSharpCompress
         {
             return 0;
         }
+    }
+
+    // SharpCompress's ARJ entries throw NotImplementedException from Attrib instead of giving null.
+    private static int? LeerAtributos(IEntry entrada)
+    {
+        try { return entrada.Attrib; } catch (NotImplementedException) { return null; }
     }
 
     private static CompressionType LeerTipoDeCompresion(IEntry entrada)
