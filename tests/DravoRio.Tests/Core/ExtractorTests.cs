@@ -24,7 +24,7 @@ public class ExtractorTests
         Assert.False(File.Exists(carpeta.En("fuera2.txt")));
         Assert.False(File.Exists(absoluta));
         Assert.Equal("bien", File.ReadAllText(carpeta.En("destino", "bien.txt")));
-        Assert.Equal(2, resultado.Incidencias.Count(i => i.Gravedad == IssueSeverity.Error));
+        Assert.Equal(3, resultado.Incidencias.Count(i => i.Gravedad == IssueSeverity.Error));
     }
 
     [Theory]

@@ -45,7 +45,7 @@ internal static class ExtractorComun
         await foreach (var entrada in RecorridoTolerante.Recorrer(entradas, incidencias.Add, ct).ConfigureAwait(false))
         {
             var datos = entrada.Datos;
-            var ruta = datos.Ruta.Trim('/');
+            var ruta = datos.Ruta.TrimEnd('/');
             if (ruta.Length == 0 || !GlobMatcher.Seleccionada(ruta, incluir, excluir)) continue;
             if (datos.EsDirectorio && !opciones.ConservarRutas) continue;
 
