@@ -1,8 +1,8 @@
-using System.Diagnostics;
 using DravoRio.Core;
 using DravoRio.Core.Abstractions;
 using DravoRio.Core.Exceptions;
 using DravoRio.Core.Options;
+using static DravoRio.Tests.Core.ArchivosDePrueba;
 
 namespace DravoRio.Tests.Tar;
 
@@ -14,7 +14,7 @@ public class TarTests
     private readonly ArchiveManager _gestor = new();
 
     /// <summary>Una carpeta "datos" con un binario, un texto, un nombre largo, un enlace y una carpeta vacía.</summary>
-    private static string Origen(CarpetaTemporal tmp)
+    private static string Datos(CarpetaTemporal tmp)
     {
         var datos = tmp.En("datos");
         Directory.CreateDirectory(Path.Combine(datos, "vacia"));
@@ -23,16 +23,6 @@ public class TarTests
         tmp.Escribir(Path.Combine("datos", NombreLargo), "largo");
         File.CreateSymbolicLink(Path.Combine(datos, "sub", "enlace"), "nota.txt");
         return datos;
-    }
-
-    private static void Ejecutar(string programa, string carpeta, params string[] argumentos)
-    {
-        var inicio = new ProcessStartInfo(programa) { WorkingDirectory = carpeta, RedirectStandardError = true };
-        foreach (var a in argumentos) inicio.ArgumentList.Add(a);
-        using var proceso = Process.Start(inicio)!;
-        var error = proceso.StandardError.ReadToEnd();
-        proceso.WaitForExit();
-        Assert.True(proceso.ExitCode == 0, $"{programa} fallo: {error}");
     }
 
     /// <summary>l, i, t y x a través del gestor; lo extraído es igual byte a byte al origen.</summary>
@@ -70,7 +60,7 @@ public class TarTests
     public async Task CreaYLeeSuPropioTar(string nombre)
     {
         using var tmp = new CarpetaTemporal();
-        var origen = Origen(tmp);
+        var origen = Datos(tmp);
         var archivo = tmp.En(nombre);
         var resultado = await _gestor.AbrirParaEscribir(archivo).AgregarAsync(archivo, [origen], new ArchiveOptions());
         Assert.Equal(9, resultado.EntradasAgregadas);
@@ -78,7 +68,7 @@ public class TarTests
 
         await LeerYComparar(archivo, origen, tmp.En("salida"));
         // Debian's tar reads it too.
-        Ejecutar("tar", tmp.Ruta, "-tf", archivo);
+        Ejecutar(tmp.Ruta, "tar", "-tf", archivo);
     }
 
     [Theory]
@@ -90,9 +80,9 @@ public class TarTests
     public async Task LeeLosTarDeDebian(string nombre, string modo)
     {
         using var tmp = new CarpetaTemporal();
-        var origen = Origen(tmp);
-        Ejecutar("ln", origen, "bin.dat", "duro.dat");
-        Ejecutar("tar", tmp.Ruta, [.. modo.Split(' '), nombre, "datos"]);
+        var origen = Datos(tmp);
+        Ejecutar(origen, "ln", "bin.dat", "duro.dat");
+        Ejecutar(tmp.Ruta, "tar", [.. modo.Split(' '), nombre, "datos"]);
 
         await LeerYComparar(tmp.En(nombre), origen, tmp.En("salida"));
     }
@@ -104,7 +94,7 @@ public class TarTests
     {
         using var tmp = new CarpetaTemporal();
         var texto = tmp.Escribir("informe.txt", string.Concat(Enumerable.Repeat("linea de informe\n", 5000)));
-        Ejecutar(compresor, tmp.Ruta, "-k", texto);
+        Ejecutar(tmp.Ruta, compresor, "-k", texto);
         var archivo = texto + (compresor == "gzip" ? ".gz" : ".xz");
 
         var (proveedor, _) = _gestor.AbrirParaLeer(archivo);
@@ -122,7 +112,7 @@ public class TarTests
     public async Task ActualizaEliminaYRenombraEnSuSitio(string nombre)
     {
         using var tmp = new CarpetaTemporal();
-        var origen = Origen(tmp);
+        var origen = Datos(tmp);
         var archivo = tmp.En(nombre);
         var proveedor = _gestor.AbrirParaEscribir(archivo);
         var opciones = new ArchiveOptions();
@@ -168,9 +158,9 @@ public class TarTests
     public async Task UnTarGzDanadoSeInformaComoDano()
     {
         using var tmp = new CarpetaTemporal();
-        var origen = Origen(tmp);
+        var origen = Datos(tmp);
         var archivo = tmp.En("roto.tar.gz");
-        Ejecutar("tar", tmp.Ruta, "-czf", archivo, "datos");
+        Ejecutar(tmp.Ruta, "tar", "-czf", archivo, "datos");
         var bytes = File.ReadAllBytes(archivo);
         bytes[bytes.Length / 2] ^= 0x5A;
         File.WriteAllBytes(archivo, bytes);
