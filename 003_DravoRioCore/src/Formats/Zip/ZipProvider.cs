@@ -231,14 +231,20 @@ public sealed class ZipProvider : ArchiveProviderBase
     }
 
     /// <summary>
-    /// Opening the entry already checks the AES password verifier, so its failure is translated
-    /// here, before the stream wrapper exists.
+    /// Opening the entry already checks the password verifier, so its failure is translated
+    /// here, before the stream wrapper exists. SharpCompress reports a verifier mismatch as a
+    /// format error ("bad password"); on an encrypted entry opened with a password nothing else
+    /// has been read yet, so that error means the password is wrong.
     /// </summary>
     private static Stream AbrirDatos(ZipArchiveEntry entrada, string ruta, string rutaArchivo, bool hayContrasena)
     {
         try
         {
             return FlujoConErroresTraducidos.Envolver(entrada.OpenEntryStream(), ruta);
+        }
+        catch (SharpCompress.Common.InvalidFormatException) when (hayContrasena && entrada.IsEncrypted)
+        {
+            throw new WrongPasswordException($"La contrasena del archivo {Formato} no es correcta.") { Entrada = ruta };
         }
         catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex) && ex is not DravoRioException)
         {
