@@ -47,8 +47,8 @@ internal static class EstructuraZip
     public const uint FirmaCentral = 0x02014B50;
     public const uint FirmaFin = 0x06054B50;
     public const uint FirmaDescriptor = 0x08074B50;
-    private const uint FirmaFinZip64 = 0x06064B50;
-    private const uint FirmaLocalizadorZip64 = 0x07064B50;
+    public const uint FirmaFinZip64 = 0x06064B50;
+    public const uint FirmaLocalizadorZip64 = 0x07064B50;
     public const ushort BanderaUtf8 = 0x0800;
     public const ushort BanderaDescriptor = 0x0008;
 
@@ -72,28 +72,31 @@ internal static class EstructuraZip
         }
 
         long total = U16(final, i + 10);
+        long tamano = U32(final, i + 12);
         long inicio = U32(final, i + 16);
         var comentario = U16(final, i + 20) == 0 ? null : Encoding.UTF8.GetString(final, i + 22, U16(final, i + 20));
         var inicioDelFinal = flujo.Length - cola + i;
-        if ((total == 0xFFFF || inicio == 0xFFFFFFFF) && i >= 20 && U32(final, i - 20) == FirmaLocalizadorZip64)
+        if ((total == 0xFFFF || tamano == 0xFFFFFFFF || inicio == 0xFFFFFFFF) && i >= 20 && U32(final, i - 20) == FirmaLocalizadorZip64)
         {
             var zip64 = new byte[56];
-            flujo.Position = (long)BinaryPrimitives.ReadUInt64LittleEndian(final.AsSpan(i - 12));
+            var posicion = (long)BinaryPrimitives.ReadUInt64LittleEndian(final.AsSpan(i - 12));
+            flujo.Position = posicion;
             flujo.ReadExactly(zip64);
             if (U32(zip64, 0) == FirmaFinZip64)
             {
                 total = (long)BinaryPrimitives.ReadUInt64LittleEndian(zip64.AsSpan(32));
+                tamano = (long)BinaryPrimitives.ReadUInt64LittleEndian(zip64.AsSpan(40));
                 inicio = (long)BinaryPrimitives.ReadUInt64LittleEndian(zip64.AsSpan(48));
-                inicioDelFinal -= 20;
+                inicioDelFinal = posicion;
             }
         }
 
-        if (inicio > inicioDelFinal)
+        if (inicio < 0 || tamano < 0 || inicio + tamano > inicioDelFinal)
         {
             throw new ArchiveCorruptException($"El directorio central de '{Path.GetFileName(rutaArchivo)}' apunta fuera del archivo.");
         }
 
-        var directorio = new byte[inicioDelFinal - inicio];
+        var directorio = new byte[tamano];
         flujo.Position = inicio;
         flujo.ReadExactly(directorio);
         var entradas = new List<EntradaCentral>();
@@ -216,6 +219,9 @@ internal sealed class EscritorZip(Stream salida)
         _centrales.Add(entrada);
     }
 
+    /// <summary>A partir de aqui una entrada se escribe con tamanos de 64 bits (zip64).</summary>
+    private const long LimiteZip64 = 0xFFFF0000L;
+
     /// <summary>Comprime (y cifra, con contrasena) un fichero del disco; devuelve los bytes leidos.</summary>
     public async Task<long> EscribirArchivoAsync(SourceItem archivo, string nombre, CompressionMethod metodo,
         DravonixCompressionLevel nivel, string? contrasena, CancellationToken ct)
@@ -230,6 +236,7 @@ internal sealed class EscritorZip(Stream salida)
             _ => (ushort)0,
         };
         var cifrar = !string.IsNullOrEmpty(contrasena) && archivo.Tamano > 0;
+        var zip64 = archivo.Tamano > LimiteZip64;
         // AE-2 extra field: vendor version 2, vendor "AE", strength, real method.
         byte[] extra = cifrar ? [0x01, 0x99, 7, 0, 2, 0, (byte)'A', (byte)'E', (byte)FuerzaAes.Aes256, (byte)metodoZip, 0] : [];
         var (fecha, hora) = EstructuraZip.AFechaDos(archivo.Modificacion);
@@ -238,13 +245,13 @@ internal sealed class EscritorZip(Stream salida)
         {
             NombreEnBytes = Encoding.UTF8.GetBytes(nombre),
             VersionHecha = hecha,
-            VersionNecesaria = cifrar ? (ushort)51 : metodoZip switch { 8 => (ushort)20, 12 => (ushort)46, 14 => (ushort)63, _ => (ushort)10 },
+            VersionNecesaria = cifrar ? (ushort)51 : metodoZip switch { 8 => (ushort)(zip64 ? 45 : 20), 12 => (ushort)46, 14 => (ushort)63, _ => (ushort)(zip64 ? 45 : 10) },
             Banderas = (ushort)(EstructuraZip.BanderaUtf8 | (cifrar ? 1 : 0)),
             Metodo = cifrar ? (ushort)MetodoAes : metodoZip,
             FechaDos = fecha, HoraDos = hora, Extra = extra, AtributosExternos = externos,
             Desplazamiento = salida.Position,
         };
-        EscribirLocal(entrada, extra);
+        EscribirLocal(entrada, extra, zip64);
         var inicioDatos = salida.Position;
 
         var cifrador = cifrar ? new CifradoAesZip(salida, contrasena!, FuerzaAes.Aes256) : null;
@@ -281,7 +288,13 @@ internal sealed class EscritorZip(Stream salida)
         entrada = entrada with { Crc = cifrar ? 0 : crc.Valor, Comprimido = salida.Position - inicioDatos, Descomprimido = leidos };
         var fin = salida.Position;
         salida.Position = entrada.Desplazamiento + 14;
-        EscribirTamanos(entrada);
+        EscribirTamanos(entrada, zip64);
+        if (zip64)
+        {
+            salida.Position = entrada.Desplazamiento + 30 + entrada.NombreEnBytes.Length + 4;
+            salida.Write(BitConverter.GetBytes(entrada.Descomprimido));
+            salida.Write(BitConverter.GetBytes(entrada.Comprimido));
+        }
         salida.Position = fin;
         _centrales.Add(entrada);
         return leidos;
@@ -314,14 +327,15 @@ internal sealed class EscritorZip(Stream salida)
             Extra = EstructuraZip.Quitar(entrada.Extra, quitar),
             Desplazamiento = salida.Position,
         };
-        EscribirLocal(copia, EstructuraZip.Quitar(extraLocal, quitar));
+        var zip64 = copia.Comprimido > LimiteZip64 || copia.Descomprimido > LimiteZip64;
+        EscribirLocal(copia, EstructuraZip.Quitar(extraLocal, quitar), zip64);
         await CopiarBytesAsync(origen, salida, entrada.Comprimido, ct).ConfigureAwait(false);
         if ((copia.Banderas & EstructuraZip.BanderaDescriptor) != 0)
         {
             salida.Write(BitConverter.GetBytes(EstructuraZip.FirmaDescriptor));
             salida.Write(BitConverter.GetBytes(copia.Crc));
-            salida.Write(BitConverter.GetBytes((uint)copia.Comprimido));
-            salida.Write(BitConverter.GetBytes((uint)copia.Descomprimido));
+            salida.Write(zip64 ? BitConverter.GetBytes(copia.Comprimido) : BitConverter.GetBytes((uint)copia.Comprimido));
+            salida.Write(zip64 ? BitConverter.GetBytes(copia.Descomprimido) : BitConverter.GetBytes((uint)copia.Descomprimido));
         }
         _centrales.Add(copia);
     }
@@ -332,6 +346,14 @@ internal sealed class EscritorZip(Stream salida)
         var inicio = salida.Position;
         foreach (var e in _centrales)
         {
+            // Values that do not fit in 32 bits go in a zip64 field, in this order, and their slot
+            // holds 0xFFFFFFFF.
+            var largos = new List<byte>();
+            foreach (var valor in new[] { e.Descomprimido, e.Comprimido, e.Desplazamiento })
+            {
+                if (valor >= 0xFFFFFFFF) largos.AddRange(BitConverter.GetBytes(valor));
+            }
+            var extra = largos.Count == 0 ? e.Extra : [1, 0, (byte)largos.Count, 0, .. largos, .. e.Extra];
             using var b = new BinaryWriter(salida, Encoding.UTF8, leaveOpen: true);
             b.Write(EstructuraZip.FirmaCentral);
             b.Write(e.VersionHecha);
@@ -341,34 +363,55 @@ internal sealed class EscritorZip(Stream salida)
             b.Write(e.HoraDos);
             b.Write(e.FechaDos);
             b.Write(e.Crc);
-            b.Write((uint)e.Comprimido);
-            b.Write((uint)e.Descomprimido);
+            b.Write((uint)Math.Min(e.Comprimido, 0xFFFFFFFF));
+            b.Write((uint)Math.Min(e.Descomprimido, 0xFFFFFFFF));
             b.Write((ushort)e.NombreEnBytes.Length);
-            b.Write((ushort)e.Extra.Length);
+            b.Write((ushort)extra.Length);
             b.Write((ushort)e.Comentario.Length);
             b.Write((ushort)0);
             b.Write(e.AtributosInternos);
             b.Write(e.AtributosExternos);
-            b.Write((uint)e.Desplazamiento);
+            b.Write((uint)Math.Min(e.Desplazamiento, 0xFFFFFFFF));
             b.Write(e.NombreEnBytes);
-            b.Write(e.Extra);
+            b.Write(extra);
             b.Write(e.Comentario);
         }
         var texto = string.IsNullOrEmpty(comentario) ? [] : Encoding.UTF8.GetBytes(comentario);
         if (texto.Length > 0xFFFF) texto = texto[..0xFFFF];
         using var fin = new BinaryWriter(salida, Encoding.UTF8, leaveOpen: true);
+        var tamano = salida.Position - inicio;
+        if (_centrales.Count >= 0xFFFF || tamano >= 0xFFFFFFFF || inicio >= 0xFFFFFFFF)
+        {
+            // Zip64 end record and its locator, ahead of the classic end record.
+            var posicion = salida.Position;
+            fin.Write(EstructuraZip.FirmaFinZip64);
+            fin.Write(44L);
+            fin.Write((ushort)45);
+            fin.Write((ushort)45);
+            fin.Write(0L);
+            fin.Write((long)_centrales.Count);
+            fin.Write((long)_centrales.Count);
+            fin.Write(tamano);
+            fin.Write(inicio);
+            fin.Write(EstructuraZip.FirmaLocalizadorZip64);
+            fin.Write(0u);
+            fin.Write(posicion);
+            fin.Write(1u);
+        }
         fin.Write(EstructuraZip.FirmaFin);
         fin.Write(0u);
-        fin.Write((ushort)_centrales.Count);
-        fin.Write((ushort)_centrales.Count);
-        fin.Write((uint)(salida.Position - 12 - inicio));
-        fin.Write((uint)inicio);
+        fin.Write((ushort)Math.Min(_centrales.Count, 0xFFFF));
+        fin.Write((ushort)Math.Min(_centrales.Count, 0xFFFF));
+        fin.Write((uint)Math.Min(tamano, 0xFFFFFFFF));
+        fin.Write((uint)Math.Min(inicio, 0xFFFFFFFF));
         fin.Write((ushort)texto.Length);
         fin.Write(texto);
     }
 
-    private void EscribirLocal(EntradaCentral e, byte[] extra)
+    private void EscribirLocal(EntradaCentral e, byte[] extra, bool zip64 = false)
     {
+        // The local zip64 field always carries both sizes; they are filled in once known.
+        if (zip64) extra = [1, 0, 16, 0, .. BitConverter.GetBytes(e.Descomprimido), .. BitConverter.GetBytes(e.Comprimido), .. extra];
         using var b = new BinaryWriter(salida, Encoding.UTF8, leaveOpen: true);
         b.Write(EstructuraZip.FirmaLocal);
         b.Write(e.VersionNecesaria);
@@ -377,19 +420,19 @@ internal sealed class EscritorZip(Stream salida)
         b.Write(e.HoraDos);
         b.Write(e.FechaDos);
         b.Flush();
-        EscribirTamanos(e);
+        EscribirTamanos(e, zip64);
         b.Write((ushort)e.NombreEnBytes.Length);
         b.Write((ushort)extra.Length);
         b.Write(e.NombreEnBytes);
         b.Write(extra);
     }
 
-    private void EscribirTamanos(EntradaCentral e)
+    private void EscribirTamanos(EntradaCentral e, bool zip64)
     {
         Span<byte> b = stackalloc byte[12];
         BinaryPrimitives.WriteUInt32LittleEndian(b, e.Crc);
-        BinaryPrimitives.WriteUInt32LittleEndian(b[4..], (uint)e.Comprimido);
-        BinaryPrimitives.WriteUInt32LittleEndian(b[8..], (uint)e.Descomprimido);
+        BinaryPrimitives.WriteUInt32LittleEndian(b[4..], zip64 ? 0xFFFFFFFF : (uint)e.Comprimido);
+        BinaryPrimitives.WriteUInt32LittleEndian(b[8..], zip64 ? 0xFFFFFFFF : (uint)e.Descomprimido);
         salida.Write(b);
     }
 

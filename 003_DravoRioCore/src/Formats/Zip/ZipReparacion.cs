@@ -98,6 +98,13 @@ public static class ZipReparacion
         var banderas = EstructuraZip.U16(c, 6);
         uint crc = EstructuraZip.U32(c, 14);
         long comprimido = EstructuraZip.U32(c, 18), descomprimido = EstructuraZip.U32(c, 22);
+        var z = EstructuraZip.BuscarExtra(extra, 0x0001);
+        if ((comprimido == 0xFFFFFFFF || descomprimido == 0xFFFFFFFF) && z >= 0 && z + 20 <= extra.Length)
+        {
+            // A local zip64 field carries both sizes.
+            descomprimido = BitConverter.ToInt64(extra, z + 4);
+            comprimido = BitConverter.ToInt64(extra, z + 12);
+        }
         if ((banderas & EstructuraZip.BanderaDescriptor) != 0 && comprimido == 0)
         {
             // Streamed entry: the descriptor whose compressed size matches the distance travelled.
