@@ -96,6 +96,11 @@ public sealed class ZipTests : IDisposable
         await Crear(zip, new ArchiveOptions { Contrasena = "secreto" }, Datos());
 
         Assert.Contains("AES-256", Ejecutar("7zz", "l", "-slt", zip));
+        await foreach (var e in _gestor.AbrirParaLeer(zip).Proveedor.ListarAsync(zip, new ArchiveOptions()))
+            Assert.Equal(e.Cifrado ? "AES-256 Deflate" : "Store", e.MetodoTexto);
+        // The reader cannot decrypt LZMA or BZip2 under AES, so the writer refuses them.
+        await Assert.ThrowsAsync<UnsupportedFormatException>(() =>
+            Crear(_tmp.En("l.zip"), new ArchiveOptions { Contrasena = "secreto", Metodo = CompressionMethod.Lzma }, _tmp.En("datos")));
         Ejecutar("7zz", "x", "-y", "-psecreto", "-o" + _tmp.En("por7z"), zip);
         Assert.Equal("segundo", File.ReadAllText(_tmp.En("por7z/datos/sub/b.txt")));
 

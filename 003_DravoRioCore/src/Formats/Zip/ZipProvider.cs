@@ -213,11 +213,19 @@ public sealed class ZipProvider : ArchiveProviderBase
         var hayContrasena = !string.IsNullOrEmpty(contrasena);
 
         using var archivo = Abrir(rutaArchivo, contrasena);
+        Dictionary<string, (CompressionMethod Metodo, string Texto)>? bajoAes = null;
         foreach (var entrada in ErroresDeSharpCompress.Recorrer(archivo.Entries, rutaArchivo, Formato, hayContrasena))
         {
             ct.ThrowIfCancellationRequested();
             var datos = EntradasDeSharpCompress.AEntrada(entrada);
             if (datos.Ruta.Length == 0) continue;
+            // SharpCompress reports AES entries (method 99) as unknown; the real method is in
+            // their 0x9901 field.
+            if (datos.Metodo == CompressionMethod.Desconocido
+                && (bajoAes ??= MetodosBajoAes(rutaArchivo)).TryGetValue(datos.Ruta, out var real))
+            {
+                datos = datos with { Metodo = real.Metodo, MetodoTexto = real.Texto };
+            }
             yield return new EntradaLeida
             {
                 Datos = datos,
@@ -250,6 +258,36 @@ public sealed class ZipProvider : ArchiveProviderBase
         {
             throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, Formato, hayContrasena);
         }
+    }
+
+    /// <summary>Metodo real y fuerza de cada entrada cifrada con AES, por su ruta.</summary>
+    private static Dictionary<string, (CompressionMethod Metodo, string Texto)> MetodosBajoAes(string rutaArchivo)
+    {
+        var metodos = new Dictionary<string, (CompressionMethod, string)>(StringComparer.Ordinal);
+        try
+        {
+            using var flujo = Volumenes.AbrirLectura(rutaArchivo);
+            foreach (var e in EstructuraZip.Leer(flujo, rutaArchivo).Entradas)
+            {
+                var i = EstructuraZip.BuscarExtra(e.Extra, 0x9901);
+                if (e.Metodo != 99 || i < 0 || i + 11 > e.Extra.Length) continue;
+                var (metodo, nombre) = EstructuraZip.U16(e.Extra, i + 9) switch
+                {
+                    0 => (CompressionMethod.Almacenar, "Store"),
+                    8 => (CompressionMethod.Deflate, "Deflate"),
+                    12 => (CompressionMethod.Bzip2, "BZip2"),
+                    14 => (CompressionMethod.Lzma, "LZMA"),
+                    _ => (CompressionMethod.Desconocido, "Desconocido"),
+                };
+                // Strength 1, 2 and 3 are AES-128, AES-192 and AES-256.
+                metodos[e.Nombre.Replace('\\', '/').TrimEnd('/')] = (metodo, $"AES-{64 + 64 * e.Extra[i + 8]} {nombre}");
+            }
+        }
+        catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
+        {
+            // A damaged directory shows up when SharpCompress reads it; the names stay as they are.
+        }
+        return metodos;
     }
 
     private static ZipArchive Abrir(string rutaArchivo, string? contrasena)
@@ -307,6 +345,15 @@ public sealed class ZipProvider : ArchiveProviderBase
         {
             throw new UnsupportedFormatException(
                 $"DravoRio no escribe ZIP con {metodo}. Metodos disponibles: {string.Join(", ", Capacidades.MetodosDeEscritura)}.")
+            { Formato = Formato };
+        }
+        // SharpCompress, the reader, only decrypts stored or deflated AES entries, so an archive
+        // it could not read back is refused rather than written.
+        if (!string.IsNullOrEmpty(opciones.Contrasena) && opciones.Nivel != DravonixCompressionLevel.Almacenar
+            && opciones.Metodo is CompressionMethod.Bzip2 or CompressionMethod.Lzma)
+        {
+            throw new UnsupportedFormatException(
+                $"Un ZIP con contrasena se escribe con deflate o almacenado; DravoRio no sabria leer {opciones.Metodo} cifrado con AES.")
             { Formato = Formato };
         }
         // The archive being written never goes inside itself, nor do its volumes.
