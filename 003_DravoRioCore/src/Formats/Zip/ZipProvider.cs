@@ -429,12 +429,14 @@ public sealed class ZipProvider : ArchiveProviderBase
                 }
                 escritor.Terminar(comentarioFinal);
             }
-            Publicar(temporal, destino, partesViejas, tamanoVolumen);
         }
-        finally
+        catch
         {
             File.Delete(temporal);
+            throw;
         }
+        // From here on the temporary file is the only full copy, so a failure leaves it on disk.
+        Publicar(temporal, destino, partesViejas, tamanoVolumen);
 
         _registro.LogDebug("ZIP {Ruta} reescrito: {Nuevas} nuevas, {Cambiadas} cambiadas", destino, nuevos.Count, cambiadas);
         return new AddResult
@@ -464,18 +466,21 @@ public sealed class ZipProvider : ArchiveProviderBase
         }
 
         File.Delete(destino);
-        using var fuente = new FileStream(temporal, FileMode.Open, FileAccess.Read);
-        var buffer = new byte[81920];
-        for (var numero = 1; numero == 1 || fuente.Position < fuente.Length; numero++)
+        using (var fuente = new FileStream(temporal, FileMode.Open, FileAccess.Read))
         {
-            using var parte = new FileStream($"{destino}.{numero:D3}", FileMode.Create, FileAccess.Write);
-            for (long quedan = tamanoVolumen.Value; quedan > 0;)
+            var buffer = new byte[81920];
+            for (var numero = 1; numero == 1 || fuente.Position < fuente.Length; numero++)
             {
-                var n = fuente.Read(buffer, 0, (int)Math.Min(buffer.Length, quedan));
-                if (n == 0) break;
-                parte.Write(buffer, 0, n);
-                quedan -= n;
+                using var parte = new FileStream($"{destino}.{numero:D3}", FileMode.Create, FileAccess.Write);
+                for (long quedan = tamanoVolumen.Value; quedan > 0;)
+                {
+                    var n = fuente.Read(buffer, 0, (int)Math.Min(buffer.Length, quedan));
+                    if (n == 0) break;
+                    parte.Write(buffer, 0, n);
+                    quedan -= n;
+                }
             }
         }
+        File.Delete(temporal);
     }
 }
