@@ -94,10 +94,16 @@ public sealed class ZipProvider : ArchiveProviderBase
             metodos.Add(datos.MetodoTexto ?? "");
         }
 
-        string? comentario;
-        await using (var flujo = Volumenes.AbrirLectura(rutaArchivo))
+        string? comentario = null;
+        try
         {
+            await using var flujo = Volumenes.AbrirLectura(rutaArchivo);
             comentario = EstructuraZip.Leer(flujo, rutaArchivo).Comentario;
+        }
+        catch (ArchiveCorruptException)
+        {
+            // A directory SharpCompress could read but this parser cannot (data ahead of the
+            // archive, as in self-extractors) only loses the comment.
         }
 
         var partes = Volumenes.Partes(rutaArchivo);
