@@ -135,10 +135,6 @@ public sealed class ArchiveManager
         {
             var razon = tipo.Contenedor switch
             {
-                ArchiveFormat.SevenZip => "DravoRio todavia no crea archivos 7z: hace falta " +
-                                          "serializar la cabecera de 7zFormat.txt y un encoder " +
-                                          "LZMA2 propio, que es el Paso 2b. Por ahora se puede " +
-                                          "crear: " + string.Join(", ", ExtensionesDeEscritura()) + ".",
                 ArchiveFormat.Rar4 or ArchiveFormat.Rar5 =>
                     "DravoRio no crea archivos RAR: la licencia de UnRAR lo prohibe. Usa ZIP, 7z o tar.",
                 ArchiveFormat.Iso =>

@@ -60,9 +60,9 @@ internal static class SieteZipConstantes
     /// and properties, gives 0x20 | 0x03 = 0x23. Copy, with one byte and no properties, gives 0x01.
     /// </summary>
     public const byte
-        /// <summary>Un coder de mas de una entrada o de mas de una salida.</summary>
+        // Un coder de mas de una entrada o de mas de una salida.
         BanderaCoderComplejo = 0x10,
-        /// <summary>El coder lleva propiedades.</summary>
+        // El coder lleva propiedades.
         BanderaConPropiedades = 0x20;
 
     /// <summary>La bandera que dice que los dieciseis bits altos llevan el modo de Unix, y el atributo de directorio.</summary>
