@@ -104,7 +104,9 @@ internal static class EscritorDeSieteZip
         // A folder whose members could not be opened wrote nothing and is left out.
         var usados = bloques.Where(b => b.Escritos.Count > 0).ToList();
         var escritos = usados.SelectMany(b => b.Escritos).Select(e => e.Elemento).ToHashSet(ReferenceEqualityComparer.Instance);
-        var archivos = elementos.Where(e => !e.TieneDatos || escritos.Contains(e)).ToList();
+        // Entries without a stream go first: readers tie one that falls between two members of a
+        // folder to that folder.
+        var archivos = elementos.Where(e => !e.TieneDatos).Concat(elementos.Where(escritos.Contains)).ToList();
 
         avance.Finalizar();
         var cabecera = ArmarCabecera(usados, archivos, coder, comentario);
