@@ -121,7 +121,8 @@ public sealed class SevenZipProvider : ArchiveProviderBase
             TotalArchivos = archivos,
             TotalDirectorios = carpetas,
             TamanoTotalDescomprimido = descomprimido,
-            TamanoTotalComprimido = comprimido,
+            // SharpCompress reports no packed size for 7z entries; the file size is then the closest figure.
+            TamanoTotalComprimido = comprimido > 0 || descomprimido == 0 ? comprimido : Volumenes.Tamano(rutaArchivo),
             Solido = solido,
             TieneEntradasCifradas = cifrado,
             Metodos = [.. metodos],
@@ -481,7 +482,17 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         if (!OperatingSystem.IsWindows())
         {
             var tipo = item.EsDirectorio ? 0x4000u : 0x8000u;
-            atributos |= SieteZipConstantes.AtributoExtensionUnix | ((tipo | (uint)File.GetUnixFileMode(item.RutaFisica)) << 16);
+            uint permisos;
+            try
+            {
+                permisos = (uint)File.GetUnixFileMode(item.RutaFisica);
+            }
+            catch (IOException)
+            {
+                // A dangling link has no mode of its own; opening it fails later and is reported then.
+                permisos = 0;
+            }
+            atributos |= SieteZipConstantes.AtributoExtensionUnix | ((tipo | permisos) << 16);
         }
         return new ElementoDeSieteZip(item.RutaEnArchivo, item.EsDirectorio, item.EsDirectorio ? null : item.RutaFisica,
             item.Tamano, item.Modificacion, atributos);
