@@ -115,7 +115,7 @@ internal static class ComandoEditar
 
             var opciones = OpcionesDeEscritura(resultado, comunes) with
             {
-                ModoDeRutas = resultado.GetValue(comunes.SinRutas) ? PathMode.SoloNombres : PathMode.Relativas
+                ModoDeRutas = resultado.GetValue(comunes.SinRutas) ? PathMode.SinRutas : PathMode.Relativas
             };
             salida.Info($"Moviendo a {Path.GetFileName(ruta)} ({proveedor.Capacidades.Nombre})...");
 

@@ -105,7 +105,7 @@ internal static class ComandoExtraer
                 PoliticaDeSobrescritura = sobrescritura,
                 Incluir = resultado.GetValue(mascaras) ?? Array.Empty<string>(),
                 Excluir = resultado.GetValue(comunes.Excluir) ?? Array.Empty<string>(),
-                Preguntar = sobrescritura == OverwritePolicy.Ask ? PreguntarAsync : null,
+                Preguntar = sobrescritura == OverwritePolicy.Preguntar ? PreguntarAsync : null,
                 Contrasena = LectorDeContrasena.Resolver(resultado.GetValue(comunes.Contrasena)),
                 RatioMaximo = resultado.GetValue(comunes.RatioMaximo),
                 BytesMaximos = OpcionesComunes.ATamano(resultado.GetValue(comunes.BytesMaximos)),
@@ -172,7 +172,7 @@ internal static class ComandoExtraer
     }
 
     /// <summary>
-    /// Pregunta por consola cuando la política es <see cref="OverwritePolicy.Ask"/>.
+    /// Pregunta por consola cuando la política es <see cref="OverwritePolicy.Preguntar"/>.
     /// Con la entrada o la salida redirigidas no se puede preguntar nada, asi que
     /// se omite en vez de bloquearse esperando una respuesta que nunca llega.
     /// </summary>
@@ -183,7 +183,7 @@ internal static class ComandoExtraer
         // otherwise block forever or print into a captured file.
         if (Console.IsInputRedirected || Console.IsOutputRedirected)
         {
-            return ValueTask.FromResult(OverwriteDecision.Skip);
+            return ValueTask.FromResult(OverwriteDecision.Omitir);
         }
 
         while (!ct.IsCancellationRequested)
@@ -197,20 +197,20 @@ internal static class ComandoExtraer
             // than looping on a closed stdin.
             if (respuesta is null)
             {
-                return ValueTask.FromResult(OverwriteDecision.Skip);
+                return ValueTask.FromResult(OverwriteDecision.Omitir);
             }
 
             // "y" is accepted as well as "s" for overwrite. Unknown answers map to Skip here but
             // are never returned, because of the check below.
             var decision = respuesta switch
             {
-                "s" or "y" => OverwriteDecision.Overwrite,
-                "n" => OverwriteDecision.Skip,
-                "r" => OverwriteDecision.Rename,
-                "t" => OverwriteDecision.OverwriteAll,
-                "o" => OverwriteDecision.SkipAll,
-                "c" => OverwriteDecision.Cancel,
-                _ => OverwriteDecision.Skip,
+                "s" or "y" => OverwriteDecision.Sobrescribir,
+                "n" => OverwriteDecision.Omitir,
+                "r" => OverwriteDecision.Renombrar,
+                "t" => OverwriteDecision.SobrescribirTodo,
+                "o" => OverwriteDecision.OmitirTodo,
+                "c" => OverwriteDecision.Cancelar,
+                _ => OverwriteDecision.Omitir,
             };
 
             // Only a recognised letter ends the loop; any other answer prints a notice and asks
@@ -225,6 +225,6 @@ internal static class ComandoExtraer
 
         // Reached only when cancellation is requested during the prompt loop, so extraction stops
         // instead of deciding this entry.
-        return ValueTask.FromResult(OverwriteDecision.Cancel);
+        return ValueTask.FromResult(OverwriteDecision.Cancelar);
     }
 }

@@ -71,7 +71,7 @@ internal static class ComandoSfx
                 Silencioso = resultado.GetValue(silencioso),
                 EjecutarDespues = resultado.GetValue(ejecutar),
                 PoliticaDeSobrescritura = resultado.GetValue(sobrescribir)
-                    ? OverwritePolicy.Overwrite : OverwritePolicy.Ask,
+                    ? OverwritePolicy.Sobrescribir : OverwritePolicy.Preguntar,
             };
 
             // Runs before CrearAsync because the filled-in configuration, not the one built from
@@ -93,7 +93,7 @@ internal static class ComandoSfx
             // get only that object.
             if (salida.Json)
             {
-                salida.EscribirJson(new
+                Salida.EscribirJson(new
                 {
                     archivo = Path.GetFullPath(rutaArchivo),
                     salida = Path.GetFullPath(hecho.Ruta),

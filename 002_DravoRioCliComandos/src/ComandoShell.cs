@@ -99,7 +99,7 @@ internal static class ComandoShell
 
             if (salida.Json)
             {
-                salida.EscribirJson(new
+                Salida.EscribirJson(new
                 {
                     sistema = estado.Sistema,
                     instalado = estado.Instalado,
@@ -155,7 +155,7 @@ internal static class ComandoShell
     {
         if (salida.Json)
         {
-            salida.EscribirJson(new
+            Salida.EscribirJson(new
             {
                 sistema = hecho.Sistema,
                 simulado = hecho.Simulado,

@@ -37,7 +37,8 @@ internal sealed class OpcionesComunes
     {
         Description = "Contrasena (AES-256 en ZIP). Escribe -p a secas para que se pregunte sin eco.",
         Arity = ArgumentArity.ZeroOrOne,
-        DefaultValueFactory = _ => null,
+        // Absent stays null; a bare -p gives "", which LectorDeContrasena takes as "ask".
+        CustomParser = r => r.Tokens.Count == 0 ? "" : r.Tokens[0].Value,
     };
 
     public Option<string?> Volumen { get; } = new("-v", "--volumen")
@@ -121,16 +122,16 @@ internal sealed class OpcionesComunes
     {
         if (siATodo)
         {
-            return OverwritePolicy.Overwrite;
+            return OverwritePolicy.Sobrescribir;
         }
 
         return texto?.ToLowerInvariant() switch
         {
-            "sobrescribir" or "overwrite" or "+" => OverwritePolicy.Overwrite,
-            "omitir" or "skip" or "-" => OverwritePolicy.Skip,
-            "renombrar" or "rename" or "r" => OverwritePolicy.Rename,
-            "si-mas-antiguo" or "older" => OverwritePolicy.OverwriteIfOlder,
-            _ => OverwritePolicy.Ask,
+            "sobrescribir" or "overwrite" or "+" => OverwritePolicy.Sobrescribir,
+            "omitir" or "skip" or "-" => OverwritePolicy.Omitir,
+            "renombrar" or "rename" or "r" => OverwritePolicy.Renombrar,
+            "si-mas-antiguo" or "older" => OverwritePolicy.SobrescribirSiMasAntiguo,
+            _ => OverwritePolicy.Preguntar,
         };
     }
 
@@ -147,14 +148,14 @@ internal sealed class OpcionesComunes
 
         return texto.Trim().ToLowerInvariant() switch
         {
-            "store" or "copy" or "almacenar" => CompressionMethod.Store,
+            "store" or "copy" or "almacenar" => CompressionMethod.Almacenar,
             "deflate" => CompressionMethod.Deflate,
             "deflate64" => CompressionMethod.Deflate64,
             "lzma" => CompressionMethod.Lzma,
             "lzma2" => CompressionMethod.Lzma2,
-            "bzip2" or "bz2" => CompressionMethod.BZip2,
-            "ppmd" => CompressionMethod.PPMd,
-            "zstd" or "zstandard" => CompressionMethod.ZStandard,
+            "bzip2" or "bz2" => CompressionMethod.Bzip2,
+            "ppmd" => CompressionMethod.Ppmd,
+            "zstd" or "zstandard" => CompressionMethod.Zstd,
             "xz" => CompressionMethod.Xz,
             _ => throw new DravoRioException($"Metodo de compresion desconocido: '{texto}'. Validos: store, deflate, lzma, lzma2, bzip2, ppmd, zstd, xz."),
         };
@@ -223,15 +224,15 @@ internal sealed class OpcionesComunes
 
     /// <summary>
     /// Out-of-range values are clamped instead of rejected: anything at or below 0 stores, and
-    /// anything above 4 is Ultra.
+    /// anything at or above 5 is Maximo.
     /// </summary>
     public static DravonixCompressionLevel AlNivel(int valor) => valor switch
     {
-        <= 0 => DravonixCompressionLevel.AlmacenarSinComprimir,
+        <= 0 => DravonixCompressionLevel.Almacenar,
         1 => DravonixCompressionLevel.Rapido,
-        2 => DravonixCompressionLevel.Rapidisimo,
+        2 => DravonixCompressionLevel.Normal,
         3 => DravonixCompressionLevel.Normal,
-        4 => DravonixCompressionLevel.Maximo,
-        _ => DravonixCompressionLevel.Ultra,
+        4 => DravonixCompressionLevel.MuyBueno,
+        _ => DravonixCompressionLevel.Maximo,
     };
 }
