@@ -1,0 +1,186 @@
+using System.Diagnostics;
+using System.Text.Json;
+using static DravoRio.Tests.Cli.Consola;
+
+namespace DravoRio.Tests.Cli;
+
+/// <summary>Cada verbo por el comando raiz que arma Main.</summary>
+[Collection("Consola")]
+public sealed class VerbosTests
+{
+    [Fact]
+    public async Task Ayuda_ListaCadaVerbo()
+    {
+        var (codigo, salida, _) = await Dravorio("--help");
+
+        Assert.Equal(0, codigo);
+        foreach (var verbo in new[] { "a", "x", "e", "l", "t", "i", "u", "m", "d", "rn", "c", "h" })
+        {
+            Assert.Matches($@"(?m)^  ([\w-]+, )*{verbo}[ ,]", salida);
+        }
+    }
+
+    [Fact]
+    public async Task L_ListaEnTextoYEnJson()
+    {
+        using var dir = new CarpetaTemporal();
+        var iso = Iso(dir);
+
+        var (codigo, texto, _) = await Dravorio("l", iso);
+        var (_, json, _) = await Dravorio("l", iso, "--json");
+
+        Assert.Equal(0, codigo);
+        Assert.Contains("sub/b.txt", texto);
+        Assert.Equal(3, JsonDocument.Parse(json).RootElement.GetProperty("entradas").GetInt32());
+    }
+
+    [Fact]
+    public async Task T_PruebaElArchivo()
+    {
+        using var dir = new CarpetaTemporal();
+
+        var (codigo, json, _) = await Dravorio("t", Iso(dir), "--json");
+
+        Assert.Equal(0, codigo);
+        Assert.True(JsonDocument.Parse(json).RootElement.GetProperty("todoCorrecto").GetBoolean());
+    }
+
+    [Fact]
+    public async Task I_DaLaInformacion()
+    {
+        using var dir = new CarpetaTemporal();
+
+        var (codigo, json, _) = await Dravorio("i", Iso(dir), "--json");
+
+        Assert.Equal(0, codigo);
+        Assert.Equal(2, JsonDocument.Parse(json).RootElement.GetProperty("archivos").GetInt32());
+    }
+
+    [Fact]
+    public async Task X_OmiteOSobrescribeLoQueYaExiste()
+    {
+        using var dir = new CarpetaTemporal();
+        var iso = Iso(dir);
+        var destino = dir.En("out");
+
+        Assert.Equal(0, (await Dravorio("x", iso, destino)).Codigo);
+        File.WriteAllText(Path.Combine(destino, "a.txt"), "mio");
+
+        var omitir = await Dravorio("x", iso, destino, "--sobrescritura", "omitir", "--json");
+        Assert.Equal(1, omitir.Codigo);
+        Assert.Equal(2, JsonDocument.Parse(omitir.Salida).RootElement.GetProperty("omitidos").GetInt32());
+        Assert.Equal("mio", File.ReadAllText(Path.Combine(destino, "a.txt")));
+
+        Assert.Equal(0, (await Dravorio("x", iso, destino, "-y", "-q")).Codigo);
+        Assert.Equal("hola\n", File.ReadAllText(Path.Combine(destino, "a.txt")));
+    }
+
+    [Fact]
+    public async Task E_ExtraeSinCarpetas()
+    {
+        using var dir = new CarpetaTemporal();
+
+        var (codigo, _, _) = await Dravorio("e", Iso(dir), dir.En("plano"));
+
+        Assert.Equal(0, codigo);
+        Assert.Equal("adios\n", File.ReadAllText(dir.En("plano", "b.txt")));
+    }
+
+    [Fact]
+    public async Task H_CalculaLaHuella()
+    {
+        using var dir = new CarpetaTemporal();
+        var ruta = dir.Escribir("a.txt", "hola\n");
+
+        var (codigo, json, _) = await Dravorio("h", ruta, "-a", "crc32", "--json");
+
+        Assert.Equal(0, codigo);
+        var crc = JsonDocument.Parse(json).RootElement.GetProperty("archivos")[0].GetProperty("crc32").GetString();
+        Assert.Equal("D1DBAD78", crc?.ToUpperInvariant());
+    }
+
+    [Fact]
+    public async Task ArchivoQueNoExiste_Da2ConUnaLineaYSinPila()
+    {
+        using var dir = new CarpetaTemporal();
+
+        var (codigo, salida, error) = await Dravorio("l", dir.En("nada.zip"));
+
+        Assert.Equal(2, codigo);
+        Assert.Empty(salida);
+        Assert.Single(error.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    [Fact]
+    public void A_ConPSinValor_PreguntaDosVecesSinEco()
+    {
+        using var dir = new CarpetaTemporal();
+        Origen(dir);
+
+        var (codigo, pantalla) = EnTerminal(dir, ["uno-secreto", "dos-secreto"], "a", "z.tar", "src", "-p");
+
+        Assert.Equal(2, codigo);
+        Assert.Contains("Contrasena:", pantalla);
+        Assert.Contains("Repite la contrasena:", pantalla);
+        Assert.Contains("no coinciden", pantalla);
+        Assert.DoesNotContain("secreto", pantalla);
+    }
+
+    [Fact]
+    public void X_PreguntaPorCadaArchivoQueYaExiste()
+    {
+        using var dir = new CarpetaTemporal();
+        var iso = Iso(dir);
+        dir.Escribir("out/a.txt", "mio");
+        dir.Escribir("out/sub/b.txt", "mio");
+
+        // "n" keeps a.txt, "s" overwrites sub/b.txt.
+        var (codigo, pantalla) = EnTerminal(dir, ["n", "s"], "x", iso, "out");
+
+        Assert.Equal(1, codigo);
+        Assert.Contains("Ya existe:", pantalla);
+        Assert.Equal("mio", File.ReadAllText(dir.En("out", "a.txt")));
+        Assert.Equal("adios\n", File.ReadAllText(dir.En("out", "sub", "b.txt")));
+    }
+
+    /// <summary>
+    /// Runs the built dravorio in a terminal (python's pty module) and types each answer once a
+    /// prompt ending in ':' is on screen.
+    /// </summary>
+    private static (int Codigo, string Pantalla) EnTerminal(CarpetaTemporal dir, string[] respuestas, params string[] args)
+    {
+        const string conductor = """
+            import os, pty, sys, select
+            respuestas = [r.encode() + b'\r' for r in sys.argv[1].split(',')]
+            pid, fd = pty.fork()
+            if pid == 0:
+                os.execv(sys.argv[2], sys.argv[2:])
+            salida = b''
+            while True:
+                r, _, _ = select.select([fd], [], [], 10)
+                if not r:
+                    break
+                try:
+                    datos = os.read(fd, 4096)
+                except OSError:
+                    break
+                if not datos:
+                    break
+                salida += datos
+                if respuestas and salida.rstrip().endswith(b':'):
+                    os.write(fd, respuestas.pop(0))
+            _, estado = os.waitpid(pid, 0)
+            sys.stdout.write(salida.decode(errors='replace'))
+            sys.exit(os.waitstatus_to_exitcode(estado))
+            """;
+        var inicio = new ProcessStartInfo("python3") { WorkingDirectory = dir.Ruta, RedirectStandardOutput = true };
+        foreach (var a in new[] { "-c", conductor, string.Join(',', respuestas), Path.Combine(AppContext.BaseDirectory, "dravorio") }.Concat(args))
+        {
+            inicio.ArgumentList.Add(a);
+        }
+        using var proceso = Process.Start(inicio)!;
+        var pantalla = proceso.StandardOutput.ReadToEnd();
+        proceso.WaitForExit();
+        return (proceso.ExitCode, pantalla);
+    }
+}
