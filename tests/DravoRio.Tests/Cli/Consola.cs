@@ -60,4 +60,47 @@ internal static class Consola
         Herramienta("genisoimage", dir.Ruta, "-quiet", "-R", "-J", "-o", "x.iso", "src");
         return dir.En("x.iso");
     }
+
+    /// <summary>
+    /// Runs the built dravorio in a terminal (python's pty module) and types each answer half a
+    /// second after a prompt ending in ':' is on screen, as a person would: keys typed before the
+    /// program reads them are echoed by the terminal itself.
+    /// </summary>
+    public static (int Codigo, string Pantalla) EnTerminal(CarpetaTemporal dir, string[] respuestas, params string[] args)
+    {
+        const string conductor = """
+            import os, pty, sys, select, time
+            respuestas = [r.encode() + b'\r' for r in sys.argv[1].split(',')]
+            pid, fd = pty.fork()
+            if pid == 0:
+                os.execv(sys.argv[2], sys.argv[2:])
+            salida = b''
+            while True:
+                r, _, _ = select.select([fd], [], [], 10)
+                if not r:
+                    break
+                try:
+                    datos = os.read(fd, 4096)
+                except OSError:
+                    break
+                if not datos:
+                    break
+                salida += datos
+                if respuestas and salida.rstrip().endswith(b':'):
+                    time.sleep(0.5)
+                    os.write(fd, respuestas.pop(0))
+            _, estado = os.waitpid(pid, 0)
+            sys.stdout.write(salida.decode(errors='replace'))
+            sys.exit(os.waitstatus_to_exitcode(estado))
+            """;
+        var inicio = new ProcessStartInfo("python3") { WorkingDirectory = dir.Ruta, RedirectStandardOutput = true };
+        foreach (var a in new[] { "-c", conductor, string.Join(',', respuestas), Path.Combine(AppContext.BaseDirectory, "dravorio") }.Concat(args))
+        {
+            inicio.ArgumentList.Add(a);
+        }
+        using var proceso = Process.Start(inicio)!;
+        var pantalla = proceso.StandardOutput.ReadToEnd();
+        proceso.WaitForExit();
+        return (proceso.ExitCode, pantalla);
+    }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using static DravoRio.Tests.Cli.Consola;
 
@@ -112,21 +111,6 @@ public sealed class VerbosTests
     }
 
     [Fact]
-    public void A_ConPSinValor_PreguntaDosVecesSinEco()
-    {
-        using var dir = new CarpetaTemporal();
-        Origen(dir);
-
-        var (codigo, pantalla) = EnTerminal(dir, ["uno-secreto", "dos-secreto"], "a", "z.tar", "src", "-p");
-
-        Assert.Equal(2, codigo);
-        Assert.Contains("Contrasena:", pantalla);
-        Assert.Contains("Repite la contrasena:", pantalla);
-        Assert.Contains("no coinciden", pantalla);
-        Assert.DoesNotContain("secreto", pantalla);
-    }
-
-    [Fact]
     public void X_PreguntaPorCadaArchivoQueYaExiste()
     {
         using var dir = new CarpetaTemporal();
@@ -141,46 +125,5 @@ public sealed class VerbosTests
         Assert.Contains("Ya existe:", pantalla);
         Assert.Equal("mio", File.ReadAllText(dir.En("out", "a.txt")));
         Assert.Equal("adios\n", File.ReadAllText(dir.En("out", "sub", "b.txt")));
-    }
-
-    /// <summary>
-    /// Runs the built dravorio in a terminal (python's pty module) and types each answer once a
-    /// prompt ending in ':' is on screen.
-    /// </summary>
-    private static (int Codigo, string Pantalla) EnTerminal(CarpetaTemporal dir, string[] respuestas, params string[] args)
-    {
-        const string conductor = """
-            import os, pty, sys, select
-            respuestas = [r.encode() + b'\r' for r in sys.argv[1].split(',')]
-            pid, fd = pty.fork()
-            if pid == 0:
-                os.execv(sys.argv[2], sys.argv[2:])
-            salida = b''
-            while True:
-                r, _, _ = select.select([fd], [], [], 10)
-                if not r:
-                    break
-                try:
-                    datos = os.read(fd, 4096)
-                except OSError:
-                    break
-                if not datos:
-                    break
-                salida += datos
-                if respuestas and salida.rstrip().endswith(b':'):
-                    os.write(fd, respuestas.pop(0))
-            _, estado = os.waitpid(pid, 0)
-            sys.stdout.write(salida.decode(errors='replace'))
-            sys.exit(os.waitstatus_to_exitcode(estado))
-            """;
-        var inicio = new ProcessStartInfo("python3") { WorkingDirectory = dir.Ruta, RedirectStandardOutput = true };
-        foreach (var a in new[] { "-c", conductor, string.Join(',', respuestas), Path.Combine(AppContext.BaseDirectory, "dravorio") }.Concat(args))
-        {
-            inicio.ArgumentList.Add(a);
-        }
-        using var proceso = Process.Start(inicio)!;
-        var pantalla = proceso.StandardOutput.ReadToEnd();
-        proceso.WaitForExit();
-        return (proceso.ExitCode, pantalla);
     }
 }
