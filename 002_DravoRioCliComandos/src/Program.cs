@@ -45,8 +45,6 @@ internal static class Program
 #if !SIN_ISSUE_8
         ComandoSfx.Crear(),
 #endif
-#if !SIN_ISSUE_9
         ComandoShell.Crear(),
-#endif
     };
 }
