@@ -75,7 +75,7 @@ public class SieteZipTests
         Assert.Equal((3, 3), (info.TotalArchivos, info.TotalDirectorios));
 
         var prueba = await proveedor.ProbarAsync(ruta, ArchiveOptions.Predeterminadas);
-        Assert.True(prueba.TodoCorrecto, string.Join("; ", prueba.Incidencias));
+        Assert.Empty(prueba.Incidencias);
         Assert.Equal(3, prueba.EntradasCorrectas);
 
         var extraccion = await proveedor.ExtraerAsync(ruta, carpeta.En("propio"), new ExtractOptions());
@@ -109,6 +109,13 @@ public class SieteZipTests
         var extraccion = await proveedor.ExtraerAsync(ruta, carpeta.En("propio"), new ExtractOptions { Contrasena = contrasena });
         Assert.False(extraccion.HuboErrores, string.Join("; ", extraccion.Incidencias));
         IgualQueElOrigen(carpeta, carpeta.En("propio"));
+
+        // A wrong password surfaces as data errors, per entry, not as an exception.
+        if (contrasena is not null)
+        {
+            Assert.True((await proveedor.ProbarAsync(ruta, new ArchiveOptions { Contrasena = "mala" })).EntradasConError > 0);
+            Assert.True((await proveedor.ExtraerAsync(ruta, carpeta.En("mala"), new ExtractOptions { Contrasena = "mala" })).HuboErrores);
+        }
     }
 
     [Fact]

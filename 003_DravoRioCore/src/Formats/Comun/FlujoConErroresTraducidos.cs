@@ -61,7 +61,9 @@ internal sealed class FlujoConErroresTraducidos : Stream
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _interno.Dispose();
-        base.Dispose(disposing);
+        // Closing a library entry stream may skip its unread data, which can fail just like a read.
+        try { if (disposing) _interno.Dispose(); }
+        catch (Exception ex) when (Traducible(ex)) { throw Traducir(ex); }
+        finally { base.Dispose(disposing); }
     }
 }

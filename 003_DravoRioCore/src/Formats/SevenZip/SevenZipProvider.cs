@@ -174,7 +174,7 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         {
             ct.ThrowIfCancellationRequested();
             var entrada = lector.Entry;
-            var datos = EntradasDeSharpCompress.AEntrada(entrada);
+            var datos = ParaLeer(EntradasDeSharpCompress.AEntrada(entrada));
             if (datos.Ruta.Length == 0)
             {
                 continue;
@@ -185,7 +185,8 @@ public sealed class SevenZipProvider : ArchiveProviderBase
                 Datos = datos,
                 Abrir = entrada.IsDirectory
                     ? null
-                    : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(lector.OpenEntryStream(), datos.Ruta)),
+                    : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(
+                        Traducido(lector.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta)),
             };
         }
 
@@ -199,7 +200,7 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         foreach (var entrada in Entradas(archivo, rutaArchivo, contrasena))
         {
             ct.ThrowIfCancellationRequested();
-            var datos = EntradasDeSharpCompress.AEntrada(entrada);
+            var datos = ParaLeer(EntradasDeSharpCompress.AEntrada(entrada));
             if (datos.Ruta.Length == 0)
             {
                 continue;
@@ -216,6 +217,13 @@ public sealed class SevenZipProvider : ArchiveProviderBase
 
         await Task.CompletedTask.ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Un fichero vacio no lleva CRC en 7z, pero el de cero bytes es 0 y se comprueba sin mas; asi la prueba
+    /// no avisa de que falta la suma de comprobacion.
+    /// </summary>
+    private static ArchiveEntry ParaLeer(ArchiveEntry datos)
+        => datos.EsDirectorio || datos.Tamano > 0 ? datos : datos with { TieneCrc = true };
 
     /// <summary>Cuenta entradas y bytes para el progreso; si el archivo no se deja leer, el resumen queda desconocido.</summary>
     private static ResumenPrevio Resumen(string rutaArchivo, string? contrasena)
