@@ -14,7 +14,10 @@ namespace DravoRio.Core.Recovery
         /// <summary>El archivo está demasiado dañado para repararlo.</summary>
         DemasiadoDanado,
 
-        /// <summary>Formato no soportado.</summary>
+        /// <summary>El registro de recuperación es de otro archivo.</summary>
         NoCorresponde,
+
+        /// <summary>El archivo está correcto tras una reparación.</summary>
+        Reparado,
     }
 }

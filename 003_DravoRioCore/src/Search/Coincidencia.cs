@@ -8,4 +8,4 @@ public sealed record Coincidencia(
     string Entrada,
     long Tamano,
     int? Linea = null,
-    string Fragmento = null);
+    string? Fragmento = null);

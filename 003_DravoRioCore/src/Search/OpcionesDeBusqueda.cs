@@ -1,7 +1,7 @@
 namespace DravoRio.Core.Search;
 
 /// <summary>
-/// Criterios para <see cref="MotorDeBusqueda"/>. Por defecto no se descifra
+/// Criterios para <see cref="Buscador"/>. Por defecto no se descifra
 /// ni se busca dentro de los binarios.
 /// </summary>
 public sealed record OpcionesDeBusqueda
@@ -15,14 +15,14 @@ public sealed record OpcionesDeBusqueda
     /// <summary>
     /// Texto a buscar dentro de las entradas.
     /// </summary>
-    public string Texto { get; init; }
+    public string? Texto { get; init; }
 
     public bool DistinguirMayusculas { get; init; }
 
     /// <summary>
     /// Null unless set, which matches the type's rule that nothing is decrypted by default.
     /// </summary>
-    public string Contrasena { get; init; }
+    public string? Contrasena { get; init; }
 
     /// <summary>
     /// 64 MiB por defecto.
