@@ -127,8 +127,8 @@ internal static class ComandoRecuperacion
             {
                 EstadoDeRecuperacion.Reparado when resultado.TrozosReparados > 0 => $"Reparado: se reconstruyeron {resultado.TrozosReparados} de {resultado.Trozos} trozos.",
                 EstadoDeRecuperacion.Reparado => "El archivo ya estaba bien: no habia nada que reparar.",
-                EstadoDeRecuperacion.DemasiadoDano => $"Hay demasiado dano: {resultado.TrozosDanados} trozos mal y solo {resultado.TrozosDeParidad} de paridad utiles.",
-                EstadoDeRecuperacion.RegistroAjeno => "El registro de recuperacion no corresponde a este archivo.",
+                EstadoDeRecuperacion.DemasiadoDanado => $"Hay demasiado dano: {resultado.TrozosDanados} trozos mal y solo {resultado.TrozosDeParidad} de paridad utiles.",
+                EstadoDeRecuperacion.NoCorresponde => "El registro de recuperacion no corresponde a este archivo.",
                 _ => $"Estado: {resultado.Estado}."
             };
             salida.Linea(mensaje);
@@ -149,14 +149,14 @@ internal static class ComandoRecuperacion
         }
         else
         {
-            // Any state not listed here, including RegistroAjeno, is reported as a record that
+            // Any state not listed here, including NoCorresponde, is reported as a record that
             // does not belong to this archive.
             var mensaje = resultado.Estado switch
             {
-                EstadoDeRecuperacion.Integro => "El archivo esta intacto.",
-                EstadoDeRecuperacion.ReparableConParidad => $"Hay {resultado.TrozosDanados} trozos danados de {resultado.Trozos}, y se pueden "
+                EstadoDeRecuperacion.Intacto => "El archivo esta intacto.",
+                EstadoDeRecuperacion.Reparable => $"Hay {resultado.TrozosDanados} trozos danados de {resultado.Trozos}, y se pueden "
                                                            + "reparar: ejecuta 'dravorio r' sin --comprobar.",
-                EstadoDeRecuperacion.DemasiadoDano => $"Hay {resultado.TrozosDanados} trozos danados y solo {resultado.TrozosDeParidad} "
+                EstadoDeRecuperacion.DemasiadoDanado => $"Hay {resultado.TrozosDanados} trozos danados y solo {resultado.TrozosDeParidad} "
                                                       + "de paridad: no se puede reparar del todo.",
                 _ => "El registro de recuperacion no corresponde a este archivo."
             };
@@ -165,7 +165,7 @@ internal static class ComandoRecuperacion
 
         // Check mode returns 1 for anything other than intact, even when the damage could be
         // repaired, because nothing was changed.
-        return resultado.Estado == EstadoDeRecuperacion.Integro ? 0 : 1;
+        return resultado.Estado == EstadoDeRecuperacion.Intacto ? 0 : 1;
     }
 
     private static async Task<int> ReconstruirZipAsync(string ruta, string? destinoPedido, Salida salida, CancellationToken ct)

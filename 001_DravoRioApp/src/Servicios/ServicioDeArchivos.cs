@@ -125,19 +125,19 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
             // matched here is reported as a failure showing its raw name.
             return recuperacion.Estado switch
             {
-                EstadoDeRecuperacion.Correcto when recuperacion.TrozosReparados > 0 =>
+                EstadoDeRecuperacion.Reparado when recuperacion.TrozosReparados > 0 =>
                     new ResultadoDeArreglo(
                         true,
                         $"Reparado: se reconstruyeron {recuperacion.TrozosReparados} de "
                         + $"{recuperacion.Trozos} trozos."),
-                EstadoDeRecuperacion.Correcto =>
+                EstadoDeRecuperacion.Reparado =>
                     new ResultadoDeArreglo(true, "El archivo ya estaba bien: no habia nada que reparar."),
-                EstadoDeRecuperacion.Irrecuperable =>
+                EstadoDeRecuperacion.DemasiadoDanado =>
                     new ResultadoDeArreglo(
                         false,
                         $"Hay demasiado dano: {recuperacion.TrozosDanados} trozos mal y solo "
                         + $"{recuperacion.TrozosDeParidad} de paridad utiles."),
-                EstadoDeRecuperacion.RegistroAjeno =>
+                EstadoDeRecuperacion.NoCorresponde =>
                     new ResultadoDeArreglo(
                         false,
                         "El registro de recuperacion no corresponde a este archivo."),

@@ -54,7 +54,8 @@ public static class RegistroDeRecuperacion
         // About 4096 chunks at most, 64 bytes at least, so the checksum table stays small.
         var trozo = (int)Math.Max(64, (tamano / 4096 + 63) / 64 * 64);
         var trozos = (int)((tamano + trozo - 1) / trozo);
-        var grupos = trozos == 0 ? 0 : (int)Math.Clamp(((long)trozos * porcentaje + 99) / 100, 1, trozos);
+        // Two groups at least, so a damaged run across one chunk boundary can always be rebuilt.
+        var grupos = (int)Math.Min(trozos, Math.Max(2, ((long)trozos * porcentaje + 99) / 100));
 
         var crcs = new uint[trozos];
         var buffer = new byte[trozo];

@@ -1,3 +1,5 @@
+using DravoRio.Core;
+using DravoRio.Core.Options;
 using DravoRio.Core.Recovery;
 
 namespace DravoRio.Tests.Recuperacion;
@@ -24,7 +26,10 @@ public class RegistroDeRecuperacionTests
     public async Task UnosBytesPisadosSeDetectanYSeReparan()
     {
         using var carpeta = new CarpetaTemporal();
-        var ruta = Archivo(carpeta, "x.zip", 1);
+        var datos = Archivo(carpeta, "datos.bin", 1);
+        var ruta = carpeta.En("x.zip");
+        var gestor = new ArchiveManager();
+        await gestor.AbrirParaEscribir(ruta).AgregarAsync(ruta, [datos], ArchiveOptions.Predeterminadas);
         var original = File.ReadAllBytes(ruta);
         var (registro, tamano) = await RegistroDeRecuperacion.CrearAsync(ruta, 5);
         Assert.Equal(RegistroDeRecuperacion.RutaDelRegistro(ruta), registro);
@@ -42,6 +47,7 @@ public class RegistroDeRecuperacionTests
         Assert.Equal(2, reparado.TrozosReparados);
         Assert.Equal(original, File.ReadAllBytes(ruta));
         Assert.Equal(0, (await RegistroDeRecuperacion.RepararAsync(ruta)).TrozosReparados);
+        Assert.True((await gestor.AbrirParaLeer(ruta).Proveedor.ProbarAsync(ruta, ArchiveOptions.Predeterminadas)).TodoCorrecto);
     }
 
     [Fact]
