@@ -75,8 +75,9 @@ public static class Buscador
 
                 foreach (var entrada in leibles)
                 {
-                    var fisica = Path.Combine(temporal, entrada.Ruta);
-                    if (!File.Exists(fisica))
+                    // Entries the extraction refused (absolute or "..") must not be read from elsewhere.
+                    var fisica = Path.GetFullPath(Path.Combine(temporal, entrada.Ruta));
+                    if (!fisica.StartsWith(temporal + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(fisica))
                     {
                         continue;
                     }
