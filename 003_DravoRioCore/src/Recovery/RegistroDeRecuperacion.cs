@@ -119,10 +119,11 @@ public static class RegistroDeRecuperacion
         var buffer = new byte[cab.TamanoTrozo];
         await using (var archivo = AbrirLectura(rutaArchivo))
         {
-            if (archivo.Length != cab.Tamano)
+            // The record names its archive: another name or size is another archive.
+            if (archivo.Length != cab.Tamano || !string.Equals(cab.Nombre, nombre, StringComparison.Ordinal))
             {
                 incidencias.Add(new ArchiveIssue(IssueSeverity.Error, "",
-                    $"El registro es de '{cab.Nombre}' ({cab.Tamano} bytes) y '{nombre}' mide {archivo.Length} bytes."));
+                    $"El registro es de '{cab.Nombre}' ({cab.Tamano} bytes), no de '{nombre}' ({archivo.Length} bytes)."));
                 return new ResultadoDeRecuperacion { Estado = EstadoDeRecuperacion.NoCorresponde, Trozos = cab.Trozos, Incidencias = incidencias };
             }
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -133,13 +134,6 @@ public static class RegistroDeRecuperacion
                 if (Crc32.Calcular(buffer) != cab.CrcsDeDatos[i]) danados.Add(i);
             }
             hash = sha.GetHashAndReset();
-        }
-
-        // Same size, another name and not one chunk in common: a record of some other archive.
-        if (cab.Trozos > 0 && danados.Count == cab.Trozos && !string.Equals(cab.Nombre, nombre, StringComparison.Ordinal))
-        {
-            incidencias.Add(new ArchiveIssue(IssueSeverity.Error, "", $"El registro es de '{cab.Nombre}' y ningun trozo casa con '{nombre}'."));
-            return new ResultadoDeRecuperacion { Estado = EstadoDeRecuperacion.NoCorresponde, Trozos = cab.Trozos, TrozosDanados = danados.Count, Incidencias = incidencias };
         }
 
         var paridadSana = new bool[cab.Grupos];
@@ -172,12 +166,12 @@ public static class RegistroDeRecuperacion
         // One damaged chunk per group, with its parity intact, is what XOR parity can rebuild.
         var porGrupo = danados.GroupBy(i => i % cab.Grupos).ToList();
         var sinArreglo = porGrupo.Where(g => g.Count() > 1 || !paridadSana[g.Key]).ToList();
-        foreach (var g in sinArreglo)
+        if (sinArreglo.Count > 0)
         {
             incidencias.Add(new ArchiveIssue(IssueSeverity.Error, "",
-                $"El grupo {g.Key} tiene {g.Count()} trozo(s) danado(s){(paridadSana[g.Key] ? "" : " y su paridad tambien")}: la paridad repara uno."));
+                $"{sinArreglo.Count} de {cab.Grupos} grupos tienen mas trozos danados de los que su paridad repara (uno por grupo)."));
+            return Resultado(EstadoDeRecuperacion.DemasiadoDanado);
         }
-        if (sinArreglo.Count > 0) return Resultado(EstadoDeRecuperacion.DemasiadoDanado);
         if (!reparar) return Resultado(EstadoDeRecuperacion.Reparable);
 
         // The repair goes to a copy that must match the original SHA-256 before it replaces the archive.

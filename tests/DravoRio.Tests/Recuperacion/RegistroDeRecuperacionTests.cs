@@ -86,8 +86,10 @@ public class RegistroDeRecuperacionTests
     public async Task ElRegistroDeOtroArchivoNoCorresponde()
     {
         using var carpeta = new CarpetaTemporal();
+        // Even a byte-for-byte copy under another name is another archive.
         var x = Archivo(carpeta, "x.zip", 4);
-        var y = Archivo(carpeta, "y.zip", 5);
+        var y = carpeta.En("y.zip");
+        File.Copy(x, y);
         await RegistroDeRecuperacion.CrearAsync(y, 5);
         File.Copy(RegistroDeRecuperacion.RutaDelRegistro(y), RegistroDeRecuperacion.RutaDelRegistro(x));
 
