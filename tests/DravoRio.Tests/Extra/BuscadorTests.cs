@@ -13,6 +13,7 @@ public class BuscadorTests
 
     [Theory]
     [InlineData("x.zip")]
+    [InlineData("x.tar.gz")]
     public async Task EncuentraNombresYLineas(string nombre)
     {
         using var carpeta = new CarpetaTemporal();

@@ -7,7 +7,8 @@ namespace DravoRio.Tests.Extra;
 public class ConversionTests
 {
     [Theory]
-    [InlineData("x.zip", "y.zip")]
+    [InlineData("x.zip", "x.7z")]
+    [InlineData("x.7z", "x.tar.gz")]
     public async Task ConvierteConLosMismosFicherosYBorraElOrigenSiSePide(string origen, string destino)
     {
         using var carpeta = new CarpetaTemporal();
