@@ -1,4 +1,5 @@
 using DravoRio.Core;
+using DravoRio.Core.Exceptions;
 using DravoRio.Core.Options;
 using DravoRio.Core.Recovery;
 
@@ -95,5 +96,15 @@ public class RegistroDeRecuperacionTests
 
         Assert.Equal(EstadoDeRecuperacion.NoCorresponde, (await RegistroDeRecuperacion.ComprobarAsync(x)).Estado);
         Assert.Equal(EstadoDeRecuperacion.NoCorresponde, (await RegistroDeRecuperacion.RepararAsync(x)).Estado);
+    }
+
+    [Fact]
+    public async Task UnRegistroIlegibleEsUnErrorDeDatos()
+    {
+        using var carpeta = new CarpetaTemporal();
+        var x = Archivo(carpeta, "x.zip", 6);
+        File.WriteAllText(RegistroDeRecuperacion.RutaDelRegistro(x), "DROR y poco mas");
+
+        await Assert.ThrowsAsync<ArchiveCorruptException>(() => RegistroDeRecuperacion.RepararAsync(x));
     }
 }
