@@ -32,8 +32,8 @@ public sealed record ConvertResult
     /// <summary>Tamaño del destino.</summary>
     public long TamanoDestino { get; init; }
 
-    /// <summary>Ahorro en porcentaje frente al origen; negativo si el destino es mayor.</summary>
-    public double Ahorro => TamanoOrigen <= 0 ? 0 : (1 - (double)TamanoDestino / TamanoOrigen) * 100;
+    /// <summary>Ahorro en porcentaje frente al origen; negativo si el destino es mayor, 0 sin destino.</summary>
+    public double Ahorro => TamanoOrigen <= 0 || TamanoDestino <= 0 ? 0 : (1 - (double)TamanoDestino / TamanoOrigen) * 100;
 
     /// <summary>Se borró el origen.</summary>
     public bool OriginalBorrado { get; init; }
