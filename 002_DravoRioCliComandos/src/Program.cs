@@ -32,16 +32,12 @@ internal static class Program
         ComandoEditar.CrearEliminar(),
         ComandoEditar.CrearRenombrar(),
         ComandoComentario.Crear(),
-#if !SIN_ISSUE_7
         ComandoConvertir.Crear(),
         ComandoBuscar.Crear(),
-#endif
         ComandoHash.Crear(),
-#if !SIN_ISSUE_7
         ComandoBanco.Crear(),
         ComandoRecuperacion.CrearRegistro(),
         ComandoRecuperacion.CrearReparar(),
-#endif
 #if !SIN_ISSUE_8
         ComandoSfx.Crear(),
 #endif
