@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using DravoRio.Core.Exceptions;
 
 namespace DravoRio.Core.Sfx;
@@ -21,13 +22,10 @@ public static class ColaDeSfx
     private const int LongitudDelRemate = 24;
     private static ReadOnlySpan<byte> Firma => "DRVRSFX1"u8;
 
-    // The JSON carries the original name beside the configuration, so the copy keeps its extension.
-    private sealed record Carga(string Nombre, SfxConfiguracion Configuracion);
-
     /// <summary>Anexa la configuracion y el remate; el archivo ya esta escrito justo antes.</summary>
     internal static void Escribir(Stream salida, string nombreDelArchivo, SfxConfiguracion configuracion, long longitudDelArchivo)
     {
-        var json = JsonSerializer.SerializeToUtf8Bytes(new Carga(nombreDelArchivo, configuracion));
+        var json = JsonSerializer.SerializeToUtf8Bytes(new CargaDeSfx(nombreDelArchivo, configuracion), ContextoJsonDeSfx.Default.CargaDeSfx);
         salida.Write(json);
         Span<byte> remate = stackalloc byte[LongitudDelRemate];
         BinaryPrimitives.WriteInt64LittleEndian(remate, longitudDelArchivo);
@@ -60,10 +58,10 @@ public static class ColaDeSfx
         var json = new byte[longitudDelJson];
         flujo.Seek(finDelArchivo, SeekOrigin.Begin);
         flujo.ReadExactly(json);
-        Carga? carga;
+        CargaDeSfx? carga;
         try
         {
-            carga = JsonSerializer.Deserialize<Carga>(json);
+            carga = JsonSerializer.Deserialize(json, ContextoJsonDeSfx.Default.CargaDeSfx);
         }
         catch (JsonException ex)
         {
@@ -79,3 +77,10 @@ public static class ColaDeSfx
     private static DravoRioException Danado(string ruta, string motivo) =>
         new($"El autoextraible '{Path.GetFileName(ruta)}' esta danado: {motivo}.");
 }
+
+// The JSON carries the original name beside the configuration, so the copy keeps its extension.
+internal sealed record CargaDeSfx(string Nombre, SfxConfiguracion Configuracion);
+
+// Source-generated, so it also works where reflection-based serialization is off (trimmed or AOT hosts).
+[JsonSerializable(typeof(CargaDeSfx))]
+internal sealed partial class ContextoJsonDeSfx : JsonSerializerContext;

@@ -45,30 +45,39 @@ public static class CreadorDeSfx
                 OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
             throw new DravoRioException($"El autoextraible no puede llamarse igual que el archivo '{opciones.ArchivoComprimido}'.");
 
-        File.Copy(stub, opciones.RutaSalida, overwrite: true);
-        var tamanoDelStub = new FileInfo(opciones.RutaSalida).Length;
-
-        // The icon goes into the copy before anything is appended; only Windows executables have one.
+        // A failure halfway leaves no half-built executable behind.
         IconoDePe.Resultado? icono = null;
-        if (opciones.RutaIcono is not null)
+        long tamanoDelStub, tamanoDelArchivo;
+        try
         {
-            icono = LocalizadorDeStub.EsDeWindows(plataforma)
-                ? IconoDePe.Aplicar(opciones.RutaSalida, opciones.RutaIcono)
-                : new IconoDePe.Resultado(false, 0, 0, $"Los ejecutables de {plataforma} no llevan icono; solo los de Windows.");
-        }
+            File.Copy(stub, opciones.RutaSalida, overwrite: true);
+            tamanoDelStub = new FileInfo(opciones.RutaSalida).Length;
 
-        long tamanoDelArchivo;
-        var salida = new FileStream(opciones.RutaSalida, FileMode.Append, FileAccess.Write);
-        await using (salida.ConfigureAwait(false))
-        {
-            var origen = File.OpenRead(opciones.ArchivoComprimido);
-            await using (origen.ConfigureAwait(false))
+            // The icon goes into the copy before anything is appended; only Windows executables have one.
+            if (opciones.RutaIcono is not null)
             {
-                await origen.CopyToAsync(salida, ct).ConfigureAwait(false);
-                tamanoDelArchivo = origen.Length;
+                icono = LocalizadorDeStub.EsDeWindows(plataforma)
+                    ? IconoDePe.Aplicar(opciones.RutaSalida, opciones.RutaIcono)
+                    : new IconoDePe.Resultado(false, 0, 0, $"Los ejecutables de {plataforma} no llevan icono; solo los de Windows.");
             }
-            ColaDeSfx.Escribir(salida, Path.GetFileName(opciones.ArchivoComprimido),
-                opciones.Configuracion ?? new SfxConfiguracion(), tamanoDelArchivo);
+
+            var salida = new FileStream(opciones.RutaSalida, FileMode.Append, FileAccess.Write);
+            await using (salida.ConfigureAwait(false))
+            {
+                var origen = File.OpenRead(opciones.ArchivoComprimido);
+                await using (origen.ConfigureAwait(false))
+                {
+                    await origen.CopyToAsync(salida, ct).ConfigureAwait(false);
+                    tamanoDelArchivo = origen.Length;
+                }
+                ColaDeSfx.Escribir(salida, Path.GetFileName(opciones.ArchivoComprimido),
+                    opciones.Configuracion ?? new SfxConfiguracion(), tamanoDelArchivo);
+            }
+        }
+        catch
+        {
+            File.Delete(opciones.RutaSalida);
+            throw;
         }
 
         if (!OperatingSystem.IsWindows() && !LocalizadorDeStub.EsDeWindows(plataforma))
