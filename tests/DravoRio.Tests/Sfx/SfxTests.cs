@@ -1,6 +1,9 @@
 using System.Diagnostics;
-using DravoRio.Core.Exceptions;
+using System.Text.Json;
+using DravoRio.Core;
+using DravoRio.Core.Options;
 using DravoRio.Core.Sfx;
+using DravoRio.Tests.Cli;
 
 namespace DravoRio.Tests.Sfx;
 
@@ -24,7 +27,7 @@ public sealed class ExtractoresPublicados
 
     /// <summary>Ejecuta un programa y devuelve su codigo y lo que escribio.</summary>
     public static (int Codigo, string Salida, string Error) Ejecutar(string carpeta, string programa, string argumentos,
-        params (string Nombre, string Valor)[] entorno)
+        string entrada = "", params (string Nombre, string Valor)[] entorno)
     {
         var inicio = new ProcessStartInfo(programa, argumentos)
         {
@@ -32,6 +35,7 @@ public sealed class ExtractoresPublicados
         };
         foreach (var (nombre, valor) in entorno) inicio.Environment[nombre] = valor;
         using var proceso = Process.Start(inicio)!;
+        proceso.StandardInput.Write(entrada);
         proceso.StandardInput.Close();
         var error = proceso.StandardError.ReadToEndAsync();
         var salida = proceso.StandardOutput.ReadToEnd();
@@ -40,84 +44,103 @@ public sealed class ExtractoresPublicados
     }
 }
 
+[Collection("Consola")]
 public sealed class SfxTests(ExtractoresPublicados _) : IClassFixture<ExtractoresPublicados>
 {
-    /// <summary>Una imagen ISO con dos ficheros, hecha con genisoimage.</summary>
-    private static string CrearArchivo(CarpetaTemporal tmp)
+    /// <summary>Un ZIP con dos ficheros, hecho con el Core.</summary>
+    private static async Task<string> CrearArchivo(CarpetaTemporal tmp)
     {
         tmp.Escribir("origen/leeme.txt", "hola sfx");
         tmp.Escribir("origen/datos/uno.txt", "uno");
-        var (codigo, _, error) = ExtractoresPublicados.Ejecutar(tmp.Ruta, "genisoimage",
-            $"-quiet -R -J -o {tmp.En("datos.iso")} {tmp.En("origen")}");
-        Assert.True(codigo == 0, error);
-        return tmp.En("datos.iso");
+        var archivo = tmp.En("datos.zip");
+        await new ArchiveManager().AbrirParaEscribir(archivo).AgregarAsync(archivo, [tmp.En("origen")], new ArchiveOptions());
+        return archivo;
     }
 
     [Fact]
-    public async Task ElAutoextraibleDeEstaPlataformaExtraeSinPreguntasEnSuCarpetaDestino()
+    public async Task DravorioSfxHaceUnEjecutableQueExtraeSinPreguntasEnSuCarpetaDestino()
     {
         using var tmp = new CarpetaTemporal();
-        var archivo = CrearArchivo(tmp);
-        var configuracion = await CreadorDeSfx.CompletarConfiguracionAsync(
-            new SfxConfiguracion { Titulo = "Prueba", CarpetaDestino = "$DRAVORIO_PRUEBA/instalado" }, archivo);
-        var hecho = await CreadorDeSfx.CrearAsync(new OpcionesDeSfx(
-            archivo, tmp.En("datos"), LocalizadorDeStub.PlataformaActual, configuracion));
+        var archivo = await CrearArchivo(tmp);
 
-        Assert.Equal(3, configuracion.Entradas);
-        var (codigo, salida, error) = ExtractoresPublicados.Ejecutar(tmp.Ruta, hecho.Ruta, "--sin-preguntas",
-            ("DRAVORIO_PRUEBA", tmp.En("destino")));
+        var (codigo, json, _) = await Consola.Dravorio("sfx", archivo, "--json", "--titulo", "Prueba",
+            "--destino", "$DRAVORIO_PRUEBA/instalado", "--sin-preguntas");
+
+        Assert.Equal(0, codigo);
+        var hecho = JsonDocument.Parse(json).RootElement;
+        Assert.Equal(4, hecho.GetProperty("entradas").GetInt32());
+        var (fin, salida, error) = ExtractoresPublicados.Ejecutar(tmp.Ruta, hecho.GetProperty("salida").GetString()!, "",
+            entorno: ("DRAVORIO_PRUEBA", tmp.En("destino")));
+        Assert.True(fin == 0, salida + error);
+        Assert.StartsWith("Prueba", salida);
+        Assert.Equal("hola sfx", File.ReadAllText(tmp.En("destino", "instalado", "origen", "leeme.txt")));
+        Assert.Equal("uno", File.ReadAllText(tmp.En("destino", "instalado", "origen", "datos", "uno.txt")));
+    }
+
+    [Fact]
+    public async Task SinPreguntasDesactivadoMuestraElMensajeYPreguntaLaCarpeta()
+    {
+        using var tmp = new CarpetaTemporal();
+        var archivo = await CrearArchivo(tmp);
+        var configuracion = await CreadorDeSfx.CompletarConfiguracionAsync(new SfxConfiguracion { Mensaje = "Lee esto" }, archivo);
+        var hecho = await CreadorDeSfx.CrearAsync(new OpcionesDeSfx(archivo, tmp.En("datos"), null, configuracion));
+
+        var (codigo, salida, error) = ExtractoresPublicados.Ejecutar(tmp.Ruta, hecho.Ruta, "", "elegida\n");
 
         Assert.True(codigo == 0, salida + error);
-        Assert.StartsWith("Prueba", salida);
-        Assert.Equal("hola sfx", File.ReadAllText(tmp.En("destino", "instalado", "leeme.txt")));
-        Assert.Equal("uno", File.ReadAllText(tmp.En("destino", "instalado", "datos", "uno.txt")));
+        Assert.Contains("datos\nLee esto\nCarpeta de destino [datos]:", salida.ReplaceLineEndings("\n"));
+        Assert.True(File.Exists(tmp.En("elegida", "origen", "leeme.txt")));
     }
 
     [Fact]
     public async Task SinExtractorPublicadoFallaConElMensajeDelCore()
     {
         using var tmp = new CarpetaTemporal();
-        var archivo = tmp.Escribir("x.zip", "no importa");
+        var archivo = await CrearArchivo(tmp);
 
-        var ex = await Assert.ThrowsAsync<DravoRioException>(() => CreadorDeSfx.CrearAsync(
-            new OpcionesDeSfx(archivo, tmp.En("x"), "osx-arm64", new SfxConfiguracion())));
+        var (codigo, _, error) = await Consola.Dravorio("sfx", archivo, "--target", "osx-arm64");
 
-        Assert.Contains("build/publicar-sfx.ps1 -Rid osx-arm64", ex.Message);
-        Assert.False(File.Exists(tmp.En("x")));
+        Assert.Equal(2, codigo);
+        Assert.Contains("No hay un extractor publicado para osx-arm64", error);
+        Assert.Contains("build/publicar-sfx.ps1 -Rid osx-arm64", error);
+        Assert.False(File.Exists(tmp.En("datos")));
     }
 
     [Fact]
     public async Task ElIconoEntraEnElExtractorDeWindowsYLoQueNoCabeSeDescarta()
     {
         using var tmp = new CarpetaTemporal();
-        var archivo = CrearArchivo(tmp);
+        var archivo = await CrearArchivo(tmp);
         var pequena = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
         var enorme = new byte[300_000];
         var ico = tmp.En("propio.ico");
         File.WriteAllBytes(ico, Ico(pequena, enorme));
 
-        var hecho = await CreadorDeSfx.CrearAsync(new OpcionesDeSfx(
-            archivo, tmp.En("datos.exe"), "win-x64", new SfxConfiguracion(), ico));
+        var (codigo, json, _) = await Consola.Dravorio("sfx", archivo, "--target", "win-x64", "--icono", ico, "--json");
 
-        Assert.Equal(new IconoDePe.Resultado(true, 1, 1, "1 imagen(es) no cabian en los huecos del extractor."), hecho.Icono);
-        var exe = File.ReadAllBytes(hecho.Ruta);
-        Assert.True(exe.AsSpan().IndexOf(pequena) > 0);
-        Assert.Equal(new FileInfo(archivo).Length, ColaDeSfx.Leer(hecho.Ruta).LongitudDelArchivo);
+        Assert.Equal(0, codigo);
+        var icono = JsonDocument.Parse(json).RootElement.GetProperty("icono");
+        Assert.True(icono.GetProperty("cambiado").GetBoolean());
+        Assert.Equal(1, icono.GetProperty("tamanos").GetInt32());
+        Assert.Equal(1, icono.GetProperty("descartados").GetInt32());
+        var exe = tmp.En("datos.exe");
+        Assert.True(File.ReadAllBytes(exe).AsSpan().IndexOf(pequena) > 0);
+        Assert.Equal(new FileInfo(archivo).Length, ColaDeSfx.Leer(exe).LongitudDelArchivo);
 
         // With only the image that fits nowhere, nothing changes and the reason says why.
         File.WriteAllBytes(ico, Ico(enorme));
-        var antes = File.ReadAllBytes(hecho.Ruta);
-        var nada = IconoDePe.Aplicar(hecho.Ruta, ico);
+        var antes = File.ReadAllBytes(exe);
+        var nada = IconoDePe.Aplicar(exe, ico);
         Assert.False(nada.Cambiado);
         Assert.Contains("Ninguna imagen", nada.Motivo);
-        Assert.Equal(antes, File.ReadAllBytes(hecho.Ruta));
+        Assert.Equal(antes, File.ReadAllBytes(exe));
     }
 
     [Fact]
     public async Task UnaColaDanadaDaUnErrorClaro()
     {
         using var tmp = new CarpetaTemporal();
-        var archivo = CrearArchivo(tmp);
+        var archivo = await CrearArchivo(tmp);
         var hecho = await CreadorDeSfx.CrearAsync(new OpcionesDeSfx(
             archivo, tmp.En("datos"), LocalizadorDeStub.PlataformaActual, new SfxConfiguracion { Silencioso = true }));
         using (var flujo = File.OpenWrite(hecho.Ruta)) flujo.SetLength(flujo.Length - 3);
