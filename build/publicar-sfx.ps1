@@ -11,10 +11,15 @@
     dotnet tool restore; dotnet pwsh build/publicar-sfx.ps1 -Rid win-x64
 #>
 param(
-    [string] $Rid = [System.Runtime.InteropServices.RuntimeInformation]::RuntimeIdentifier
+    [string] $Rid
 )
 
 $ErrorActionPreference = 'Stop'
+if (-not $Rid) {
+    # Same rule as LocalizadorDeStub.PlataformaActual, so Buscar finds what is published here.
+    $so = if ($IsWindows) { 'win' } elseif ($IsMacOS) { 'osx' } else { 'linux' }
+    $Rid = "$so-" + [System.Runtime.InteropServices.RuntimeInformation]::OSArchitecture.ToString().ToLowerInvariant()
+}
 $raiz = Split-Path -Parent $PSScriptRoot
 $salida = Join-Path $raiz "artifacts/sfx/$Rid"
 $proyecto = Join-Path $raiz '005_DravoRioSfx/DravoRio.Sfx.csproj'
