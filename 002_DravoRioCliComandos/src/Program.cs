@@ -43,8 +43,6 @@ internal static class Program
         ComandoRecuperacion.CrearReparar(),
 #endif
         ComandoSfx.Crear(),
-#if !SIN_ISSUE_9
         ComandoShell.Crear(),
-#endif
     };
 }
