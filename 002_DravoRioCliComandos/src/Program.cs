@@ -38,9 +38,7 @@ internal static class Program
         ComandoBanco.Crear(),
         ComandoRecuperacion.CrearRegistro(),
         ComandoRecuperacion.CrearReparar(),
-#if !SIN_ISSUE_8
         ComandoSfx.Crear(),
-#endif
         ComandoShell.Crear(),
     };
 }
