@@ -13,7 +13,7 @@ public sealed class VerbosTests
         var (codigo, salida, _) = await Dravorio("--help");
 
         Assert.Equal(0, codigo);
-        foreach (var verbo in new[] { "a", "x", "e", "l", "t", "i", "u", "m", "d", "rn", "c", "h" })
+        foreach (var verbo in new[] { "a", "x", "e", "l", "t", "i", "u", "m", "d", "rn", "c", "cv", "f", "h", "b", "rr", "r", "sfx", "shell" })
         {
             Assert.Matches($@"(?m)^  ([\w-]+, )*{verbo}[ ,]", salida);
         }
