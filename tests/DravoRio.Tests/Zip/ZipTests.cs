@@ -196,7 +196,7 @@ public sealed class ZipTests : IDisposable
     }
 
     [Fact]
-    public async Task Un_dato_danado_da_error_de_CRC_al_probar_y_la_reparacion_lo_descarta()
+    public async Task Un_dato_danado_da_error_de_CRC_al_probar_y_extraer_y_la_reparacion_lo_descarta()
     {
         var zip = _tmp.En("crc.zip");
         await Crear(zip, new ArchiveOptions { Metodo = CompressionMethod.Almacenar }, Datos());
@@ -208,6 +208,9 @@ public sealed class ZipTests : IDisposable
         var prueba = await Probar(zip);
         Assert.Equal(1, prueba.EntradasConError);
         Assert.Contains(prueba.Incidencias, x => x.Entrada == "datos/a.txt" && x.Gravedad == IssueSeverity.Error);
+        var extraccion = await Extraer(zip, _tmp.En("crc"));
+        Assert.True(extraccion.HuboErrores);
+        Assert.False(File.Exists(_tmp.En("crc", "datos", "a.txt")));
 
         var r = await ZipReparacion.ReconstruirAsync(zip, _tmp.En("crc.reparado.zip"));
         Assert.Equal((4, 1), (r.Recuperadas, r.Descartadas));

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using DravoRio.Core.Abstractions;
 using DravoRio.Core.Exceptions;
+using DravoRio.Core.IO;
 using DravoRio.Core.Options;
 using DravoRio.Core.Progress;
 using DravoRio.Core.Util;
@@ -142,6 +143,8 @@ internal static class ExtractorComun
             try
             {
                 long deEstaEntrada = 0;
+                Crc32 crc = default;
+                crc.Reiniciar();
                 var salida = new FileStream(destino, FileMode.Create, FileAccess.Write, FileShare.None);
                 await using (salida.ConfigureAwait(false))
                 {
@@ -161,6 +164,7 @@ internal static class ExtractorComun
                                     detenido = true;
                                     break;
                                 }
+                                crc.Agregar(buffer.AsSpan(0, leidos));
                                 await salida.WriteAsync(buffer.AsMemory(0, leidos), ct).ConfigureAwait(false);
                             }
                         }
@@ -171,6 +175,13 @@ internal static class ExtractorComun
                     File.Delete(destino);
                     break;
                 }
+                // The same checks as testing: a wrong size or CRC means the data came out damaged.
+                if (!entrada.TamanoEsEstimado && datos.Tamano > 0 && deEstaEntrada != datos.Tamano)
+                    throw new ArchiveCorruptException(
+                        $"El tamano real ({deEstaEntrada}) no coincide con el declarado ({datos.Tamano}).") { Entrada = datos.Ruta };
+                if (datos.TieneCrc && deEstaEntrada > 0 && crc.Valor != datos.Crc32)
+                    throw new ArchiveCorruptException(
+                        $"CRC incorrecto: esperado {datos.Crc32:X8}, calculado {crc.Valor:X8}.") { Entrada = datos.Ruta };
                 archivos++;
                 extraidos[ruta] = destino;
                 RestaurarMetadatos(destino, datos);
