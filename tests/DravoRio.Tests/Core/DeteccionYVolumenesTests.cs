@@ -11,6 +11,7 @@ public class DeteccionYVolumenesTests
 {
     [Theory]
     [InlineData("504B0304", ArchiveFormat.Zip)]
+    [InlineData("377ABCAF271C0004", ArchiveFormat.SevenZip)]
     [InlineData("526172211A070100", ArchiveFormat.Rar5)]
     [InlineData("526172211A0700", ArchiveFormat.Rar4)]
     [InlineData("1F8B0800", ArchiveFormat.Gzip)]
