@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using DravoRio.Cli;
+using DravoRio.Tests.Core;
 
 namespace DravoRio.Tests.Cli;
 
@@ -29,22 +30,6 @@ internal static class Consola
         }
     }
 
-    /// <summary>Ejecuta una herramienta externa y falla si no termina bien.</summary>
-    public static string Herramienta(string programa, string carpeta, params string[] args)
-    {
-        var inicio = new ProcessStartInfo(programa) { WorkingDirectory = carpeta, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args)
-        {
-            inicio.ArgumentList.Add(a);
-        }
-        using var proceso = Process.Start(inicio)!;
-        var salida = proceso.StandardOutput.ReadToEndAsync();
-        var error = proceso.StandardError.ReadToEnd();
-        proceso.WaitForExit();
-        Assert.True(proceso.ExitCode == 0, $"{programa}: {error}");
-        return salida.Result;
-    }
-
     /// <summary>Carpeta "src" con a.txt y sub/b.txt dentro de <paramref name="dir"/>.</summary>
     public static string Origen(CarpetaTemporal dir)
     {
@@ -57,7 +42,7 @@ internal static class Consola
     public static string Iso(CarpetaTemporal dir)
     {
         Origen(dir);
-        Herramienta("genisoimage", dir.Ruta, "-quiet", "-R", "-J", "-o", "x.iso", "src");
+        ArchivosDePrueba.Ejecutar(dir.Ruta, "genisoimage", "-quiet", "-R", "-J", "-o", "x.iso", "src");
         return dir.En("x.iso");
     }
 

@@ -7,8 +7,8 @@ namespace DravoRio.Tests.Core;
 /// <summary>Archivos de entrada para las pruebas: hechos con herramientas de Debian o a mano.</summary>
 internal static class ArchivosDePrueba
 {
-    /// <summary>Ejecuta una herramienta en la carpeta indicada y exige que termine bien.</summary>
-    public static void Ejecutar(string carpeta, string programa, params string[] argumentos)
+    /// <summary>Ejecuta una herramienta en la carpeta indicada, exige que termine bien y devuelve su salida estandar.</summary>
+    public static string Ejecutar(string carpeta, string programa, params string[] argumentos)
     {
         var inicio = new ProcessStartInfo(programa) { WorkingDirectory = carpeta, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in argumentos) inicio.ArgumentList.Add(a);
@@ -17,6 +17,7 @@ internal static class ArchivosDePrueba
         var errores = proceso.StandardError.ReadToEnd();
         proceso.WaitForExit();
         Assert.True(proceso.ExitCode == 0, $"{programa} terminó con {proceso.ExitCode}: {errores}{salida.Result}");
+        return salida.Result;
     }
 
     /// <summary>Escribe "origen/a.txt" (comprimible) y "origen/sub/b.txt" y devuelve la carpeta origen.</summary>

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using DravoRio.Shell;
 using DravoRio.Shell.Mac;
+using DravoRio.Tests.Core;
 using static DravoRio.Tests.Cli.Consola;
 
 namespace DravoRio.Tests.Shell;
@@ -30,7 +31,7 @@ public sealed class ShellTests
             Assert.True(File.Exists(dir.En("datos", "icons", "hicolor", "48x48", "apps", "dravorio.png")));
             var guion = dir.En("datos", "nautilus", "scripts", "Comprobar con DravoRio");
             Assert.True(File.GetUnixFileMode(guion).HasFlag(UnixFileMode.UserExecute));
-            Herramienta("desktop-file-validate", dir.Ruta, dir.En("datos", "applications", "dravorio.desktop"));
+            ArchivosDePrueba.Ejecutar(dir.Ruta, "desktop-file-validate", dir.En("datos", "applications", "dravorio.desktop"));
 
             var (estado, json, _) = await Dravorio("shell", "status", "--json");
             Assert.Equal(0, estado);

@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using DravoRio.Core;
 using DravoRio.Core.Abstractions;
 using DravoRio.Core.Exceptions;
 using DravoRio.Core.Formats.Zip;
 using DravoRio.Core.Options;
+using DravoRio.Tests.Core;
 
 namespace DravoRio.Tests.Zip;
 
@@ -40,16 +40,7 @@ public sealed class ZipTests : IDisposable
     private Task<ExtractResult> Extraer(string zip, string destino, string? contrasena = null)
         => _gestor.AbrirParaLeer(zip).Proveedor.ExtraerAsync(zip, destino, new ExtractOptions { Contrasena = contrasena });
 
-    private static string Ejecutar(string programa, params string[] argumentos)
-    {
-        var inicio = new ProcessStartInfo(programa) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in argumentos) inicio.ArgumentList.Add(a);
-        using var proceso = Process.Start(inicio)!;
-        var salida = proceso.StandardOutput.ReadToEnd() + proceso.StandardError.ReadToEnd();
-        proceso.WaitForExit();
-        Assert.True(proceso.ExitCode == 0, $"{programa} salio con {proceso.ExitCode}: {salida}");
-        return salida;
-    }
+    private string Ejecutar(string programa, params string[] argumentos) => ArchivosDePrueba.Ejecutar(_tmp.Ruta, programa, argumentos);
 
     [Theory]
     [InlineData(CompressionMethod.Almacenar, DravonixCompressionLevel.Normal)]
@@ -79,8 +70,7 @@ public sealed class ZipTests : IDisposable
     {
         Datos();
         var zip = _tmp.En("debian.zip");
-        var inicio = new ProcessStartInfo("zip", ["-r", "-q", zip, "datos"]) { WorkingDirectory = _tmp.Ruta };
-        using (var p = Process.Start(inicio)!) p.WaitForExit();
+        Ejecutar("zip", "-r", "-q", zip, "datos");
 
         Assert.Contains("datos/sub/b.txt", await Nombres(zip));
         Assert.Equal(3, (await _gestor.AbrirParaLeer(zip).Proveedor.ObtenerInformacionAsync(zip, new ArchiveOptions())).TotalArchivos);
