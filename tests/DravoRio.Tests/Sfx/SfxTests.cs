@@ -45,7 +45,7 @@ public sealed class ExtractoresPublicados
 }
 
 [Collection("Consola")]
-public sealed class SfxTests(ExtractoresPublicados _) : IClassFixture<ExtractoresPublicados>
+public sealed class SfxTests : IClassFixture<ExtractoresPublicados>
 {
     /// <summary>Un ZIP con dos ficheros, hecho con el Core.</summary>
     private static async Task<string> CrearArchivo(CarpetaTemporal tmp)

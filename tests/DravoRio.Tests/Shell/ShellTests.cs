@@ -8,6 +8,7 @@ namespace DravoRio.Tests.Shell;
 
 /// <summary>La integración con el escritorio, por <c>dravorio shell</c> como la arma Main.</summary>
 [Collection("Consola")]
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class ShellTests
 {
     [Fact]

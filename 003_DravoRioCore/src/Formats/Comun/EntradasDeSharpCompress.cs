@@ -204,7 +204,7 @@ internal static class EntradasDeSharpCompress
     }
 
     /// <summary>El nombre tecnico del metodo, como se pinta en la columna "metodo" del listado.</summary>
-    public static string? NombreDeMetodo(CompressionType tipo)
+    public static string NombreDeMetodo(CompressionType tipo)
     {
         // Se nombran asi y no como el enum: la verbosidad -v aqui es inteligible para quien
         // mira un archivo, no un dump del programa.
