@@ -334,10 +334,9 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         IProgress<ArchiveProgress>? progreso = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(opciones);
-        var nuevos = FileCollector.Recolectar(rutasOrigen, opciones, ct);
         // Adding replaces any entry of the same name, whatever its date.
-        var reemplazadas = new HashSet<string>(nuevos.Select(n => n.RutaEnArchivo), Paths.ArchivePath.ComparadorDeRutas);
-        var plan = new PlanDeEdicion(nuevos, 0, nombre => reemplazadas.Contains(nombre.TrimEnd('/')) ? null : nombre);
+        var plan = DecisionesDeEdicion.PlanificarActualizacion(
+            new Dictionary<string, DateTimeOffset?>(), FileCollector.Recolectar(rutasOrigen, opciones, ct), UpdateMode.Agregar);
         return ReescribirAsync(rutaArchivo, plan, opciones, opciones.Comentario, progreso, ct);
     }
 

@@ -151,10 +151,9 @@ public sealed class ZipProvider : ArchiveProviderBase
         IProgress<ArchiveProgress>? progreso = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(opciones);
-        var nuevos = Recolectar(rutaArchivo, rutasOrigen, opciones, ct);
-        var nombres = new HashSet<string>(nuevos.Select(n => n.RutaEnArchivo), ArchivePath.ComparadorDeRutas);
-        return ReescribirAsync(rutaArchivo, opciones, nuevos, 0,
-            nombre => nombres.Contains(nombre.TrimEnd('/')) ? null : nombre, false, null, progreso, ct);
+        var plan = DecisionesDeEdicion.PlanificarActualizacion(
+            new Dictionary<string, DateTimeOffset?>(), Recolectar(rutaArchivo, rutasOrigen, opciones, ct), UpdateMode.Agregar);
+        return ReescribirAsync(rutaArchivo, opciones, plan.AEscribir, plan.Omitidas, plan.Decidir, false, null, progreso, ct);
     }
 
     /// <summary>Anade o sustituye segun <see cref="ArchiveOptions.ModoDeActualizacion"/>.</summary>
