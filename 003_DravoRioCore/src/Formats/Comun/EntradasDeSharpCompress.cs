@@ -91,6 +91,31 @@ internal static class EntradasDeSharpCompress
     }
 
     /// <summary>
+    /// Cuenta entradas y bytes para el progreso abriendo el archivo aparte; si el archivo no se deja
+    /// leer, el resumen queda desconocido.
+    /// </summary>
+    public static ResumenPrevio Resumir<TArchivo>(Func<TArchivo> abrir, Func<TArchivo, IEnumerable<IEntry>> entradas)
+        where TArchivo : IDisposable
+    {
+        try
+        {
+            using var archivo = abrir();
+            int total = 0;
+            long bytes = 0;
+            foreach (var entrada in entradas(archivo))
+            {
+                total++;
+                if (!entrada.IsDirectory) bytes += entrada.Size;
+            }
+            return new ResumenPrevio(total, bytes);
+        }
+        catch (Exception ex) when (ex is DravoRioException or IOException or InvalidDataException)
+        {
+            return ResumenPrevio.Desconocido;
+        }
+    }
+
+    /// <summary>
     /// Entrada interna: <c>Crc</c> es el registrado en la cabecera. Si no se puede leer cae en 0,
     /// que se lee como "no consta", sin tragarse los avisos de verdad.
     /// </summary>

@@ -225,29 +225,8 @@ public sealed class SevenZipProvider : ArchiveProviderBase
     private static ArchiveEntry ParaLeer(ArchiveEntry datos)
         => datos.EsDirectorio || datos.Tamano > 0 ? datos : datos with { TieneCrc = true };
 
-    /// <summary>Cuenta entradas y bytes para el progreso; si el archivo no se deja leer, el resumen queda desconocido.</summary>
     private static ResumenPrevio Resumen(string rutaArchivo, string? contrasena)
-    {
-        try
-        {
-            using var archivo = Abrir(rutaArchivo, contrasena);
-            int total = 0;
-            long bytes = 0;
-            foreach (var entrada in Entradas(archivo, rutaArchivo, contrasena))
-            {
-                total++;
-                if (!entrada.IsDirectory)
-                {
-                    bytes += entrada.Size;
-                }
-            }
-            return new ResumenPrevio(total, bytes);
-        }
-        catch (Exception ex) when (ex is DravoRioException or IOException or InvalidDataException)
-        {
-            return ResumenPrevio.Desconocido;
-        }
-    }
+        => EntradasDeSharpCompress.Resumir(() => Abrir(rutaArchivo, contrasena), a => Entradas(a, rutaArchivo, contrasena));
 
     private static SevenZipArchive Abrir(string rutaArchivo, string? contrasena)
         => Traducido(() => SevenZipArchive.Open(rutaArchivo, new ReaderOptions

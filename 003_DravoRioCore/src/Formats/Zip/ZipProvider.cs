@@ -314,24 +314,8 @@ public sealed class ZipProvider : ArchiveProviderBase
     }
 
     private static ResumenPrevio Resumen(string rutaArchivo, string? contrasena)
-    {
-        try
-        {
-            using var archivo = Abrir(rutaArchivo, contrasena);
-            int total = 0;
-            long bytes = 0;
-            foreach (var entrada in ErroresDeSharpCompress.Recorrer(archivo.Entries, rutaArchivo, Formato, false))
-            {
-                total++;
-                if (!entrada.IsDirectory) bytes += entrada.Size;
-            }
-            return new ResumenPrevio(total, bytes);
-        }
-        catch (Exception ex) when (ex is DravoRioException or IOException or InvalidDataException)
-        {
-            return ResumenPrevio.Desconocido;
-        }
-    }
+        => EntradasDeSharpCompress.Resumir(() => Abrir(rutaArchivo, contrasena),
+            a => ErroresDeSharpCompress.Recorrer(a.Entries, rutaArchivo, Formato, false));
 
     // ── Escritura ───────────────────────────────────────────────────────────
 
