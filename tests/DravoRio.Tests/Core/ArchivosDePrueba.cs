@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Text;
+using DravoRio.Core;
+using DravoRio.Core.Abstractions;
 using DravoRio.Core.IO;
+using DravoRio.Core.Options;
 
 namespace DravoRio.Tests.Core;
 
@@ -18,6 +21,13 @@ internal static class ArchivosDePrueba
         proceso.WaitForExit();
         Assert.True(proceso.ExitCode == 0, $"{programa} terminó con {proceso.ExitCode}: {errores}{salida.Result}");
         return salida.Result;
+    }
+
+    /// <summary>Las entradas del archivo, listadas por el proveedor que elige <see cref="ArchiveManager"/>.</summary>
+    public static async Task<List<ArchiveEntry>> Listar(string ruta)
+    {
+        var (proveedor, _) = new ArchiveManager().AbrirParaLeer(ruta);
+        return await proveedor.ListarAsync(ruta, ArchiveOptions.Predeterminadas).ToListAsync();
     }
 
     /// <summary>Escribe "origen/a.txt" (comprimible) y "origen/sub/b.txt" y devuelve la carpeta origen.</summary>

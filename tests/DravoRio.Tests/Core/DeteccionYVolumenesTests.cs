@@ -41,7 +41,7 @@ public class DeteccionYVolumenesTests
         {
             var (proveedor, deteccion) = new ArchiveManager().AbrirParaLeer(ruta);
             Assert.Equal(ArchiveFormat.Iso, deteccion.Formato);
-            var entradas = await FormatosDeSoloLecturaTests.Listar(ruta);
+            var entradas = await ArchivosDePrueba.Listar(ruta);
             Assert.Contains(entradas, e => e.Ruta == "sub/b.txt");
             var info = await proveedor.ObtenerInformacionAsync(ruta, ArchiveOptions.Predeterminadas);
             Assert.Equal(bytes.Length, info.TamanoFisico);

@@ -8,14 +8,6 @@ namespace DravoRio.Tests.Core;
 /// <summary>ISO, ARJ y RAR a través de <see cref="ArchiveManager"/>, como los abre el programa.</summary>
 public class FormatosDeSoloLecturaTests
 {
-    internal static async Task<List<ArchiveEntry>> Listar(string ruta)
-    {
-        var (proveedor, _) = new ArchiveManager().AbrirParaLeer(ruta);
-        var entradas = new List<ArchiveEntry>();
-        await foreach (var e in proveedor.ListarAsync(ruta, ArchiveOptions.Predeterminadas)) entradas.Add(e);
-        return entradas;
-    }
-
     [Theory]
     [InlineData("iso", ArchiveFormat.Iso)]
     [InlineData("arj", ArchiveFormat.Arj)]
@@ -26,7 +18,7 @@ public class FormatosDeSoloLecturaTests
         var (proveedor, deteccion) = new ArchiveManager().AbrirParaLeer(ruta);
         Assert.Equal(formato, deteccion.Formato);
 
-        var archivos = (await Listar(ruta)).Where(e => !e.EsDirectorio).OrderBy(e => e.Ruta, StringComparer.Ordinal).ToList();
+        var archivos = (await ArchivosDePrueba.Listar(ruta)).Where(e => !e.EsDirectorio).OrderBy(e => e.Ruta, StringComparer.Ordinal).ToList();
         Assert.Equal(["a.txt", "sub/b.txt"], archivos.Select(e => e.Ruta));
         Assert.Equal(new FileInfo(carpeta.En("origen", "a.txt")).Length, archivos[0].Tamano);
 
@@ -50,7 +42,7 @@ public class FormatosDeSoloLecturaTests
         var (proveedor, deteccion) = new ArchiveManager().AbrirParaLeer(ruta);
         Assert.Equal(ArchiveFormat.Rar5, deteccion.Formato);
 
-        var entradas = await Listar(ruta);
+        var entradas = await ArchivosDePrueba.Listar(ruta);
         Assert.Equal(["docs/hola.txt", "b.txt"], entradas.Select(e => e.Ruta));
         Assert.Equal(14, entradas[0].Tamano);
 

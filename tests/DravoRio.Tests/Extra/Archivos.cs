@@ -1,5 +1,6 @@
 using DravoRio.Core;
 using DravoRio.Core.Options;
+using DravoRio.Tests.Core;
 
 namespace DravoRio.Tests.Extra;
 
@@ -21,14 +22,5 @@ internal static class Archivos
 
     /// <summary>Rutas de los ficheros del archivo, ordenadas.</summary>
     public static async Task<List<string>> FicherosAsync(string ruta)
-    {
-        var (proveedor, _) = new ArchiveManager().AbrirParaLeer(ruta);
-        var lista = new List<string>();
-        await foreach (var e in proveedor.ListarAsync(ruta, ArchiveOptions.Predeterminadas))
-        {
-            if (!e.EsDirectorio) lista.Add(e.Ruta);
-        }
-        lista.Sort(StringComparer.Ordinal);
-        return lista;
-    }
+        => [.. (await ArchivosDePrueba.Listar(ruta)).Where(e => !e.EsDirectorio).Select(e => e.Ruta).Order(StringComparer.Ordinal)];
 }

@@ -12,13 +12,8 @@ public class SieteZipTests
     /// <summary>El paquete 7zip de Debian instala 7zz; versiones posteriores tambien 7z.</summary>
     private static readonly string SieteZ = File.Exists("/usr/bin/7z") ? "7z" : "7zz";
 
-    private static async Task<List<ArchiveEntry>> Listar(string ruta, string? contrasena = null)
-    {
-        var (proveedor, _) = new ArchiveManager().AbrirParaLeer(ruta);
-        var entradas = new List<ArchiveEntry>();
-        await foreach (var e in proveedor.ListarAsync(ruta, new ArchiveOptions { Contrasena = contrasena })) entradas.Add(e);
-        return [.. entradas.OrderBy(e => e.Ruta, StringComparer.Ordinal)];
-    }
+    private static async Task<List<ArchiveEntry>> Listar(string ruta)
+        => [.. (await ArchivosDePrueba.Listar(ruta)).OrderBy(e => e.Ruta, StringComparer.Ordinal)];
 
     /// <summary>Lo de <see cref="ArchivosDePrueba.Origen"/> mas un fichero vacio y una carpeta vacia.</summary>
     private static string Origen(CarpetaTemporal carpeta)

@@ -26,13 +26,7 @@ public sealed class ZipTests : IDisposable
     private Task<AddResult> Crear(string zip, ArchiveOptions opciones, params string[] origenes)
         => _gestor.AbrirParaEscribir(zip).AgregarAsync(zip, origenes, opciones);
 
-    private async Task<List<string>> Nombres(string zip, string? contrasena = null)
-    {
-        var nombres = new List<string>();
-        await foreach (var e in _gestor.AbrirParaLeer(zip).Proveedor.ListarAsync(zip, new ArchiveOptions { Contrasena = contrasena }))
-            nombres.Add(e.Ruta);
-        return nombres;
-    }
+    private static async Task<List<string>> Nombres(string zip) => [.. (await ArchivosDePrueba.Listar(zip)).Select(e => e.Ruta)];
 
     private Task<TestResult> Probar(string zip, string? contrasena = null)
         => _gestor.AbrirParaLeer(zip).Proveedor.ProbarAsync(zip, new ArchiveOptions { Contrasena = contrasena });
