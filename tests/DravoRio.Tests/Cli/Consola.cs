@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using DravoRio.Cli;
-using DravoRio.Tests.Core;
 
 namespace DravoRio.Tests.Cli;
 
@@ -36,14 +35,6 @@ internal static class Consola
         dir.Escribir("src/a.txt", "hola\n");
         dir.Escribir("src/sub/b.txt", "adios\n");
         return dir.En("src");
-    }
-
-    /// <summary>Una imagen ISO de <see cref="Origen"/>, hecha con genisoimage.</summary>
-    public static string Iso(CarpetaTemporal dir)
-    {
-        Origen(dir);
-        ArchivosDePrueba.Ejecutar(dir.Ruta, "genisoimage", "-quiet", "-R", "-J", "-o", "x.iso", "src");
-        return dir.En("x.iso");
     }
 
     /// <summary>

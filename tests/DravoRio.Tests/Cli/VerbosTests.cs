@@ -1,5 +1,6 @@
 using System.Text.Json;
 using static DravoRio.Tests.Cli.Consola;
+using static DravoRio.Tests.Core.ArchivosDePrueba;
 
 namespace DravoRio.Tests.Cli;
 
@@ -71,7 +72,7 @@ public sealed class VerbosTests
         Assert.Equal("mio", File.ReadAllText(Path.Combine(destino, "a.txt")));
 
         Assert.Equal(0, (await Dravorio("x", iso, destino, "-y", "-q")).Codigo);
-        Assert.Equal("hola\n", File.ReadAllText(Path.Combine(destino, "a.txt")));
+        Assert.Equal(File.ReadAllText(dir.En("origen", "a.txt")), File.ReadAllText(Path.Combine(destino, "a.txt")));
     }
 
     [Fact]
@@ -82,7 +83,7 @@ public sealed class VerbosTests
         var (codigo, _, _) = await Dravorio("e", Iso(dir), dir.En("plano"));
 
         Assert.Equal(0, codigo);
-        Assert.Equal("adios\n", File.ReadAllText(dir.En("plano", "b.txt")));
+        Assert.Equal("adios", File.ReadAllText(dir.En("plano", "b.txt")));
     }
 
     [Fact]
@@ -124,6 +125,6 @@ public sealed class VerbosTests
         Assert.Equal(1, codigo);
         Assert.Contains("Ya existe:", pantalla);
         Assert.Equal("mio", File.ReadAllText(dir.En("out", "a.txt")));
-        Assert.Equal("adios\n", File.ReadAllText(dir.En("out", "sub", "b.txt")));
+        Assert.Equal("adios", File.ReadAllText(dir.En("out", "sub", "b.txt")));
     }
 }
