@@ -1,5 +1,6 @@
 using System.Text.Json;
 using static DravoRio.Tests.Cli.Consola;
+using static DravoRio.Tests.Recuperacion.RegistroDeRecuperacionTests;
 
 namespace DravoRio.Tests.Extra;
 
@@ -51,21 +52,14 @@ public sealed class VerbosExtraTests
         Assert.Equal(0, (await Dravorio("a", zip, dir.En("datos.bin"))).Codigo);
         Assert.Equal(0, (await Dravorio("rr", zip)).Codigo);
 
-        Pisar(zip, 20_000, 8);
+        Sobrescribir(zip, 20_000, 8);
         Assert.Equal(1, (await Dravorio("r", zip, "--comprobar")).Codigo);
         Assert.Equal(0, (await Dravorio("r", zip)).Codigo);
         Assert.Equal(0, (await Dravorio("t", zip)).Codigo);
 
-        Pisar(zip, 10_000, 10_000);
+        Sobrescribir(zip, 10_000, 10_000);
         var (codigo, salida, _) = await Dravorio("r", zip);
         Assert.Equal(3, codigo);
         Assert.Contains("demasiado dano", salida);
-    }
-
-    private static void Pisar(string ruta, long posicion, int cuantos)
-    {
-        using var flujo = File.OpenWrite(ruta);
-        flujo.Position = posicion;
-        flujo.Write(new byte[cuantos].Select(_ => (byte)0x5A).ToArray());
     }
 }

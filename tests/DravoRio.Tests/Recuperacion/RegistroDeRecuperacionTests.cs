@@ -16,7 +16,8 @@ public class RegistroDeRecuperacionTests
         return ruta;
     }
 
-    private static void Sobrescribir(string ruta, long posicion, int cuantos)
+    /// <summary>Pisa <paramref name="cuantos"/> bytes del fichero con 0x5A desde <paramref name="posicion"/>.</summary>
+    internal static void Sobrescribir(string ruta, long posicion, int cuantos)
     {
         using var flujo = File.OpenWrite(ruta);
         flujo.Position = posicion;
