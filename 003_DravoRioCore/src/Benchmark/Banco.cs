@@ -130,8 +130,8 @@ public static class Banco
     }
 
     /// <summary>
-    /// Writes four files sharing <paramref name="total"/> bytes: prose, program-like code,
-    /// already-compressed (random) data and a log, all from a fixed seed.
+    /// Escribe cuatro ficheros que se reparten <paramref name="total"/> bytes: prosa, algo parecido a
+    /// codigo de programa, datos ya comprimidos (aleatorios) y un registro, todo con una semilla fija.
     /// </summary>
     private static async Task GenerarAsync(string carpeta, long total, CancellationToken ct)
     {

@@ -209,8 +209,8 @@ public static class RegistroDeRecuperacion
     }
 
     /// <summary>
-    /// XOR into <paramref name="acumulado"/> of the chunks of group <paramref name="grupo"/> but
-    /// <paramref name="salvo"/>; with -1 it starts from zero, otherwise from the stored parity.
+    /// XOR sobre <paramref name="acumulado"/> de los trozos del grupo <paramref name="grupo"/> menos
+    /// <paramref name="salvo"/>; con -1 parte de cero y, si no, de la paridad guardada.
     /// </summary>
     private static async Task ParidadAsync(Stream archivo, int grupo, int grupos, int trozos, int salvo,
         byte[] acumulado, byte[] buffer, CancellationToken ct)

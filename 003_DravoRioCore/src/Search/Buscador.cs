@@ -121,7 +121,7 @@ public static class Buscador
         }
     }
 
-    /// <summary>The line trimmed, cut around the match when it is too long.</summary>
+    /// <summary>La linea sin espacios en los extremos, recortada alrededor de lo encontrado si es demasiado larga.</summary>
     private static string Fragmento(string linea, int posicion)
     {
         if (linea.Length <= LargoDelFragmento)
@@ -132,7 +132,7 @@ public static class Buscador
         return linea.Substring(inicio, LargoDelFragmento).Trim();
     }
 
-    /// <summary>A NUL byte in the first 8 KiB marks the content as binary.</summary>
+    /// <summary>Un byte NUL en los primeros 8 KiB marca el contenido como binario.</summary>
     private static bool PareceBinario(string fisica)
     {
         using var flujo = File.OpenRead(fisica);

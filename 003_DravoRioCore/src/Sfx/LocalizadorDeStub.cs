@@ -22,9 +22,9 @@ public static class LocalizadorDeStub
 
     /// <summary>Ruta del extractor publicado para la plataforma, o <c>null</c> si no hay ninguno.</summary>
     /// <remarks>
-    /// Looks in "sfx/&lt;rid&gt;" beside the running program (an installed copy), then in
-    /// "artifacts/sfx/&lt;rid&gt;" of every folder above it, which is where build/publicar-sfx.ps1
-    /// publishes inside a checkout.
+    /// Busca en "sfx/&lt;rid&gt;" junto al programa en marcha (una copia instalada) y despues en
+    /// "artifacts/sfx/&lt;rid&gt;" de cada carpeta por encima, que es donde build/publicar-sfx.ps1
+    /// publica dentro de una copia del repositorio.
     /// </remarks>
     public static string? Buscar(string? plataforma)
     {

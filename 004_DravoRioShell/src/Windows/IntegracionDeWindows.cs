@@ -17,7 +17,7 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
 {
     private const string Clases = @"Software\Classes";
 
-    /// <summary>Same three actions as the Linux menus: Id, visible label and arguments.</summary>
+    /// <summary>Las mismas tres acciones que los menus de Linux: identificador, etiqueta visible y argumentos.</summary>
     private static readonly (string Id, string Etiqueta, string Orden)[] Acciones =
     [
         ("extraer",    "Extraer aqui con DravoRio",           "x \"%1\""),
@@ -176,7 +176,7 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
         return File.Exists(candidata) && !string.Equals(candidata, consola, StringComparison.OrdinalIgnoreCase) ? candidata : null;
     }
 
-    /// <summary>Writes one key under HKCU unless simulating; the step is recorded either way.</summary>
+    /// <summary>Escribe una clave bajo HKCU salvo al simular; el paso se anota en los dos casos.</summary>
     private static void Escribir(OpcionesDeIntegracion opciones, List<PasoDeIntegracion> pasos, string que, string subclave, Action<RegistryKey> rellenar)
     {
         if (!opciones.Simular)

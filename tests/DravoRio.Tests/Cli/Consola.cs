@@ -38,9 +38,9 @@ internal static class Consola
     }
 
     /// <summary>
-    /// Runs the built dravorio in a terminal (python's pty module) and types each answer half a
-    /// second after a prompt ending in ':' is on screen, as a person would: keys typed before the
-    /// program reads them are echoed by the terminal itself.
+    /// Ejecuta el dravorio compilado en un terminal (el modulo pty de python) y escribe cada
+    /// respuesta medio segundo despues de que asome una pregunta acabada en ':', como lo haria una
+    /// persona: las teclas escritas antes de que el programa las lea las repetiria el propio terminal.
     /// </summary>
     public static (int Codigo, string Pantalla) EnTerminal(CarpetaTemporal dir, string[] respuestas, params string[] args)
     {

@@ -387,8 +387,8 @@ internal static class EscritorDeSieteZip
         }
 
         /// <summary>
-        /// The first byte carries one leading 1 bit per extra byte; e.g. 0x1234 gives 0x92 0x34
-        /// (the extra bytes follow in little-endian order).
+        /// El primer byte lleva un bit 1 inicial por cada byte de mas; por ejemplo, 0x1234 da 0x92 0x34
+        /// (los bytes de mas siguen en orden little-endian).
         /// </summary>
         public void Numero(ulong valor)
         {

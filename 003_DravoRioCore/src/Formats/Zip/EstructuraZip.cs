@@ -193,7 +193,7 @@ internal static class EstructuraZip
 
 /// <summary>
 /// Escritor de ZIP propio: cabeceras locales, datos (almacenados, deflate, bzip2 o lzma, y
-/// opcionalmente cifrados con el AES de WinZip), directorio central y comentario. Escribe sobre
+/// opcionalmente cifrados con el AES de ZIP), directorio central y comentario. Escribe sobre
 /// un flujo con posicionamiento, porque vuelve a cada cabecera local a poner el CRC y los tamanos.
 /// </summary>
 internal sealed class EscritorZip(Stream salida)
@@ -437,8 +437,8 @@ internal sealed class EscritorZip(Stream salida)
     }
 
     /// <summary>
-    /// "Made by" and external attributes: on Unix the mode goes in the upper half (as Info-ZIP
-    /// does), on Windows the DOS attributes in the lower one.
+    /// "Hecho por" y atributos externos: en Unix el modo va en la mitad alta, como es costumbre en
+    /// ZIP; en Windows, los atributos de DOS en la baja.
     /// </summary>
     private static (ushort Hecha, uint Externos) Atributos(SourceItem item)
     {

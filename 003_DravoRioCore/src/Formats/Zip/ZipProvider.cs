@@ -15,7 +15,7 @@ using SharpCompress.Readers;
 namespace DravoRio.Core.Formats.Zip;
 
 /// <summary>
-/// Proveedor del formato ZIP. Lee con SharpCompress (incluidas las entradas con AES de WinZip) y
+/// Proveedor del formato ZIP. Lee con SharpCompress (incluidas las entradas cifradas con AES) y
 /// escribe con su propio escritor: almacenado, deflate, bzip2 y lzma, AES-256 (AE-2) con
 /// contrasena, comentario del archivo y volumenes partidos en <c>archivo.zip.001</c>, <c>.002</c>...
 /// Las ediciones copian las entradas que se quedan sin descomprimirlas, a un temporal que despues
@@ -244,10 +244,10 @@ public sealed class ZipProvider : ArchiveProviderBase
     }
 
     /// <summary>
-    /// Opening the entry already checks the password verifier, so its failure is translated
-    /// here, before the stream wrapper exists. SharpCompress reports a verifier mismatch as a
-    /// format error ("bad password"); on an encrypted entry opened with a password nothing else
-    /// has been read yet, so that error means the password is wrong.
+    /// Abrir la entrada ya comprueba el verificador de la contrasena, asi que su fallo se traduce
+    /// aqui, antes de que exista el envoltorio del flujo. SharpCompress da un verificador que no
+    /// cuadra como error de formato ("bad password"); en una entrada cifrada abierta con contrasena
+    /// aun no se ha leido nada mas, asi que ese error quiere decir que la contrasena no es correcta.
     /// </summary>
     private static Stream AbrirDatos(ZipArchiveEntry entrada, string ruta, string rutaArchivo, bool hayContrasena)
     {
