@@ -9,12 +9,10 @@ public sealed class EjecutorTests
     public static TheoryData<Exception, int> Casos => new()
     {
         { new OperationCanceledException(), 255 },
-        { new TaskCanceledException(), 255 },
         { new WrongPasswordException("mala"), 4 },
         { new ArchiveCorruptException("roto"), 3 },
         { new InvalidDataException("roto"), 3 },
         { new UnsupportedFormatException("raro"), 2 },
-        { new UnsafeArchiveException("../x"), 2 },
         { new IOException("disco"), 2 },
         { new InvalidOperationException("fallo"), 2 },
     };

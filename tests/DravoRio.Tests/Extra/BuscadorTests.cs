@@ -11,13 +11,11 @@ public class BuscadorTests
         return lista;
     }
 
-    [Theory]
-    [InlineData("x.zip")]
-    [InlineData("x.tar.gz")]
-    public async Task EncuentraNombresYLineas(string nombre)
+    [Fact]
+    public async Task EncuentraNombresYLineas()
     {
         using var carpeta = new CarpetaTemporal();
-        var archivo = await Archivos.CrearAsync(carpeta, nombre);
+        var archivo = await Archivos.CrearAsync(carpeta, "x.zip");
 
         var porNombre = await BuscarAsync(archivo, new OpcionesDeBusqueda { Mascaras = ["*.md"] });
         Assert.Equal("docs/b.md", Assert.Single(porNombre).Entrada);

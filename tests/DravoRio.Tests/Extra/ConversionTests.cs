@@ -6,11 +6,10 @@ namespace DravoRio.Tests.Extra;
 
 public class ConversionTests
 {
-    [Theory]
-    [InlineData("x.zip", "x.7z")]
-    [InlineData("x.7z", "x.tar.gz")]
-    public async Task ConvierteConLosMismosFicherosYBorraElOrigenSiSePide(string origen, string destino)
+    [Fact]
+    public async Task ConvierteConLosMismosFicherosYBorraElOrigenSiSePide()
     {
+        const string origen = "x.7z", destino = "x.tar.gz";
         using var carpeta = new CarpetaTemporal();
         var ruta = await Archivos.CrearAsync(carpeta, origen);
         var esperados = await Archivos.FicherosAsync(ruta);

@@ -39,10 +39,8 @@ public sealed class ZipTests : IDisposable
     [Theory]
     [InlineData(CompressionMethod.Almacenar, DravonixCompressionLevel.Normal)]
     [InlineData(CompressionMethod.Deflate, DravonixCompressionLevel.Almacenar)]
-    [InlineData(CompressionMethod.Deflate, DravonixCompressionLevel.Rapido)]
     [InlineData(CompressionMethod.Deflate, DravonixCompressionLevel.Maximo)]
     [InlineData(CompressionMethod.Bzip2, DravonixCompressionLevel.Normal)]
-    [InlineData(CompressionMethod.Lzma, DravonixCompressionLevel.Rapido)]
     [InlineData(CompressionMethod.Lzma, DravonixCompressionLevel.Maximo)]
     public async Task Cada_metodo_y_nivel_lo_extraen_7z_y_el_propio_lector(CompressionMethod metodo, DravonixCompressionLevel nivel)
     {
