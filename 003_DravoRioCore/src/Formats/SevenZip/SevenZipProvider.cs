@@ -112,17 +112,18 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         }
 
         var solido = EsSolido(archivo, rutaArchivo, opciones.Contrasena);
+        var fisico = Volumenes.Tamano(rutaArchivo);
         return Task.FromResult(new ArchiveInfo
         {
             Ruta = Path.GetFullPath(rutaArchivo),
             Formato = ArchiveFormat.SevenZip,
             FormatoTexto = solido ? "7z (solido)" : "7z",
-            TamanoFisico = Volumenes.Tamano(rutaArchivo),
+            TamanoFisico = fisico,
             TotalArchivos = archivos,
             TotalDirectorios = carpetas,
             TamanoTotalDescomprimido = descomprimido,
             // SharpCompress reports no packed size for 7z entries; the file size is then the closest figure.
-            TamanoTotalComprimido = comprimido > 0 || descomprimido == 0 ? comprimido : Volumenes.Tamano(rutaArchivo),
+            TamanoTotalComprimido = comprimido > 0 || descomprimido == 0 ? comprimido : fisico,
             Solido = solido,
             TieneEntradasCifradas = cifrado,
             Metodos = [.. metodos],
