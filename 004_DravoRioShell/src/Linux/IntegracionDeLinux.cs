@@ -336,7 +336,7 @@ public sealed class IntegracionDeLinux : IIntegracionDeEscritorio
         }
     }
 
-    private static async Task EscribirAsync(string ruta, string contenido, OpcionesDeIntegracion opciones, List<PasoDeIntegracion> pasos, string que, CancellationToken ct)
+    internal static async Task EscribirAsync(string ruta, string contenido, OpcionesDeIntegracion opciones, List<PasoDeIntegracion> pasos, string que, CancellationToken ct)
     {
         if (!opciones.Simular)
         {
