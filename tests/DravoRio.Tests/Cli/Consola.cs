@@ -29,14 +29,6 @@ internal static class Consola
         }
     }
 
-    /// <summary>Carpeta "src" con a.txt y sub/b.txt dentro de <paramref name="dir"/>.</summary>
-    public static string Origen(CarpetaTemporal dir)
-    {
-        dir.Escribir("src/a.txt", "hola\n");
-        dir.Escribir("src/sub/b.txt", "adios\n");
-        return dir.En("src");
-    }
-
     /// <summary>
     /// Ejecuta el dravorio compilado en un terminal (el modulo pty de python) y escribe cada
     /// respuesta medio segundo despues de que asome una pregunta acabada en ':', como lo haria una

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using static DravoRio.Tests.Cli.Consola;
+using static DravoRio.Tests.Core.ArchivosDePrueba;
 
 namespace DravoRio.Tests.Cli;
 
@@ -16,7 +17,7 @@ public sealed class EdicionTests
 
         Assert.Equal(0, codigo);
         Assert.Equal("ZIP", JsonDocument.Parse(json).RootElement.GetProperty("formato").GetString());
-        Assert.Contains("src/sub/b.txt", Entradas(await Dravorio("l", dir.En("z.zip"), "--json")));
+        Assert.Contains("origen/sub/b.txt", Entradas(await Dravorio("l", dir.En("z.zip"), "--json")));
     }
 
     [Fact]
@@ -25,7 +26,7 @@ public sealed class EdicionTests
         using var dir = new CarpetaTemporal();
         Origen(dir);
 
-        var (codigo, pantalla) = EnTerminal(dir, ["secreto", "secreto"], "a", "s.zip", "src", "-p");
+        var (codigo, pantalla) = EnTerminal(dir, ["secreto", "secreto"], "a", "s.zip", "origen", "-p");
 
         Assert.Equal(0, codigo);
         Assert.Contains("Repite la contrasena:", pantalla);
@@ -39,9 +40,9 @@ public sealed class EdicionTests
     {
         using var dir = new CarpetaTemporal();
         var zip = await Zip(dir);
-        dir.Escribir("src/c.txt", "nuevo");
+        dir.Escribir("origen/c.txt", "nuevo");
 
-        var (codigo, json, _) = await Dravorio("u", zip, dir.En("src"), "--json");
+        var (codigo, json, _) = await Dravorio("u", zip, dir.En("origen"), "--json");
 
         Assert.Equal(0, codigo);
         Assert.Equal(1, JsonDocument.Parse(json).RootElement.GetProperty("agregadas").GetInt32());
@@ -67,11 +68,11 @@ public sealed class EdicionTests
         using var dir = new CarpetaTemporal();
         var zip = await Zip(dir);
 
-        var (codigo, json, _) = await Dravorio("d", zip, "src/sub/b.txt", "--json");
+        var (codigo, json, _) = await Dravorio("d", zip, "origen/sub/b.txt", "--json");
 
         Assert.Equal(0, codigo);
         Assert.Equal(1, JsonDocument.Parse(json).RootElement.GetProperty("actualizadas").GetInt32());
-        Assert.DoesNotContain("src/sub/b.txt", Entradas(await Dravorio("l", zip, "--json")));
+        Assert.DoesNotContain("origen/sub/b.txt", Entradas(await Dravorio("l", zip, "--json")));
     }
 
     [Fact]
@@ -80,10 +81,10 @@ public sealed class EdicionTests
         using var dir = new CarpetaTemporal();
         var zip = await Zip(dir);
 
-        var (codigo, _, _) = await Dravorio("rn", zip, "src/a.txt", "src/A.txt");
+        var (codigo, _, _) = await Dravorio("rn", zip, "origen/a.txt", "origen/A.txt");
 
         Assert.Equal(0, codigo);
-        Assert.Contains("src/A.txt", Entradas(await Dravorio("l", zip, "--json")));
+        Assert.Contains("origen/A.txt", Entradas(await Dravorio("l", zip, "--json")));
     }
 
     [Fact]
