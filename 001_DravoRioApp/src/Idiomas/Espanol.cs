@@ -161,6 +161,7 @@ namespace DravoRio.App.Idiomas
             Convirtiendo = "Convirtiendo a {0}...",
             Cancelado = "Cancelado.",
             HaceFaltaLaContrasena = "El archivo esta cifrado: hace falta la contrasena.",
+            ContrasenaIncorrecta = "La contrasena no es correcta.",
             NoSePudoCompletar = "No se pudo completar",
             ErrorDeDisco = "Error de disco",
 
@@ -359,6 +360,7 @@ namespace DravoRio.App.Idiomas
             Convirtiendo = "Converting to {0}...",
             Cancelado = "Cancelled.",
             HaceFaltaLaContrasena = "The archive is encrypted: a password is needed.",
+            ContrasenaIncorrecta = "The password is not correct.",
             NoSePudoCompletar = "Could not finish",
             ErrorDeDisco = "Disk error",
 

@@ -193,6 +193,8 @@ namespace DravoRio.App.Idiomas
         public required string Convirtiendo { get; init; }
         public required string Cancelado { get; init; }
         public required string HaceFaltaLaContrasena { get; init; }
+        /// <summary>La contrasena dada no abre el archivo.</summary>
+        public required string ContrasenaIncorrecta { get; init; }
         public required string NoSePudoCompletar { get; init; }
         public required string ErrorDeDisco { get; init; }
 

@@ -23,7 +23,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<ArchiveInfo> InformacionAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         (var proveedor, _) = _gestor.AbrirParaLeer(ruta);
@@ -36,7 +36,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<IReadOnlyList<ArchiveEntry>> ListarAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         (var proveedor, _) = _gestor.AbrirParaLeer(ruta);
@@ -97,7 +97,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<TestResult> ProbarAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         IProgress<ArchiveProgress>? progreso,
         CancellationToken ct)
     {
@@ -125,19 +125,19 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
             // matched here is reported as a failure showing its raw name.
             return recuperacion.Estado switch
             {
-                EstadoDeRecuperacion.Correcto when recuperacion.TrozosReparados > 0 =>
+                EstadoDeRecuperacion.Reparado when recuperacion.TrozosReparados > 0 =>
                     new ResultadoDeArreglo(
                         true,
                         $"Reparado: se reconstruyeron {recuperacion.TrozosReparados} de "
                         + $"{recuperacion.Trozos} trozos."),
-                EstadoDeRecuperacion.Correcto =>
+                EstadoDeRecuperacion.Reparado =>
                     new ResultadoDeArreglo(true, "El archivo ya estaba bien: no habia nada que reparar."),
-                EstadoDeRecuperacion.Irrecuperable =>
+                EstadoDeRecuperacion.DemasiadoDanado =>
                     new ResultadoDeArreglo(
                         false,
                         $"Hay demasiado dano: {recuperacion.TrozosDanados} trozos mal y solo "
                         + $"{recuperacion.TrozosDeParidad} de paridad utiles."),
-                EstadoDeRecuperacion.RegistroAjeno =>
+                EstadoDeRecuperacion.NoCorresponde =>
                     new ResultadoDeArreglo(
                         false,
                         "El registro de recuperacion no corresponde a este archivo."),
@@ -166,7 +166,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
     public async Task<ResultadoDeConversion> ConvertirAsync(
         string ruta,
         string destino,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         var convertisor = new ArchiveConverter(_gestor);

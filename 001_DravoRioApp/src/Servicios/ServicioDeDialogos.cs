@@ -114,7 +114,7 @@ public sealed class ServicioDeDialogos : IServicioDeDialogos
     // -------------------------------------------------- dialogos de DravoRio --
 
     public Task MostrarMensajeAsync(string titulo, string mensaje) =>
-        VentanaDeMensaje.MostrarAsync(_ventana, titulo, mensaje, _textos);
+        VentanaDeMensaje.MostrarAsync(_ventana, titulo, mensaje, _textos, conCancelar: false);
 
     public async Task<bool> ConfirmarAsync(string titulo, string pregunta) =>
         await VentanaDeMensaje.PreguntarAsync(_ventana, titulo, pregunta, _textos)

@@ -269,10 +269,10 @@ public sealed partial class AsistenteViewModel : ObservableObject
     /// <summary><c>null</c> deja que DravoRio elija el método.</summary>
     private static CompressionMethod? AlMetodo(string? texto) => texto switch
     {
-        "store" => CompressionMethod.Store,
+        "store" => CompressionMethod.Almacenar,
         "deflate" => CompressionMethod.Deflate,
         "lzma" => CompressionMethod.Lzma,
-        "bzip2" => CompressionMethod.BZip2,
+        "bzip2" => CompressionMethod.Bzip2,
         _ => null,
     };
 

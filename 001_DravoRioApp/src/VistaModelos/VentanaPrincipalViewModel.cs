@@ -408,7 +408,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
         while (camino.Count > 0)
         {
             NodoDeCarpeta carpeta = camino.Pop();
-            Migas.Add(new MigaDePan(carpeta, EsLaUltima: camino.Count == 0));
+            Migas.Add(new MigaDePan(carpeta, EsUltima: camino.Count == 0));
         }
     }
 
@@ -498,12 +498,12 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
 
         await EjecutarAsync(T.Extrayendo, async ct =>
         {
-            // Folder structure is kept, and name collisions follow OverwritePolicy.Rename.
+            // Folder structure is kept, and name collisions follow OverwritePolicy.Renombrar.
             var opciones = new ExtractOptions
             {
                 Contrasena = Contrasena,
                 ConservarRutas = true,
-                PoliticaDeSobrescritura = OverwritePolicy.Rename,
+                PoliticaDeSobrescritura = OverwritePolicy.Renombrar,
             };
 
             ExtractResult resultado = await _archivos.ExtraerAsync(ruta, destino, opciones, ct: ct);
@@ -547,7 +547,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             // Repintamos el árbol y el listado con el archivo ya sin esa entrada
             await CargarAsync(ruta);
 
-            return $"Eliminada(s) {resultado.EntradasOmitidas + 1} entrada(s).";
+            return $"Eliminada(s) {resultado.EntradasActualizadas} entrada(s).";
         });
     }
 
@@ -612,7 +612,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
     private async Task EjecutarAsync(string mientras, Func<CancellationToken, Task<string>> operacion, bool reintentarConContrasena = true)
     {
         Ocupado = true;
-        MensajeDeEstado = mientras + "...";
+        MensajeDeEstado = mientras;
 
         try
         {
@@ -764,7 +764,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             {
                 Contrasena = Contrasena,
                 ConservarRutas = false,
-                PoliticaDeSobrescritura = OverwritePolicy.Rename,
+                PoliticaDeSobrescritura = OverwritePolicy.Renombrar,
                 Incluir = [entrada.Ruta],
             };
 

@@ -9,6 +9,13 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using DravoRio.App.Servicios;
 using DravoRio.App.VistaModelos;
+using Avalonia;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Data.Converters;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 
 namespace DravoRio.App.Vistas;
 
@@ -23,12 +30,39 @@ public partial class VentanaPrincipal : Window
     public VentanaPrincipal()
     {
         InitializeComponent();
+        UsarLasPlantillas();
         AddHandler(DragDrop.DragOverEvent, AlArrastrarPorEncima, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(DragDrop.DragLeaveEvent, AlSalirElArrastre, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, AlSoltar, RoutingStrategies.Direct | RoutingStrategies.Bubble);
     }
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+
+    /// <summary>
+    /// Pone en los controles de la ventana las plantillas y los iconos que se construyen en C#:
+    /// migas, carpetas del árbol, filas de entradas, detalles del archivo e iconos del menú.
+    /// </summary>
+    private void UsarLasPlantillas()
+    {
+        if (this.FindControl<ItemsControl>("BarraDeMigas") is { } migas)
+        {
+            migas.ItemsPanel = PanelMigas;
+            migas.ItemTemplate = PlantillaMiga;
+        }
+        // The tree needs the children selector on top of the folder row template.
+        if (this.FindControl<TreeView>("ArbolDeCarpetas") is { } arbol)
+            arbol.ItemTemplate = new FuncTreeDataTemplate<NodoDeCarpeta>((nodo, _) => PlantillaCarpeta.Build(nodo)!, nodo => nodo.Hijos);
+        if (this.FindControl<ListBox>("ListaDeEntradas") is { } entradas)
+            entradas.ItemTemplate = new FuncDataTemplate<EntradaViewModel>((_, _) => ConstruirFilaDeItem());
+        if (this.FindControl<ItemsControl>("ListaDeDetalles") is { } detalles)
+            detalles.ItemTemplate = PlantillaTextoSecundario;
+        if (this.FindControl<MenuItem>("ElementoIdioma") is { } idioma)
+            idioma.Icon = CrearIconoIdioma();
+        if (this.FindControl<MenuItem>("ElementoTema") is { } tema)
+            tema.Icon = CrearIconoTema();
+        if (this.FindControl<MenuItem>("ElementoAcercaDe") is { } acercaDe)
+            acercaDe.Icon = CrearIconoAplicacion();
+    }
 
     /// <summary>
     /// Si la ventana no cabe en el área útil de la pantalla (menos un margen),
@@ -157,5 +191,169 @@ public partial class VentanaPrincipal : Window
 
         // ConfigureAwait(true) resumes on the UI thread after loading.
         await modelo.CargarAsync(ruta).ConfigureAwait(true);
+    }
+
+    // ── Iconos del menú: fondo tomado de recursos dinámicos del tema ──
+    private static Control CrearIconoDeMenu(string recurso)
+    {
+        var icono = new Border();
+        icono.Classes.Add("iconoDeMenu");
+        // GetResourceObservable re-reads the resource whenever it changes, so the icon follows a
+        // theme switch without rebuilding the menu; a one-off lookup would keep the old brush.
+        icono.Bind(Border.BackgroundProperty, icono.GetResourceObservable(recurso));
+        return icono;
+    }
+
+    private static Control CrearIconoAplicacion() => CrearIconoDeMenu("IconoAplicacion");
+
+    private static Control CrearIconoIdioma() => CrearIconoDeMenu("IconoIdioma");
+
+    private static Control CrearIconoTema() => CrearIconoDeMenu("IconoTema");
+
+    // ── Migas de pan: panel horizontal ──
+    private static readonly FuncTemplate<Panel?> PanelMigas =
+        new(() => new StackPanel { Orientation = Orientation.Horizontal });
+
+    // ── Migas de pan: botón de navegación y separador "/" ──
+    private static readonly FuncDataTemplate<object> PlantillaMiga = new((_, _) =>
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal };
+
+        var boton = new Button();
+        boton.Classes.Add("miga");
+        boton.Bind(ContentControl.ContentProperty, new Binding("Nombre"));
+        // The crumb's DataContext is the crumb item, so the command is found on the enclosing
+        // Window's DataContext; it only resolves once the button sits inside a Window.
+        boton.Bind(Button.CommandProperty, new Binding("DataContext.IrACarpetaCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+        });
+        // The crumb's Nodo goes to the command as its parameter, so every button shares one
+        // command.
+        boton.Bind(Button.CommandParameterProperty, new Binding("Nodo"));
+        panel.Children.Add(boton);
+
+        var separador = new TextBlock
+        {
+            Text              = "/",
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin            = new Thickness(4, 0, 4, 0)
+        };
+        separador.Classes.Add("secundario");
+        // The "/" shows after every crumb except the one flagged EsUltima, so the bar never ends
+        // with a trailing separator.
+        separador.Bind(Visual.IsVisibleProperty, new Binding("!EsUltima"));
+        panel.Children.Add(separador);
+
+        return panel;
+    });
+
+    // ── Fila de carpeta: icono y nombre ──
+    private static readonly FuncDataTemplate<object> PlantillaCarpeta = new((_, _) =>
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
+
+        var icono = new Border();
+        icono.Classes.Add("iconoDeFila");
+        // The folder icon is resolved per row from the theme, like the menu icons, so it changes
+        // with the theme.
+        icono.Bind(Border.BackgroundProperty, icono.GetResourceObservable("IconoCarpeta"));
+        panel.Children.Add(icono);
+
+        var nombre = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        nombre.Bind(TextBlock.TextProperty, new Binding("Nombre"));
+        panel.Children.Add(nombre);
+
+        return panel;
+    });
+
+    // ── Texto secundario con ajuste de línea ──
+    private static readonly FuncDataTemplate<object> PlantillaTextoSecundario = new((_, _) =>
+    {
+        var texto = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        // An empty binding path shows the item itself, so the items are expected to be displayable
+        // text.
+        texto.Bind(TextBlock.TextProperty, new Binding());
+        texto.Classes.Add("secundario");
+        return texto;
+    });
+
+    /// <summary>
+    /// Construye una fila de la tabla de elementos: icono y símbolo del tipo, tamaño, tamaño comprimido,
+    /// proporción de compresión, fechas e iconos relevantes.
+    /// </summary>
+    private Control ConstruirFilaDeItem()
+    {
+        var fila = new Grid();
+        // Column 0 takes the remaining width after the six fixed columns, which add up to 530 px;
+        // on a 900 px row the name area gets 370 px. The indices used below depend on this order.
+        fila.ColumnDefinitions = new ColumnDefinitions
+        {
+            new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
+            new ColumnDefinition(new GridLength(96.0, GridUnitType.Pixel)),
+            new ColumnDefinition(new GridLength(104.0, GridUnitType.Pixel)),
+            new ColumnDefinition(new GridLength(66.0, GridUnitType.Pixel)),
+            new ColumnDefinition(new GridLength(124.0, GridUnitType.Pixel)),
+            new ColumnDefinition(new GridLength(96.0, GridUnitType.Pixel)),
+            new ColumnDefinition(new GridLength(44.0, GridUnitType.Pixel))
+        };
+
+        var cabecera = new StackPanel();
+        fila.Children.Add(cabecera);
+        Grid.SetColumn(cabecera, 0);
+        cabecera.Orientation = Orientation.Horizontal;
+        cabecera.Spacing = 8.0;
+
+        var icono = new Border();
+        cabecera.Children.Add(icono);
+        icono.Classes.Add("iconoDeFila");
+        // If no "IconoDeTipo" resource is found, the cast gives null and the binding passes the
+        // raw Icono value without conversion.
+        icono.Bind(Border.BackgroundProperty, new Binding("Icono")
+        {
+            Converter = this.FindResource("IconoDeTipo") as IValueConverter
+        });
+
+        var simbolo = new TextBlock();
+        cabecera.Children.Add(simbolo);
+        simbolo.Bind(TextBlock.TextProperty, new Binding("Nombre"));
+        // The character ellipsis shortens long type symbols inside the star column instead of
+        // pushing into the size column.
+        simbolo.TextTrimming = TextTrimming.CharacterEllipsis;
+        // The dynamic resource binding means the colour follows theme changes while the window
+        // stays open.
+        simbolo.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DravonixTexto"));
+        simbolo.Bind(ToolTip.TipProperty, new Binding("Ruta"));
+
+        // Each column number here must match a definition above; a value of 7 or more lands in the
+        // last column.
+        AgregarColumnaNumerica(fila, 1, "Tamano");
+        AgregarColumnaNumerica(fila, 2, "TamanoComprimido");
+        AgregarColumnaNumerica(fila, 3, "Ratio");
+        AgregarColumnaNumerica(fila, 4, "Fecha");
+        AgregarColumnaNumerica(fila, 5, "Crc");
+
+        var iconos = new TextBlock();
+        fila.Children.Add(iconos);
+        Grid.SetColumn(iconos, 6);
+        iconos.Bind(TextBlock.TextProperty, new Binding("MarcaDeCifrado"));
+        iconos.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DravonixAcento"));
+        iconos.HorizontalAlignment = HorizontalAlignment.Center;
+
+        return fila;
+    }
+
+    /// <summary>
+    /// Agrega a la fila un texto con estilo numérico enlazado a la propiedad indicada.
+    /// </summary>
+    private static void AgregarColumnaNumerica(Grid fila, int columna, string propiedad)
+    {
+        var texto = new TextBlock();
+        fila.Children.Add(texto);
+        Grid.SetColumn(texto, columna);
+        texto.Bind(TextBlock.TextProperty, new Binding(propiedad));
+        // The "numero" class leaves alignment and font to the styles, so every numeric column
+        // looks the same.
+        texto.Classes.Add("numero");
     }
 }
