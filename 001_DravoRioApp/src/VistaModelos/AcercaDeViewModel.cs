@@ -35,7 +35,10 @@ public sealed partial class AcercaDeViewModel : ObservableObject
         // A missing callback becomes a no-op, so the commands work without a clipboard or browser.
         _copiarAlPortapapeles = copiarAlPortapapeles ?? (_ => { });
         _abrirEnElNavegador = abrirEnElNavegador ?? (_ => { });
-        _buscador = buscador ?? new BuscadorDeActualizaciones(BuscadorDeActualizaciones.ClientePorOmision());
+        // DRAVORIO_ACTUALIZACIONES points the check at another store (e.g. the local stand-in in
+        // stubs/servidor-de-versiones); unset or empty keeps the default address.
+        _buscador = buscador ?? new BuscadorDeActualizaciones(BuscadorDeActualizaciones.ClientePorOmision(),
+            Environment.GetEnvironmentVariable("DRAVORIO_ACTUALIZACIONES") is { Length: > 0 } direccion ? direccion : null);
         // This is a per-instance copy of the static list.
         Componentes = [.. ComponentesQueSeDistribuyen];
         _estadoDeActualizaciones = T.AcercaSinComprobar;
