@@ -1,0 +1,139 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using DravoRio.App.VistaModelos;
+using DravoRio.App.Vistas;
+using DravoRio.Tests;
+
+namespace DravoRio.App.Tests;
+
+/// <summary>Arranque, apertura y navegación de la ventana principal (issue 10).</summary>
+public class VentanaPrincipalTests
+{
+    /// <summary>Espera, dando vueltas al despachador, a que se cumpla la condición.</summary>
+    internal static async Task Esperar(Func<bool> condicion)
+    {
+        for (int i = 0; i < 500 && !condicion(); i++)
+            await Task.Delay(10);
+        Assert.True(condicion());
+    }
+
+    private static VentanaPrincipal Arrancar(params string[] argumentos)
+    {
+        var vida = AplicacionDePrueba.Vida;
+        vida.Args = argumentos;
+        Application.Current!.OnFrameworkInitializationCompleted();
+        Assert.Same(vida, Application.Current.ApplicationLifetime);
+        var ventana = (VentanaPrincipal)vida.MainWindow!;
+        ventana.Show();
+        return ventana;
+    }
+
+    [AvaloniaFact]
+    public async Task Arranca_con_tema_idioma_y_archivo_de_los_argumentos()
+    {
+        using var carpeta = new CarpetaTemporal();
+        string zip = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("datos.zip"));
+
+        var ventana = Arrancar("--tema", "claro", "--idioma", "en", zip);
+        var modelo = (VentanaPrincipalViewModel)ventana.DataContext!;
+        Assert.Equal("Claro", modelo.Tema.Clave);
+        Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
+        Assert.Equal("en", modelo.Idioma.Clave);
+        await Esperar(() => modelo.HayArchivo);
+        Assert.Equal("datos.zip - DravoRio", ventana.Title);
+        ventana.Close();
+
+        // An unknown theme is ignored: the default (Oscuro) stays.
+        ventana = Arrancar("--tema", "Purpura");
+        Assert.Equal("Oscuro", ((VentanaPrincipalViewModel)ventana.DataContext!).Tema.Clave);
+        Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
+        ventana.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData(".zip")]
+    [InlineData(".7z")]
+    [InlineData(".tar.gz")]
+    public async Task Abre_y_recorre_el_archivo(string extension)
+    {
+        using var carpeta = new CarpetaTemporal();
+        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("datos" + extension));
+        var banco = new Banco();
+        var m = banco.Modelo;
+
+        await banco.AbrirAsync(archivo);
+
+        // Root: folders first (docs, img), then a.txt; the list shows them through the row template.
+        Assert.Equal(["docs", "img", "a.txt"], m.Entradas.Select(e => e.Nombre));
+        var lista = banco.Ventana.FindControl<ListBox>("ListaDeEntradas")!;
+        Assert.NotNull(lista.ContainerFromIndex(2));
+        Assert.Equal(["docs", "img"], m.Raiz.Hijos.Select(h => h.Nombre));
+        Assert.Contains("4", m.Recuento);
+
+        // Into docs (double-click on a folder row), breadcrumbs, then Up.
+        m.EntradaSeleccionada = m.Entradas[0];
+        m.Entrar(m.EntradaSeleccionada);
+        Assert.Equal("docs", m.CarpetaSeleccionada!.Ruta);
+        Assert.Equal(["sub", "b.txt"], m.Entradas.Select(e => e.Nombre));
+        Assert.True(m.Migas[^1].EsUltima);
+        Assert.True(m.SubirCommand.CanExecute(null));
+        m.SubirCommand.Execute(null);
+        Assert.Equal(string.Empty, m.CarpetaSeleccionada!.Ruta);
+
+        // Sorting by size twice flips the direction (folders stay first).
+        m.OrdenarPorCommand.Execute("Tamano");
+        m.IrACarpetaCommand.Execute(m.Raiz.Hijos[0]);
+        Assert.Equal("b.txt", m.Entradas[^1].Nombre);
+        m.OrdenarPorCommand.Execute("Tamano");
+        Assert.False(m.OrdenAscendente);
+
+        // The filter searches the whole archive.
+        m.Filtro = ".md";
+        Assert.Equal(["c.md"], m.Entradas.Select(e => e.Nombre));
+        m.Filtro = string.Empty;
+
+        // Multi-select summary through the list's own handler.
+        m.IrACarpetaCommand.Execute(m.Raiz);
+        lista.SelectedItems!.Add(m.Entradas[2]);
+        Assert.StartsWith("1", m.Seleccion);
+
+        // Information, favourites, theme and language.
+        await m.MostrarInformacionCommand.ExecuteAsync(null);
+        Assert.Contains(archivo, banco.Dialogos.Mensajes[^1].Mensaje);
+        m.AnadirAFavoritosCommand.Execute(null);
+        Assert.Single(m.Favoritos);
+        m.ElegirTemaCommand.Execute(m.Temas[^1]);
+        Assert.Equal("Bosque", m.Tema.Clave);
+        m.ElegirIdiomaCommand.Execute(m.Idiomas[1]);
+        Assert.Equal("Folders", m.T.RotuloCarpetas);
+        banco.Ventana.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Una_contrasena_equivocada_se_vuelve_a_pedir()
+    {
+        using var carpeta = new CarpetaTemporal();
+        // Encrypted headers: nothing can be listed without the password.
+        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("secreto.7z"), "-pbuena", "-mhe=on");
+        var banco = new Banco();
+        var m = banco.Modelo;
+
+        // Wrong, then cancel: nothing opens and the status says why.
+        banco.Dialogos.Contrasenas.Enqueue("mala");
+        await m.CargarAsync(archivo);
+        Assert.False(m.HayArchivo);
+        Assert.Equal(m.T.ContrasenaIncorrecta, m.MensajeDeEstado);
+        Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
+
+        // Wrong again (the kept one), then the right one: it lists.
+        banco.Dialogos.Contrasenas.Enqueue("buena");
+        await m.CargarAsync(archivo);
+        Assert.True(m.HayArchivo);
+        Assert.Equal("buena", m.Contrasena);
+        Assert.Equal(3, m.Entradas.Count);
+        banco.Ventana.Close();
+    }
+}
