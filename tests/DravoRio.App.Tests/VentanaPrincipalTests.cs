@@ -1,7 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using DravoRio.App.VistaModelos;
 using DravoRio.App.Vistas;
@@ -109,6 +113,30 @@ public class VentanaPrincipalTests
         Assert.Equal("Bosque", m.Tema.Clave);
         m.ElegirIdiomaCommand.Execute(m.Idiomas[1]);
         Assert.Equal("Folders", m.T.RotuloCarpetas);
+        banco.Ventana.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Soltar_un_archivo_encima_lo_abre()
+    {
+        using var carpeta = new CarpetaTemporal();
+        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("soltado.zip"));
+        var banco = new Banco();
+        var fichero = await banco.Ventana.StorageProvider.TryGetFileFromPathAsync(archivo);
+        Assert.NotNull(fichero);
+        var datos = new DataTransfer();
+        datos.Add(DataTransferItem.CreateFile(fichero));
+        var zona = banco.Ventana.FindControl<Border>("ZonaDeSoltar")!;
+        var punto = zona.TranslatePoint(new Point(20, 20), banco.Ventana)!.Value;
+
+        banco.Ventana.DragDrop(punto, RawDragEventType.DragEnter, datos, DragDropEffects.Copy, RawInputModifiers.None);
+        banco.Ventana.DragDrop(punto, RawDragEventType.DragOver, datos, DragDropEffects.Copy, RawInputModifiers.None);
+        Assert.Contains("activa", zona.Classes);
+        banco.Ventana.DragDrop(punto, RawDragEventType.Drop, datos, DragDropEffects.Copy, RawInputModifiers.None);
+
+        Assert.DoesNotContain("activa", zona.Classes);
+        await Esperar(() => banco.Modelo.HayArchivo);
+        Assert.Equal(archivo, banco.Modelo.RutaDelArchivo);
         banco.Ventana.Close();
     }
 
