@@ -63,12 +63,14 @@ public class OperacionesTests
 
         // The progress window was shown for the job and closed at the end; the new archive is open.
         Assert.Single(banco.Ventanas.Progresos);
-        Assert.Empty(banco.Ventana.OwnedWindows.OfType<VentanaDeProgreso>().Where(v => v.IsVisible));
+        await Esperar(() => !banco.Ventana.OwnedWindows.OfType<VentanaDeProgreso>().Any());
         Assert.Equal(salida, m.RutaDelArchivo);
         Assert.True(m.Informacion!.Solido);
         Assert.Equal(["docs", "a.txt"], m.Entradas.Select(e => e.Nombre));
-        m.IrACarpetaCommand.Execute(m.Raiz.Hijos[0]);
-        Assert.Equal(["b.txt"], m.Entradas.Select(e => e.Nombre)); // sub/c.md excluded
+        m.Filtro = ".txt";
+        Assert.Equal(["a.txt", "b.txt"], m.Entradas.Select(e => e.Nombre).Order());
+        m.Filtro = ".md";
+        Assert.Empty(m.Entradas); // excluded
         banco.Ventana.Close();
     }
 

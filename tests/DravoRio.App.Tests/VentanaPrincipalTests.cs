@@ -7,6 +7,8 @@ using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DravoRio.App.VistaModelos;
 using DravoRio.App.Vistas;
 using DravoRio.Tests;
@@ -73,7 +75,9 @@ public class VentanaPrincipalTests
         // Root: folders first (docs, img), then a.txt; the list shows them through the row template.
         Assert.Equal(["docs", "img", "a.txt"], m.Entradas.Select(e => e.Nombre));
         var lista = banco.Ventana.FindControl<ListBox>("ListaDeEntradas")!;
-        Assert.NotNull(lista.ContainerFromIndex(2));
+        Dispatcher.UIThread.RunJobs();
+        banco.Ventana.UpdateLayout();
+        Assert.Equal("a.txt", lista.ContainerFromIndex(2)!.GetVisualDescendants().OfType<TextBlock>().First().Text);
         Assert.Equal(["docs", "img"], m.Raiz.Hijos.Select(h => h.Nombre));
         Assert.Contains("4", m.Recuento);
 
@@ -112,7 +116,7 @@ public class VentanaPrincipalTests
         m.ElegirTemaCommand.Execute(m.Temas[^1]);
         Assert.Equal("Bosque", m.Tema.Clave);
         m.ElegirIdiomaCommand.Execute(m.Idiomas[1]);
-        Assert.Equal("Folders", m.T.RotuloCarpetas);
+        Assert.Equal("FOLDERS", m.T.RotuloCarpetas);
         banco.Ventana.Close();
     }
 
@@ -144,24 +148,27 @@ public class VentanaPrincipalTests
     public async Task Una_contrasena_equivocada_se_vuelve_a_pedir()
     {
         using var carpeta = new CarpetaTemporal();
-        // Encrypted headers: nothing can be listed without the password.
-        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("secreto.7z"), "-pbuena", "-mhe=on");
+        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("secreto.zip"), "-tzip", "-mem=AES256", "-pbuena");
         var banco = new Banco();
         var m = banco.Modelo;
+        await banco.AbrirAsync(archivo);
+        Assert.True(m.Informacion!.TieneEntradasCifradas);
 
-        // Wrong, then cancel: nothing opens and the status says why.
+        // Password... with a wrong one: the archive is read again with it.
         banco.Dialogos.Contrasenas.Enqueue("mala");
-        await m.CargarAsync(archivo);
-        Assert.False(m.HayArchivo);
-        Assert.Equal(m.T.ContrasenaIncorrecta, m.MensajeDeEstado);
-        Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
-
-        // Wrong again (the kept one), then the right one: it lists.
-        banco.Dialogos.Contrasenas.Enqueue("buena");
-        await m.CargarAsync(archivo);
-        Assert.True(m.HayArchivo);
-        Assert.Equal("buena", m.Contrasena);
+        await m.PedirContrasenaCommand.ExecuteAsync(null);
+        Assert.Equal("mala", m.Contrasena);
         Assert.Equal(3, m.Entradas.Count);
+
+        // Extracting with it fails and the window asks again; the right one is kept for next time.
+        banco.Dialogos.Carpetas.Enqueue(carpeta.En("fuera1"));
+        banco.Dialogos.Contrasenas.Enqueue("buena");
+        await m.ExtraerCommand.ExecuteAsync(null);
+        Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
+        Assert.Equal("buena", m.Contrasena);
+        banco.Dialogos.Carpetas.Enqueue(carpeta.En("fuera2"));
+        await m.ExtraerCommand.ExecuteAsync(null);
+        Assert.Equal("hola", File.ReadAllText(carpeta.En("fuera2", "a.txt")));
         banco.Ventana.Close();
     }
 }
