@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
@@ -113,11 +114,27 @@ public class VentanaPrincipalTests
         Assert.Contains(archivo, banco.Dialogos.Mensajes[^1].Mensaje);
         m.AnadirAFavoritosCommand.Execute(null);
         Assert.Single(m.Favoritos);
-        m.ElegirTemaCommand.Execute(m.Temas[^1]);
+        m.IrACarpetaCommand.Execute(m.Raiz.Hijos[0]);
+        Elegir(banco.Ventana, "ElementoFavoritos", 0);
+        await Esperar(() => m.CarpetaSeleccionada?.Ruta == string.Empty); // reopened
+        Elegir(banco.Ventana, "ElementoTema", 4);
         Assert.Equal("Bosque", m.Tema.Clave);
-        m.ElegirIdiomaCommand.Execute(m.Idiomas[1]);
+        Elegir(banco.Ventana, "ElementoIdioma", 1);
         Assert.Equal("FOLDERS", m.T.RotuloCarpetas);
         banco.Ventana.Close();
+    }
+
+    /// <summary>Abre el menú <paramref name="nombre"/> y pulsa su elemento <paramref name="indice"/>.</summary>
+    private static void Elegir(Window ventana, string nombre, int indice)
+    {
+        var menu = ventana.FindControl<MenuItem>(nombre)!;
+        (menu.Parent as MenuItem)?.Open();
+        menu.Open();
+        Dispatcher.UIThread.RunJobs();
+        var elemento = (MenuItem)menu.ContainerFromIndex(indice)!;
+        elemento.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Close();
+        (menu.Parent as MenuItem)?.Close();
     }
 
     [AvaloniaFact]
