@@ -256,7 +256,8 @@ public class OperacionesTests
     public async Task Crea_el_autoextraible_desde_el_menu_y_desde_el_asistente()
     {
         using var carpeta = new CarpetaTemporal();
-        var (banco, archivo) = await AbiertoAsync(carpeta);
+        // Off Windows the executable has no extension: "paquete.zip" gives "paquete", away from "datos".
+        var (banco, archivo) = await AbiertoAsync(carpeta, "paquete.zip");
         var m = banco.Modelo;
         string plataforma = Core.Sfx.LocalizadorDeStub.PlataformaActual;
         string esperado = Path.ChangeExtension(archivo, null) + Core.Sfx.LocalizadorDeStub.ExtensionDelEjecutable(plataforma);
@@ -277,11 +278,12 @@ public class OperacionesTests
         var a = (AsistenteViewModel)asistente.DataContext!;
         banco.Dialogos.Carpetas.Enqueue(Path.Combine(carpeta.Ruta, "datos", "docs"));
         await a.AnadirCarpetaCommand.ExecuteAsync(null);
+        a.RutaDeSalida = carpeta.En("caja.zip");
         a.CrearAutoextraible = true;
         a.TituloDelSfx = "Prueba";
         Pulsar(asistente, m.T.Comprimir);
         await nuevo;
-        Assert.True(File.Exists(Path.Combine(carpeta.Ruta, "datos", "docs") + Core.Sfx.LocalizadorDeStub.ExtensionDelEjecutable(plataforma)));
+        Assert.True(File.Exists(carpeta.En("caja") + Core.Sfx.LocalizadorDeStub.ExtensionDelEjecutable(plataforma)), m.MensajeDeEstado);
         banco.Ventana.Close();
     }
 
