@@ -92,12 +92,20 @@ public class VentanaPrincipalTests
         m.SubirCommand.Execute(null);
         Assert.Equal(string.Empty, m.CarpetaSeleccionada!.Ruta);
 
-        // Sorting by size twice flips the direction (folders stay first).
-        m.OrdenarPorCommand.Execute("Tamano");
-        m.IrACarpetaCommand.Execute(m.Raiz.Hijos[0]);
-        Assert.Equal("b.txt", m.Entradas[^1].Nombre);
-        m.OrdenarPorCommand.Execute("Tamano");
+        // Every column header sorts; the same header again flips the direction (folders stay first).
+        var encabezados = banco.Ventana.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("encabezadoPulsable")).ToList();
+        Assert.Equal(6, encabezados.Count);
+        foreach (var encabezado in encabezados)
+        {
+            Pulsar(encabezado);
+            Assert.Equal(encabezado.CommandParameter, m.ColumnaDeOrden);
+        }
+        Pulsar(encabezados[1]);
+        m.Filtro = ".";
+        Assert.Equal(["c.md", "a.txt", "p.bin", "b.txt"], m.Entradas.Select(e => e.Nombre));
+        Pulsar(encabezados[1]);
         Assert.False(m.OrdenAscendente);
+        Assert.Equal("b.txt", m.Entradas[0].Nombre);
 
         // The filter searches the whole archive.
         m.Filtro = ".md";
@@ -123,6 +131,9 @@ public class VentanaPrincipalTests
         Assert.Equal("FOLDERS", m.T.RotuloCarpetas);
         banco.Ventana.Close();
     }
+
+    /// <summary>Lo que hace el botón al pulsarlo: su orden con su parámetro, tal como los enlaza la ventana.</summary>
+    private static void Pulsar(Button boton) => boton.Command!.Execute(boton.CommandParameter);
 
     /// <summary>Abre el menú <paramref name="nombre"/> y pulsa su elemento <paramref name="indice"/>.</summary>
     private static void Elegir(Window ventana, string nombre, int indice)
