@@ -23,7 +23,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<ArchiveInfo> InformacionAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         (var proveedor, _) = _gestor.AbrirParaLeer(ruta);
@@ -36,7 +36,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<IReadOnlyList<ArchiveEntry>> ListarAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         (var proveedor, _) = _gestor.AbrirParaLeer(ruta);
@@ -97,7 +97,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
 
     public async Task<TestResult> ProbarAsync(
         string ruta,
-        string contrasena,
+        string? contrasena,
         IProgress<ArchiveProgress>? progreso,
         CancellationToken ct)
     {
@@ -166,7 +166,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
     public async Task<ResultadoDeConversion> ConvertirAsync(
         string ruta,
         string destino,
-        string contrasena,
+        string? contrasena,
         CancellationToken ct)
     {
         var convertisor = new ArchiveConverter(_gestor);
