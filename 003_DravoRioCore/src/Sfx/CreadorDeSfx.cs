@@ -44,6 +44,9 @@ public static class CreadorDeSfx
         if (string.Equals(Path.GetFullPath(opciones.RutaSalida), Path.GetFullPath(opciones.ArchivoComprimido),
                 OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
             throw new DravoRioException($"El autoextraible no puede llamarse igual que el archivo '{opciones.ArchivoComprimido}'.");
+        // On Linux and macOS the executable has no extension, so "datos.zip" beside a folder "datos" collides.
+        if (Directory.Exists(opciones.RutaSalida))
+            throw new DravoRioException($"Ya hay una carpeta '{opciones.RutaSalida}': el autoextraible no puede ocupar su lugar.");
 
         // A failure halfway leaves no half-built executable behind.
         IconoDePe.Resultado? icono = null;

@@ -107,6 +107,19 @@ public sealed class SfxTests(ExtractoresPublicados _) : IClassFixture<Extractore
     }
 
     [Fact]
+    public async Task UnaCarpetaConElNombreDelEjecutableFallaConElMensajeDelCore()
+    {
+        using var tmp = new CarpetaTemporal();
+        var archivo = await CrearArchivo(tmp);
+        Directory.CreateDirectory(tmp.En("datos"));
+
+        var (codigo, _, error) = await Consola.Dravorio("sfx", archivo);
+
+        Assert.Equal(2, codigo);
+        Assert.Contains("Ya hay una carpeta", error);
+    }
+
+    [Fact]
     public async Task ElIconoEntraEnElExtractorDeWindowsYLoQueNoCabeSeDescarta()
     {
         using var tmp = new CarpetaTemporal();
