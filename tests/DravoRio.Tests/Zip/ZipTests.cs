@@ -197,4 +197,21 @@ public sealed class ZipTests : IDisposable
         var r = await ZipReparacion.ReconstruirAsync(zip, _tmp.En("crc.reparado.zip"));
         Assert.Equal((4, 1), (r.Recuperadas, r.Descartadas));
     }
+
+    [Fact]
+    public async Task Una_ruta_que_sale_del_destino_no_se_extrae()
+    {
+        var zip = _tmp.En("slip.zip");
+        using (var archivo = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var s = new StreamWriter(archivo.CreateEntry("../fuera.txt").Open())) s.Write("malo");
+            using (var s = new StreamWriter(archivo.CreateEntry("dentro.txt").Open())) s.Write("bueno");
+        }
+
+        var r = await Extraer(zip, _tmp.En("destino"));
+
+        Assert.False(File.Exists(_tmp.En("fuera.txt")));
+        Assert.True(File.Exists(_tmp.En("destino/dentro.txt")));
+        Assert.Contains(r.Incidencias, x => x.Entrada == "../fuera.txt");
+    }
 }
