@@ -62,8 +62,9 @@ public class App : Avalonia.Application
             // wired up.
             if (PrimerArchivo(argumentos) is { } archivo)
             {
-                // Sin await: abrir el archivo no debe retrasar el arranque de la ventana.
-                _ = modelo.CargarAsync(archivo);
+                // Sin await: abrir el archivo no debe retrasar el arranque de la ventana. It starts once
+                // the window is shown, so the password or error dialog it may raise has a visible owner.
+                ventana.Opened += (_, _) => _ = modelo.CargarAsync(archivo);
             }
         }
 

@@ -173,6 +173,7 @@ public class OperacionesTests
         await banco.Modelo.ProbarCommand.ExecuteAsync(null);
 
         Assert.Equal(string.Format(banco.Modelo.T.TodoCorrecto, 4), banco.Modelo.MensajeDeEstado);
+        Assert.EndsWith(banco.Modelo.MensajeDeEstado, banco.Modelo.Distintivo);
         banco.Ventana.Close();
     }
 
@@ -234,6 +235,7 @@ public class OperacionesTests
         Assert.Single(banco.Dialogos.Mensajes);
         await banco.Modelo.ProbarCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(banco.Modelo.T.TodoCorrecto, 4), banco.Modelo.MensajeDeEstado);
+        Assert.EndsWith(banco.Modelo.MensajeDeEstado, banco.Modelo.Distintivo);
         banco.Ventana.Close();
     }
 

@@ -199,4 +199,22 @@ public class VentanaPrincipalTests
         Assert.Equal("hola", File.ReadAllText(carpeta.En("fuera2", "a.txt")));
         banco.Ventana.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Un_7z_con_nombres_cifrados_se_abre_tras_pedir_la_contrasena()
+    {
+        using var carpeta = new CarpetaTemporal();
+        string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("nombres.7z"), "-pbuena", "-mhe=on");
+        var banco = new Banco();
+
+        // No password, then a wrong one: each is asked again until the right one lists it.
+        banco.Dialogos.Contrasenas.Enqueue("mala");
+        banco.Dialogos.Contrasenas.Enqueue("buena");
+        await banco.AbrirAsync(archivo);
+
+        Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
+        Assert.Equal(archivo, banco.Modelo.RutaDelArchivo);
+        Assert.Equal(["docs", "img", "a.txt"], banco.Modelo.Entradas.Select(e => e.Nombre));
+        banco.Ventana.Close();
+    }
 }

@@ -66,6 +66,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
 
     /// <summary>Resultado de haber probado la integridad, una vez hecho.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Distintivo))]
     private string? _resultadoDeLaPrueba;
 
     /// <summary>Árbol de carpetas tal como lo pinta el panel de árbol: la raíz y sus hijos.</summary>
@@ -268,7 +269,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             CarpetaSeleccionada = primera;
 
             return string.Format(Cultura, T.EntradasLeidas, entradas.Count);
-        });
+        }, abriendo: ruta);
     }
 
     /// <summary>
@@ -520,7 +521,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
         {
             TestResult resultado = await _archivos.ProbarAsync(ruta, Contrasena, ct: ct);
 
-            return resultado.TodoCorrecto
+            return ResultadoDeLaPrueba = resultado.TodoCorrecto
                 ? string.Format(Cultura, T.TodoCorrecto, resultado.EntradasCorrectas)
                 : string.Format(Cultura, T.Incompleto,
                     resultado.EntradasCorrectas, resultado.EntradasConError, resultado.EntradasOmitidas);
@@ -609,7 +610,9 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
     /// un archivo de esos que no hay clave que abra haría que el programa repreguntase sin
     /// parar, atrapándote en un bucle del que no se sale ni aunque se cancele a la quinta.
     /// </param>
-    private async Task EjecutarAsync(string mientras, Func<CancellationToken, Task<string>> operacion, bool reintentarConContrasena = true)
+    /// <param name="abriendo">El archivo que se está abriendo, que es el que se reabre con la contraseña nueva.</param>
+    private async Task EjecutarAsync(string mientras, Func<CancellationToken, Task<string>> operacion, bool reintentarConContrasena = true,
+        string? abriendo = null)
     {
         Ocupado = true;
         MensajeDeEstado = mientras;
@@ -639,7 +642,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             if (nueva is not null)
             {
                 Contrasena = nueva;
-                if (RutaDelArchivo is { } ruta) await CargarAsync(ruta);
+                if ((abriendo ?? RutaDelArchivo) is { } ruta) await CargarAsync(ruta);
             }
         }
         catch (Core.Exceptions.DravoRioException ex)

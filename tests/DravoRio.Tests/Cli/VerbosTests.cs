@@ -112,6 +112,19 @@ public sealed class VerbosTests
     }
 
     [Fact]
+    public async Task SieteZipCifrado_LaContrasenaEquivocadaDa4()
+    {
+        using var dir = new CarpetaTemporal();
+        Origen(dir);
+        Ejecutar(dir.Ruta, SieteZip.SieteZipTests.SieteZ, "a", "-psecreto", "e.7z", "origen");
+        Ejecutar(dir.Ruta, SieteZip.SieteZipTests.SieteZ, "a", "-psecreto", "-mhe=on", "c.7z", "origen");
+
+        Assert.Equal(4, (await Dravorio("x", dir.En("e.7z"), dir.En("out"), "-p", "mala")).Codigo);
+        Assert.Equal(4, (await Dravorio("l", dir.En("c.7z"), "-p", "mala")).Codigo);
+        Assert.Equal(0, (await Dravorio("x", dir.En("c.7z"), dir.En("out"), "-p", "secreto")).Codigo);
+    }
+
+    [Fact]
     public void X_PreguntaPorCadaArchivoQueYaExiste()
     {
         using var dir = new CarpetaTemporal();

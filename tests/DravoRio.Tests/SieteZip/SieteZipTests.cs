@@ -10,7 +10,7 @@ namespace DravoRio.Tests.SieteZip;
 public class SieteZipTests
 {
     /// <summary>El paquete 7zip de Debian instala 7zz; versiones posteriores tambien 7z.</summary>
-    private static readonly string SieteZ = File.Exists("/usr/bin/7z") ? "7z" : "7zz";
+    internal static readonly string SieteZ = File.Exists("/usr/bin/7z") ? "7z" : "7zz";
 
     private static async Task<List<ArchiveEntry>> Listar(string ruta)
         => [.. (await ArchivosDePrueba.Listar(ruta)).OrderBy(e => e.Ruta, StringComparer.Ordinal)];
@@ -104,13 +104,6 @@ public class SieteZipTests
         var extraccion = await proveedor.ExtraerAsync(ruta, carpeta.En("propio"), new ExtractOptions { Contrasena = contrasena });
         Assert.False(extraccion.HuboErrores, string.Join("; ", extraccion.Incidencias));
         IgualQueElOrigen(carpeta, carpeta.En("propio"));
-
-        // A wrong password surfaces as data errors, per entry, not as an exception.
-        if (contrasena is not null)
-        {
-            Assert.True((await proveedor.ProbarAsync(ruta, new ArchiveOptions { Contrasena = "mala" })).EntradasConError > 0);
-            Assert.True((await proveedor.ExtraerAsync(ruta, carpeta.En("mala"), new ExtractOptions { Contrasena = "mala" })).HuboErrores);
-        }
     }
 
     [Fact]

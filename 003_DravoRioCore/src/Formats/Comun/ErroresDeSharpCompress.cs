@@ -19,15 +19,18 @@ internal static class ErroresDeSharpCompress
         Exception excepcion,
         string rutaArchivo,
         string formato,
-        bool hayContrasena)
+        bool hayContrasena,
+        Func<bool>? cifrado = null)
     {
         ArgumentNullException.ThrowIfNull(excepcion);
 
         var nombre = Path.GetFileName(rutaArchivo);
 
         // Both the library's and the framework's crypto exceptions mean a bad or missing password,
-        // whatever stage raised them.
-        if (excepcion is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException)
+        // whatever stage raised them. A format with no password check (7z) only shows a wrong one as
+        // a data failure in what is encrypted.
+        if (excepcion is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException
+            || (hayContrasena && cifrado?.Invoke() == true))
         {
             // With no password given the message asks for one instead of calling it wrong.
             return new WrongPasswordException(hayContrasena
@@ -66,7 +69,8 @@ internal static class ErroresDeSharpCompress
         IEnumerable<T> origen,
         string rutaArchivo,
         string formato,
-        bool hayContrasena)
+        bool hayContrasena,
+        Func<bool>? cifrado = null)
     {
         ArgumentNullException.ThrowIfNull(origen);
 
@@ -86,7 +90,7 @@ internal static class ErroresDeSharpCompress
             }
             catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
             {
-                throw Traducir(ex, rutaArchivo, formato, hayContrasena);
+                throw Traducir(ex, rutaArchivo, formato, hayContrasena, cifrado);
             }
 
             // Yielding outside the try keeps errors thrown by the consumer from being rewrapped.

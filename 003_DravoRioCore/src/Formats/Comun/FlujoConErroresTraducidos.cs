@@ -10,18 +10,23 @@ internal sealed class FlujoConErroresTraducidos : Stream
 {
     private readonly Stream _interno;
     private readonly string _entrada;
+    private readonly bool _falloEsContrasena;
 
-    private FlujoConErroresTraducidos(Stream interno, string entrada)
+    private FlujoConErroresTraducidos(Stream interno, string entrada, bool falloEsContrasena)
     {
         _interno = interno;
         _entrada = entrada;
+        _falloEsContrasena = falloEsContrasena;
     }
 
-    /// <summary>Envuelve el flujo de datos de una entrada.</summary>
-    public static Stream Envolver(Stream interno, string entrada)
+    /// <summary>
+    /// Envuelve el flujo de datos de una entrada. Con <paramref name="falloEsContrasena"/> (entrada cifrada en un
+    /// formato sin comprobacion de contrasena) cualquier fallo de datos es una contrasena incorrecta.
+    /// </summary>
+    public static Stream Envolver(Stream interno, string entrada, bool falloEsContrasena = false)
     {
         ArgumentNullException.ThrowIfNull(interno);
-        return new FlujoConErroresTraducidos(interno, entrada);
+        return new FlujoConErroresTraducidos(interno, entrada, falloEsContrasena);
     }
 
     public override bool CanRead => true;
@@ -50,7 +55,7 @@ internal sealed class FlujoConErroresTraducidos : Stream
     private static bool Traducible(Exception ex) => ex is not DravoRioException && ErroresDeDatos.EsDanoDeDatos(ex);
 
     private DravoRioException Traducir(Exception ex)
-        => ex is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException
+        => ex is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException || _falloEsContrasena
             ? new WrongPasswordException($"La contrasena no es correcta para '{_entrada}'.") { Entrada = _entrada }
             : new ArchiveCorruptException($"Los datos de '{_entrada}' estan danados: {ex.Message}", ex) { Entrada = _entrada };
 

@@ -187,7 +187,7 @@ public sealed class SevenZipProvider : ArchiveProviderBase
                 Abrir = entrada.IsDirectory
                     ? null
                     : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(
-                        Traducido(lector.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta)),
+                        Traducido(lector.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta, datos.Cifrado && !string.IsNullOrEmpty(contrasena))),
             };
         }
 
@@ -212,7 +212,7 @@ public sealed class SevenZipProvider : ArchiveProviderBase
                 Abrir = entrada.IsDirectory
                     ? null
                     : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(
-                        Traducido(entrada.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta)),
+                        Traducido(entrada.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta, datos.Cifrado && !string.IsNullOrEmpty(contrasena))),
             };
         }
 
@@ -237,7 +237,8 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         }), rutaArchivo, contrasena);
 
     private static IEnumerable<SevenZipArchiveEntry> Entradas(SevenZipArchive archivo, string rutaArchivo, string? contrasena)
-        => ErroresDeSharpCompress.Recorrer(archivo.Entries, rutaArchivo, Formato, hayContrasena: !string.IsNullOrEmpty(contrasena));
+        => ErroresDeSharpCompress.Recorrer(archivo.Entries, rutaArchivo, Formato, hayContrasena: !string.IsNullOrEmpty(contrasena),
+            () => EstaCifrado(rutaArchivo));
 
     private static bool EsSolido(SevenZipArchive archivo, string rutaArchivo, string? contrasena)
         => Traducido(() => archivo.IsSolid, rutaArchivo, contrasena);
@@ -251,7 +252,30 @@ public sealed class SevenZipProvider : ArchiveProviderBase
         }
         catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex) && ex is not DravoRioException)
         {
-            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, Formato, hayContrasena: !string.IsNullOrEmpty(contrasena));
+            throw ErroresDeSharpCompress.Traducir(ex, rutaArchivo, Formato, hayContrasena: !string.IsNullOrEmpty(contrasena),
+                () => EstaCifrado(rutaArchivo));
+        }
+    }
+
+    /// <summary>
+    /// Si el archivo cifra la cabecera o alguna entrada. 7z no comprueba la contrasena: con una equivocada, lo cifrado
+    /// solo se ve danado.
+    /// </summary>
+    private static bool EstaCifrado(string rutaArchivo)
+    {
+        try
+        {
+            using var archivo = SevenZipArchive.Open(rutaArchivo);
+            return archivo.Entries.Any(e => e.IsEncrypted);
+        }
+        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException)
+        {
+            // Without a password only an encrypted header stops the listing.
+            return true;
+        }
+        catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
+        {
+            return false;
         }
     }
 
