@@ -64,7 +64,7 @@ internal sealed class OpcionesComunes
 
     public Option<int?> Hilos { get; } = new("-mt", "--hilos")
     {
-        Description = "Hilos de compresion (-mt4). Solo tiene efecto si hay varios bloques (7z).",
+        Description = "Hilos de compresion (-mt 4). Solo tiene efecto si hay varios bloques (7z).",
     };
 
     public Option<string?> Metodo { get; } = new("-mm", "--metodo")

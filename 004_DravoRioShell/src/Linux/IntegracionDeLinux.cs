@@ -317,9 +317,8 @@ public sealed class IntegracionDeLinux : IIntegracionDeEscritorio
             yield break;
         }
 
-        // Uninstall removes only files named dravorio.*, not every file copied. An icon with
-        // another name, such as one for the .orr type, is left behind.
-        foreach (string ruta in Directory.EnumerateFiles(raiz, "dravorio.*", SearchOption.AllDirectories))
+        // Every icon DravoRio ships is named dravorio*: the application's and each type's (dravorio-orr).
+        foreach (string ruta in Directory.EnumerateFiles(raiz, "dravorio*", SearchOption.AllDirectories))
         {
             yield return ruta;
         }

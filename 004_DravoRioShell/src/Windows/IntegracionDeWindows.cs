@@ -10,7 +10,8 @@ namespace DravoRio.Shell.Windows;
 /// <remarks>
 /// Cada tipo recibe un identificador propio (<c>DravoRio.zip</c>…) con su descripción, su icono y
 /// la orden de abrir; la extensión lo anuncia en <c>OpenWithProgids</c>, así DravoRio aparece en
-/// "Abrir con" sin quitar el programa predeterminado del usuario.
+/// "Abrir con" sin quitar el programa predeterminado del usuario. Las acciones del menú contextual van en
+/// <c>SystemFileAssociations</c>, donde el Explorador las muestra sea cual sea el programa predeterminado.
 /// </remarks>
 [SupportedOSPlatform("windows")]
 public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
@@ -78,7 +79,7 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
             {
                 foreach ((string id, string etiqueta, string argumentos) in Acciones)
                 {
-                    Escribir(opciones, pasos, $"Menu contextual: {etiqueta} ({tipo.Extension})", $@"{Clases}\{progId}\shell\{id}", clave =>
+                    Escribir(opciones, pasos, $"Menu contextual: {etiqueta} ({tipo.Extension})", MenuDe(tipo, id), clave =>
                     {
                         clave.SetValue("MUIVerb", etiqueta);
                         using RegistryKey orden = clave.CreateSubKey("command");
@@ -127,6 +128,20 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
 
                 pasos.Add(new PasoDeIntegracion("Quitar de Abrir con", $@"HKCU\{Clases}\{tipo.Extension}\OpenWithProgids"));
             }
+
+            foreach ((string id, string _, string _) in Acciones)
+            {
+                using RegistryKey? menu = Registry.CurrentUser.OpenSubKey(MenuDe(tipo, id));
+                if (menu is not null)
+                {
+                    if (!opciones.Simular)
+                    {
+                        Registry.CurrentUser.DeleteSubKeyTree(MenuDe(tipo, id), throwOnMissingSubKey: false);
+                    }
+
+                    pasos.Add(new PasoDeIntegracion("Borrar", @"HKCU\" + MenuDe(tipo, id)));
+                }
+            }
         }
 
         if (!opciones.Simular && pasos.Count > 0)
@@ -155,9 +170,19 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
                 asociaciones.Add(tipo.Extension);
                 detalles.Add($@"Presente: HKCU\{Clases}\{IdentificadorDe(tipo)}");
             }
+
+            // A menu left on its own still counts as installed, but it adds no association.
+            foreach ((string id, string _, string _) in Acciones)
+            {
+                using RegistryKey? menu = Registry.CurrentUser.OpenSubKey(MenuDe(tipo, id));
+                if (menu is not null)
+                {
+                    detalles.Add(@"Presente: HKCU\" + MenuDe(tipo, id));
+                }
+            }
         }
 
-        bool instalado = asociaciones.Count > 0;
+        bool instalado = detalles.Count > 0;
         if (!instalado)
         {
             detalles.Add($@"No hay nada instalado en HKCU\{Clases}.");
@@ -168,6 +193,9 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
 
     /// <summary>"DravoRio.zip", "DravoRio.tar.gz"…: one identifier per extension.</summary>
     private static string IdentificadorDe(TipoAsociable tipo) => TiposDeArchivo.Identificador + tipo.Extension;
+
+    /// <summary>La clave de una acción del menú contextual para la extensión, la tenga quien la tenga.</summary>
+    private static string MenuDe(TipoAsociable tipo, string id) => $@"{Clases}\SystemFileAssociations\{tipo.Extension}\shell\{id}";
 
     /// <summary>Busca "DravoRio.exe" (la interfaz gráfica) junto a la consola.</summary>
     private static string? BuscarLaInterfazJuntoA(string consola)

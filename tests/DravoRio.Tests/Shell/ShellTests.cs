@@ -42,6 +42,7 @@ public sealed class ShellTests
             var (quitado, _, _) = await Dravorio("shell", "uninstall");
             Assert.Equal(0, quitado);
             Assert.False(File.Exists(guion));
+            Assert.Empty(Directory.EnumerateFiles(dir.En("datos", "icons"), "dravorio*", SearchOption.AllDirectories));
             Assert.Equal(1, (await Dravorio("shell", "status")).Codigo);
         }
         finally

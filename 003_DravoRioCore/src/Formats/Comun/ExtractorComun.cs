@@ -91,7 +91,12 @@ internal static class ExtractorComun
                 if (decision == OverwriteDecision.Cancelar) { cancelado = true; break; }
                 if (decision is OverwriteDecision.Omitir or OverwriteDecision.OmitirTodo) { omitidas++; continue; }
                 if (decision == OverwriteDecision.Renombrar) destino = NombreLibre(destino);
-                else if (File.Exists(destino)) File.Delete(destino);
+                else if (File.Exists(destino))
+                {
+                    // Windows refuses to delete a read-only file, such as one a previous extraction restored.
+                    if (OperatingSystem.IsWindows()) File.SetAttributes(destino, FileAttributes.Normal);
+                    File.Delete(destino);
+                }
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
