@@ -129,18 +129,14 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
                 pasos.Add(new PasoDeIntegracion("Quitar de Abrir con", $@"HKCU\{Clases}\{tipo.Extension}\OpenWithProgids"));
             }
 
-            foreach ((string id, string _, string _) in Acciones)
+            foreach (string menu in MenusInstalados(tipo))
             {
-                using RegistryKey? menu = Registry.CurrentUser.OpenSubKey(MenuDe(tipo, id));
-                if (menu is not null)
+                if (!opciones.Simular)
                 {
-                    if (!opciones.Simular)
-                    {
-                        Registry.CurrentUser.DeleteSubKeyTree(MenuDe(tipo, id), throwOnMissingSubKey: false);
-                    }
-
-                    pasos.Add(new PasoDeIntegracion("Borrar", @"HKCU\" + MenuDe(tipo, id)));
+                    Registry.CurrentUser.DeleteSubKeyTree(menu, throwOnMissingSubKey: false);
                 }
+
+                pasos.Add(new PasoDeIntegracion("Borrar", @"HKCU\" + menu));
             }
         }
 
@@ -172,14 +168,7 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
             }
 
             // A menu left on its own still counts as installed, but it adds no association.
-            foreach ((string id, string _, string _) in Acciones)
-            {
-                using RegistryKey? menu = Registry.CurrentUser.OpenSubKey(MenuDe(tipo, id));
-                if (menu is not null)
-                {
-                    detalles.Add(@"Presente: HKCU\" + MenuDe(tipo, id));
-                }
-            }
+            detalles.AddRange(MenusInstalados(tipo).Select(menu => @"Presente: HKCU\" + menu));
         }
 
         bool instalado = detalles.Count > 0;
@@ -196,6 +185,14 @@ public sealed class IntegracionDeWindows : IIntegracionDeEscritorio
 
     /// <summary>La clave de una acción del menú contextual para la extensión, la tenga quien la tenga.</summary>
     private static string MenuDe(TipoAsociable tipo, string id) => $@"{Clases}\SystemFileAssociations\{tipo.Extension}\shell\{id}";
+
+    /// <summary>Las claves de las acciones del menú contextual de la extensión que están en el registro.</summary>
+    private static IEnumerable<string> MenusInstalados(TipoAsociable tipo)
+        => Acciones.Select(accion => MenuDe(tipo, accion.Id)).Where(clave =>
+        {
+            using RegistryKey? menu = Registry.CurrentUser.OpenSubKey(clave);
+            return menu is not null;
+        });
 
     /// <summary>Busca "DravoRio.exe" (la interfaz gráfica) junto a la consola.</summary>
     private static string? BuscarLaInterfazJuntoA(string consola)

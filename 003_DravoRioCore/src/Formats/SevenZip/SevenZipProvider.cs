@@ -186,8 +186,7 @@ public sealed class SevenZipProvider : ArchiveProviderBase
                 Datos = datos,
                 Abrir = entrada.IsDirectory
                     ? null
-                    : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(
-                        Traducido(lector.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta, datos.Cifrado && !string.IsNullOrEmpty(contrasena))),
+                    : _ => FlujoDe(lector.OpenEntryStream, datos, rutaArchivo, contrasena),
             };
         }
 
@@ -211,13 +210,17 @@ public sealed class SevenZipProvider : ArchiveProviderBase
                 Datos = datos,
                 Abrir = entrada.IsDirectory
                     ? null
-                    : _ => Task.FromResult(FlujoConErroresTraducidos.Envolver(
-                        Traducido(entrada.OpenEntryStream, rutaArchivo, contrasena), datos.Ruta, datos.Cifrado && !string.IsNullOrEmpty(contrasena))),
+                    : _ => FlujoDe(entrada.OpenEntryStream, datos, rutaArchivo, contrasena),
             };
         }
 
         await Task.CompletedTask.ConfigureAwait(false);
     }
+
+    /// <summary>El flujo de una entrada: en una cifrada, con contrasena dada, cualquier fallo de datos es la contrasena.</summary>
+    private static Task<Stream> FlujoDe(Func<Stream> abrir, ArchiveEntry datos, string rutaArchivo, string? contrasena)
+        => Task.FromResult(FlujoConErroresTraducidos.Envolver(
+            Traducido(abrir, rutaArchivo, contrasena), datos.Ruta, datos.Cifrado && !string.IsNullOrEmpty(contrasena)));
 
     /// <summary>
     /// Un fichero vacio no lleva CRC en 7z, pero el de cero bytes es 0 y se comprueba sin mas; asi la prueba
@@ -265,15 +268,15 @@ public sealed class SevenZipProvider : ArchiveProviderBase
     {
         try
         {
-            using var archivo = SevenZipArchive.Open(rutaArchivo);
-            return archivo.Entries.Any(e => e.IsEncrypted);
+            using var archivo = Abrir(rutaArchivo, null);
+            return Entradas(archivo, rutaArchivo, null).Any(e => e.IsEncrypted);
         }
-        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or SharpCompress.Common.CryptographicException)
+        catch (WrongPasswordException)
         {
             // Without a password only an encrypted header stops the listing.
             return true;
         }
-        catch (Exception ex) when (ErroresDeDatos.EsDanoDeDatos(ex))
+        catch (ArchiveCorruptException)
         {
             return false;
         }
