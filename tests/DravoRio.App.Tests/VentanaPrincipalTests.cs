@@ -188,12 +188,14 @@ public class VentanaPrincipalTests
         Assert.Equal("mala", m.Contrasena);
         Assert.Equal(3, m.Entradas.Count);
 
-        // Extracting with it fails and the window asks again; the right one is kept for next time.
+        // Extracting with it fails, the window asks again and extracts with the right one, which
+        // is kept for next time.
         banco.Dialogos.Carpetas.Enqueue(carpeta.En("fuera1"));
         banco.Dialogos.Contrasenas.Enqueue("buena");
         await m.ExtraerCommand.ExecuteAsync(null);
         Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
         Assert.Equal("buena", m.Contrasena);
+        Assert.Equal("hola", File.ReadAllText(carpeta.En("fuera1", "a.txt")));
         banco.Dialogos.Carpetas.Enqueue(carpeta.En("fuera2"));
         await m.ExtraerCommand.ExecuteAsync(null);
         Assert.Equal("hola", File.ReadAllText(carpeta.En("fuera2", "a.txt")));
@@ -207,11 +209,16 @@ public class VentanaPrincipalTests
         string archivo = Muestras.Crear(Muestras.Datos(carpeta), carpeta.En("nombres.7z"), "-pbuena", "-mhe=on");
         var banco = new Banco();
 
-        // No password, then a wrong one: each is asked again until the right one lists it.
+        // No password: it is asked once, and a wrong one is not asked again.
         banco.Dialogos.Contrasenas.Enqueue("mala");
         banco.Dialogos.Contrasenas.Enqueue("buena");
         await banco.AbrirAsync(archivo);
+        Assert.Equal(1, banco.Dialogos.ContrasenasPedidas);
+        Assert.Null(banco.Modelo.RutaDelArchivo);
+        Assert.Equal(banco.Modelo.T.ContrasenaIncorrecta, banco.Modelo.MensajeDeEstado);
 
+        // Opening it again asks again, and the right one lists it.
+        await banco.AbrirAsync(archivo);
         Assert.Equal(2, banco.Dialogos.ContrasenasPedidas);
         Assert.Equal(archivo, banco.Modelo.RutaDelArchivo);
         Assert.Equal(["docs", "img", "a.txt"], banco.Modelo.Entradas.Select(e => e.Nombre));

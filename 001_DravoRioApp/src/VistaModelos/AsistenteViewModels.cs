@@ -197,15 +197,15 @@ public sealed partial class AsistenteViewModel : ObservableObject
     /// <summary>Cambia la extensión de la salida y apaga lo que el formato no admite.</summary>
     partial void OnFormatoChanged(string value)
     {
-        if (RutaDeSalida.Length == 0)
+        // With no output path yet there is nothing to rename, but the options below are still
+        // cleared.
+        if (RutaDeSalida.Length != 0)
         {
-            return;
+            // Reads RutaDeSalida before Formato's dependents react; the new extension is appended to
+            // the stripped path, so "datos.zip" becoming ".7z" gives "datos.7z".
+            var sin = QuitarExtensionConocida(RutaDeSalida);
+            RutaDeSalida = sin + value;
         }
-
-        // Reads RutaDeSalida before Formato's dependents react; the new extension is appended to
-        // the stripped path, so "datos.zip" becoming ".7z" gives "datos.7z".
-        var sin = QuitarExtensionConocida(RutaDeSalida);
-        RutaDeSalida = sin + value;
 
         // Options the new format cannot hold are cleared here as well as being masked in
         // AOpciones, so the view does not keep showing a state that will be ignored.

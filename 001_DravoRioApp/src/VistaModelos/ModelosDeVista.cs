@@ -35,9 +35,11 @@ public sealed class EntradaViewModel
         _textos = textos;
         Ruta = entrada.Ruta;
         // Name is the part after the last slash and CarpetaPadre the part before it; with no slash
-        // the whole path is the name and the parent is the root.
-        Nombre = entrada.Ruta.Contains('/', StringComparison.Ordinal) ? entrada.Ruta[(entrada.Ruta.LastIndexOf('/') + 1)..] : entrada.Ruta;
-        CarpetaPadre = entrada.Ruta.Contains('/', StringComparison.Ordinal) ? entrada.Ruta[..entrada.Ruta.LastIndexOf('/')] : string.Empty;
+        // the whole path is the name and the parent is the root. A folder's trailing slash is
+        // trimmed first, so "docs/img/" is named "img" inside "docs".
+        string ruta = entrada.Ruta.TrimEnd('/');
+        Nombre = ruta.Contains('/', StringComparison.Ordinal) ? ruta[(ruta.LastIndexOf('/') + 1)..] : ruta;
+        CarpetaPadre = ruta.Contains('/', StringComparison.Ordinal) ? ruta[..ruta.LastIndexOf('/')] : string.Empty;
     }
 
     /// <summary>Crea la fila de una carpeta, a partir de su nodo en el árbol del archivo.</summary>

@@ -269,7 +269,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             CarpetaSeleccionada = primera;
 
             return string.Format(Cultura, T.EntradasLeidas, entradas.Count);
-        }, abriendo: ruta);
+        });
     }
 
     /// <summary>
@@ -604,15 +604,13 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
         VerCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>Al abrir un archivo con contraseña equivocada pide la buena y reabre.</summary>
+    /// <summary>Si la contraseña es equivocada pide la buena y repite la operación con ella.</summary>
     /// <param name="reintentarConContrasena">
     /// Imprescindible que solo lo haga la primera vez: si pedirla se hiciera a sí misma,
     /// un archivo de esos que no hay clave que abra haría que el programa repreguntase sin
     /// parar, atrapándote en un bucle del que no se sale ni aunque se cancele a la quinta.
     /// </param>
-    /// <param name="abriendo">El archivo que se está abriendo, que es el que se reabre con la contraseña nueva.</param>
-    private async Task EjecutarAsync(string mientras, Func<CancellationToken, Task<string>> operacion, bool reintentarConContrasena = true,
-        string? abriendo = null)
+    private async Task EjecutarAsync(string mientras, Func<CancellationToken, Task<string>> operacion, bool reintentarConContrasena = true)
     {
         Ocupado = true;
         MensajeDeEstado = mientras;
@@ -633,8 +631,9 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
         {
             MensajeDeEstado = T.ContrasenaIncorrecta;
 
-            // The dialog is shown only while reintentarConContrasena is true. A cancelled dialog
-            // returns null and leaves the error text in the status bar.
+            // The dialog is shown only while reintentarConContrasena is true, and the operation is
+            // repeated once with that flag off, so a second wrong password is not asked again. A
+            // cancelled dialog returns null and leaves the error text in the status bar.
             string? nueva = reintentarConContrasena
                 ? await _dialogos.PedirContrasenaAsync(T.TituloContrasena)
                 : null;
@@ -642,7 +641,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             if (nueva is not null)
             {
                 Contrasena = nueva;
-                if ((abriendo ?? RutaDelArchivo) is { } ruta) await CargarAsync(ruta);
+                await EjecutarAsync(mientras, operacion, reintentarConContrasena: false);
             }
         }
         catch (Core.Exceptions.DravoRioException ex)
