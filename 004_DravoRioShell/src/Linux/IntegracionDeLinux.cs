@@ -180,7 +180,7 @@ public sealed class IntegracionDeLinux : IIntegracionDeEscritorio
             Name=DravoRio
             GenericName=Compresor de archivos
             Comment=Comprime y extrae archivos ZIP, 7z, tar, RAR e ISO
-            Exec={(conInterfaz ? interfaz + " %f" : ejecutable + " l %f")}
+            Exec={(conInterfaz ? ComillasDeExec(interfaz!) + " %f" : ComillasDeExec(ejecutable) + " l %f")}
             Icon=dravorio
             Terminal={(conInterfaz ? "false" : "true")}
             Categories=Utility;Archiving;Compression;
@@ -223,13 +223,13 @@ public sealed class IntegracionDeLinux : IIntegracionDeEscritorio
         string tipos = string.Join(';', TiposDeArchivo.Todos.Select(t => t.Mime).Distinct(StringComparer.Ordinal));
         var sb = new StringBuilder();
         sb.Append($"[Desktop Entry]\nType=Application\nName=DravoRio\nComment=Acciones de DravoRio en el menu contextual\n"
-                  + $"Icon=dravorio\nExec={ejecutable} l %f\nNoDisplay=true\nMimeType={tipos};\n"
+                  + $"Icon=dravorio\nExec={ComillasDeExec(ejecutable)} l %f\nNoDisplay=true\nMimeType={tipos};\n"
                   + $"Actions={string.Join(';', Acciones.Select(a => a.Id))};\nX-KDE-Submenu=DravoRio\n");
         // Every Id listed in Actions= needs a matching [Desktop Action id] section. Both are
         // generated from the same array, so they stay in sync.
         foreach ((string id, string fichero, string orden) in Acciones)
         {
-            sb.Append($"\n[Desktop Action {id}]\nName={fichero}\nIcon=dravorio\nExec={ejecutable} {orden}\n");
+            sb.Append($"\n[Desktop Action {id}]\nName={fichero}\nIcon=dravorio\nExec={ComillasDeExec(ejecutable)} {orden}\n");
         }
 
         return sb.ToString();
@@ -271,6 +271,20 @@ public sealed class IntegracionDeLinux : IIntegracionDeEscritorio
     /// special.
     /// </summary>
     private static string ComillasDeShell(string valor) => "'" + valor.Replace("'", "'\\''", StringComparison.Ordinal) + "'";
+
+    /// <summary>
+    /// Entrecomilla una ruta para la clave Exec de un .desktop, de modo que una ruta con espacios
+    /// llegue como un solo argumento.
+    /// </summary>
+    private static string ComillasDeExec(string ruta) => "\"" + string.Concat(ruta.Select(c => c switch
+    {
+        // Inside quotes ", `, $ and \ take a backslash; the string escape of the file doubles
+        // every backslash again, and a literal % is written %%.
+        '"' or '`' or '$' => "\\\\" + c,
+        '\\' => "\\\\\\\\",
+        '%' => "%%",
+        _ => c.ToString(),
+    })) + "\"";
 
     private static void CopiarIconos(OpcionesDeIntegracion opciones, List<PasoDeIntegracion> pasos, List<string> avisos)
     {

@@ -23,10 +23,11 @@ public sealed class ShellTests
             Assert.Equal(0, simulado);
             Assert.False(Directory.Exists(dir.En("datos")));
 
-            var (instalado, _, _) = await Dravorio("shell", "install", "--ejecutable", dir.En("bin", "dravorio"));
+            // A folder with a space stays one argument of Exec.
+            var (instalado, _, _) = await Dravorio("shell", "install", "--ejecutable", dir.En("mi bin", "dravorio"));
             Assert.Equal(0, instalado);
             var entrada = File.ReadAllText(dir.En("datos", "applications", "dravorio.desktop"));
-            Assert.Contains($"Exec={dir.En("bin", "dravorio")} l %f", entrada);
+            Assert.Contains($"Exec=\"{dir.En("mi bin", "dravorio")}\" l %f", entrada);
             Assert.True(File.Exists(dir.En("datos", "mime", "packages", "dravorio.xml")));
             Assert.True(File.Exists(dir.En("datos", "kio", "servicemenus", "dravorio.desktop")));
             Assert.True(File.Exists(dir.En("datos", "icons", "hicolor", "48x48", "apps", "dravorio.png")));
