@@ -76,9 +76,9 @@ internal static class ComandoBanco
             {
                 salida.Linea(string.Empty);
                 // Column widths here must stay aligned with the per-row format below; the dash
-                // rule is 56 characters wide to match the total width.
-                salida.Linea($"{"Formato",-10} {"Nivel",-10} {"Ratio",8} {"Comprimir",12} {"Extraer",12}");
-                salida.Linea(new string('-', 56));
+                // rule is 60 characters wide to match the total width.
+                salida.Linea($"{"Formato",-10} {"Nivel",-10} {"Ratio",8} {"Comprimir",14} {"Extraer",14}");
+                salida.Linea(new string('-', 60));
             }
 
             var medidas = new List<MedidaDelBanco>();

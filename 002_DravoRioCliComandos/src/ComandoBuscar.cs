@@ -112,7 +112,7 @@ internal static class ComandoBuscar
             salida.Linea(string.Empty);
             salida.Linea(encontradas.Count == 0
                 ? "Sin coincidencias."
-                : $"{encontradas.Count} coincidencia(s) en {encontradas.Select(c => c.Entrada).Distinct(StringComparer.Ordinal).Count()} entrada(s).");
+                : $"{encontradas.Count} coincidencia(s) en {encontradas.Select(c => (c.Archivo, c.Entrada)).Distinct().Count()} entrada(s).");
 
             return encontradas.Count > 0 ? 0 : 1;
         }));

@@ -108,6 +108,8 @@ internal static class ComandoListar
 
         long totalOriginal = 0;
         long totalComprimido = 0;
+        // The original size of the files whose compressed size is known, the base of the saving.
+        long originalConComprimido = 0;
         var archivos = 0;
         var carpetas = 0;
         // Chooses the summary form: if no file entry knows its compressed size, no saving can be
@@ -130,6 +132,7 @@ internal static class ComandoListar
                 if (entrada.TamanoComprimidoConocido)
                 {
                     totalComprimido += entrada.TamanoComprimido;
+                    originalConComprimido += entrada.Tamano;
                 }
 
                 linea.Append(entrada.EsEnlaceSimbolico ? "l  " : "-  ");
@@ -157,10 +160,10 @@ internal static class ComandoListar
         Console.Out.WriteLine(new string('-', Math.Min(cabecera.Length + 24, 110)));
         if (conTamanoComprimido)
         {
-            // The saving is a percentage of the original size, and zero original bytes yields 0
-            // rather than a division by zero. Example: 1000 bytes packed into 250 gives (1 - 0.25)
-            // * 100 = 75.
-            var ahorro = totalOriginal == 0 ? 0 : (1 - (double)totalComprimido / totalOriginal) * 100;
+            // The saving is a percentage of the original size of the files whose compressed size
+            // is known, and zero original bytes yields 0 rather than a division by zero. Example:
+            // 1000 bytes packed into 250 gives (1 - 0.25) * 100 = 75.
+            var ahorro = originalConComprimido == 0 ? 0 : (1 - (double)totalComprimido / originalConComprimido) * 100;
             Console.Out.WriteLine($"{archivos} archivo(s), {carpetas} carpeta(s). "
                                   + $"Total {Formato.Tamano(totalOriginal)} -> {Formato.Tamano(totalComprimido)} "
                                   + $"({Formato.Ratio(ahorro)} de ahorro).");
