@@ -1,6 +1,6 @@
 <#
 .SYNOPSIS
-    Publica el extractor de los autoextraibles (005_DravoRioSfx) para una plataforma.
+    Publica el extractor de los autoextraibles (src/DravoRio.Sfx) para una plataforma.
 .DESCRIPTION
     Deja artifacts/sfx/<rid>/dravorio-sfx[.exe], que es donde LocalizadorDeStub.Buscar lo encuentra.
     Se publica dependiente del framework y en un solo fichero: pequeno y rapido de publicar desde
@@ -22,7 +22,7 @@ if (-not $Rid) {
 }
 $raiz = Split-Path -Parent $PSScriptRoot
 $salida = Join-Path $raiz "artifacts/sfx/$Rid"
-$proyecto = Join-Path $raiz '005_DravoRioSfx/DravoRio.Sfx.csproj'
+$proyecto = Join-Path $raiz 'src/DravoRio.Sfx/DravoRio.Sfx.csproj'
 
 dotnet publish $proyecto -c Release -r $Rid --self-contained false `
     -p:PublishSingleFile=true -p:DebugType=none -o $salida
