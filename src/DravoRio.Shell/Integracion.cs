@@ -36,11 +36,11 @@ public static class Integraciones
 	/// </summary>
 	public static string? BuscarCarpetaDeIconos()
 	{
-		foreach (string item in Candidatas())
+		foreach (string candidata in Candidatas())
 		{
-			if (Directory.Exists(Path.Combine(item, "filetypes")))
+			if (Directory.Exists(Path.Combine(candidata, "filetypes")))
 			{
-				return Path.GetFullPath(item);
+				return Path.GetFullPath(candidata);
 			}
 		}
 		return null;
