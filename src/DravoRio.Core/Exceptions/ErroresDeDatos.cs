@@ -2,7 +2,7 @@ namespace DravoRio.Core.Exceptions;
 
 /// <summary>
 /// Decide qué fallos (no cancelación, no agotamiento de memoria, no los tipos propios de formato, contraseña o seguridad) son «daño de datos» y,
-/// por tanto, deben volver como <see cref="Results.IDravonixOutcome{T}.Corrupt"/> en vez de relanzarse. Sólo mira la excepción recibida: no recorre
+/// por tanto, deben volver como <see cref="ArchiveCorruptException"/> en vez de relanzarse. Sólo mira la excepción recibida: no recorre
 /// <see cref="Exception.InnerException"/> ni desembrolla un <see cref="AggregateException"/>.
 /// </summary>
 public static class ErroresDeDatos
