@@ -26,17 +26,17 @@ public sealed class ArchiveManager
     /// </summary>
     public ArchiveManager(ILoggerFactory? fabricaDeRegistro = null)
     {
-        var logger = fabricaDeRegistro ?? Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
+        var fabrica = fabricaDeRegistro ?? Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
 
         _proveedores = new List<IArchiveProvider>
         {
-            new ZipProvider(logger.CreateLogger<ZipProvider>()),
-            new TarProvider(logger.CreateLogger<TarProvider>()),
-            new FlujoProvider(logger.CreateLogger<FlujoProvider>()),
-            new SevenZipProvider(logger.CreateLogger<SevenZipProvider>()),
-            new RarProvider(logger.CreateLogger<RarProvider>()),
-            new IsoProvider(logger.CreateLogger<IsoProvider>()),
-            new ArjProvider(logger.CreateLogger<ArjProvider>()),
+            new ZipProvider(fabrica.CreateLogger<ZipProvider>()),
+            new TarProvider(fabrica.CreateLogger<TarProvider>()),
+            new FlujoProvider(fabrica.CreateLogger<FlujoProvider>()),
+            new SevenZipProvider(fabrica.CreateLogger<SevenZipProvider>()),
+            new RarProvider(fabrica.CreateLogger<RarProvider>()),
+            new IsoProvider(fabrica.CreateLogger<IsoProvider>()),
+            new ArjProvider(fabrica.CreateLogger<ArjProvider>()),
         };
     }
 
