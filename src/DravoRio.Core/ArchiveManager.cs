@@ -82,7 +82,7 @@ public sealed class ArchiveManager
         {
             throw new UnsupportedFormatException(
                 $"'{Path.GetFileName(rutaArchivo)}' es un archivo {deteccion.Descripcion}, " +
-                "que DravoRio todavia no soporta. Los demas formatos llegan en el Paso 2.")
+                "que DravoRio todavia no soporta.")
             {
                 Formato = deteccion.Descripcion,
             };
