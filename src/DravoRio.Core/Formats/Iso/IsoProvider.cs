@@ -159,7 +159,6 @@ public sealed class IsoProvider : ArchiveProviderBase
             // The lambda captures this entry, so each call opens its own file. It only works while
             // enumeration of LeerAsync is still running, because the reader and image stream are
             // disposed once the loop ends.
-            DiscUtils.DiscFileInfo sustraido = archivo;
             yield return new EntradaLeida
             {
                 Datos = new ArchiveEntry
@@ -174,7 +173,7 @@ public sealed class IsoProvider : ArchiveProviderBase
                     FechaModificacion = new DateTimeOffset(archivo.LastWriteTimeUtc, TimeSpan.Zero),
                     FechaCreacion = new DateTimeOffset(archivo.CreationTimeUtc, TimeSpan.Zero)
                 },
-                Abrir = _ => Task.FromResult<Stream>(sustraido.OpenRead())
+                Abrir = _ => Task.FromResult<Stream>(archivo.OpenRead())
             };
         }
         foreach (DiscUtils.DiscDirectoryInfo sub in carpeta.GetDirectories())
