@@ -255,7 +255,7 @@ internal sealed class EscritorZip(Stream salida)
         var inicioDatos = salida.Position;
 
         var cifrador = cifrar ? new CifradoAesZip(salida, contrasena!, FuerzaAes.Aes256) : null;
-        var destino = (Stream?)cifrador ?? salida;
+        var destino = cifrador ?? salida;
         if (metodoZip == 14)
         {
             // LZMA in ZIP: SDK version 9.20, properties size, then the five coder properties.
