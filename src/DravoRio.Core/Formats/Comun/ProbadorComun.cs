@@ -12,7 +12,7 @@ using DravoRio.Core.Util;
 
 namespace DravoRio.Core.Formats.Comun;
 
-/// <summary>Verificación de una archive generado por SharpCompress.</summary>
+/// <summary>Verificación de un archivo generado por SharpCompress.</summary>
 internal static class ProbadorComun
 {
     private const int TamanoBuffer = 128 * 1024;

@@ -13,7 +13,7 @@ namespace DravoRio.Core.Formats.Comun;
 /// SharpCompress lee a su ritmo: al hallar un extremo incoherente o una cabecera dañada
 /// <i>durante</i> la lectura, la excepción brota donde no la capturan las pruebas
 /// <c>try/catch</c> alrededor de cada entrada, y hundía el listado y la verificación cuando
-/// el archive ya había resuelto de firme las entradas anteriores. Usado por el probador y
+/// el archivo ya había resuelto de firme las entradas anteriores. Usado por el probador y
 /// por el listado completo.
 /// </summary>
 internal static class RecorridoTolerante
