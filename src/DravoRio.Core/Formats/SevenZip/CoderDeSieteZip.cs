@@ -54,7 +54,7 @@ internal static class SieteZipCoders
             case CompressionMethod.Deflate:
                 return Deflate(nivel);
             case CompressionMethod.Lzma2:
-                throw NoSeEscribe("LZMA2", "necesita un encoder propio, que llega en la segunda entrega del Paso 2b. "
+                throw NoSeEscribe("LZMA2", "necesita un encoder propio. "
                     + "Usa LZMA, que comprime practicamente igual");
             case CompressionMethod.Ppmd:
                 throw NoSeEscribe("PPMd", "el 7z usa la variante H y la unica implementacion disponible solo comprime "
