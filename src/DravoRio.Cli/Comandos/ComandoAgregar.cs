@@ -119,7 +119,7 @@ internal static class ComandoAgregar
             }
 
             // Only errors set a failure exit code; omitted entries alone still give 0.
-            return informe.HuboErrores ? 1 : 0;
+            return informe.HuboErrores ? ExitCodes.Advertencia : Resultados.Exito;
         }));
 
         return comando;

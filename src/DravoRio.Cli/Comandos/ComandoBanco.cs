@@ -124,7 +124,7 @@ internal static class ComandoBanco
                 salida.Linea("Los numeros dependen del disco y de los datos: sirven para comparar entre si, no como medida absoluta.");
             }
 
-            return 0;
+            return Resultados.Exito;
         }));
 
         return comando;

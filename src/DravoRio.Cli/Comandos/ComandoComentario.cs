@@ -73,7 +73,7 @@ internal static class ComandoComentario
                         soportado   = proveedor.Capacidades.SoportaComentarioDeArchivo,
                         comentario  = info.Comentario
                     });
-                    return 0;
+                    return Resultados.Exito;
                 }
 
                 if (!proveedor.Capacidades.SoportaComentarioDeArchivo)
@@ -83,7 +83,7 @@ internal static class ComandoComentario
                 else
                     // El comentario se escribe tal cual, sin decorado.
                     Console.Out.WriteLine(info.Comentario);
-                return 0;
+                return Resultados.Exito;
             }
 
             // The write is refused before anything is touched, so an unsupported format leaves the
@@ -107,7 +107,7 @@ internal static class ComandoComentario
                 });
             else
                 salida.Linea(quitar ? "Comentario borrado." : "Comentario guardado.");
-            return 0;
+            return Resultados.Exito;
         }));
         return comando;
     }

@@ -110,7 +110,7 @@ internal static class ComandoConvertir
 
                 // Exit code 1 whenever an issue was an error, even though the destination was
                 // written and the report printed.
-                return res.HuboErrores ? 1 : 0;
+                return res.HuboErrores ? ExitCodes.Advertencia : Resultados.Exito;
             }
             finally
             {

@@ -327,6 +327,6 @@ internal static class ComandoEditar
         }
         // Exit code 1 if any issue is an error, including deletion errors merged in by the move
         // verb.
-        return cambios.HuboErrores ? 1 : 0;
+        return cambios.HuboErrores ? ExitCodes.Advertencia : Resultados.Exito;
     }
 }

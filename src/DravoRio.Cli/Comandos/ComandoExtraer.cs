@@ -157,14 +157,14 @@ internal static class ComandoExtraer
             // errors.
             if (resultadoExtraccion.Cancelado)
             {
-                return 255;
+                return ExitCodes.Cancelado;
             }
             if (resultadoExtraccion.HuboErrores)
             {
-                return 3;
+                return ExitCodes.ErrorCrc;
             }
             return resultadoExtraccion.EntradasOmitidas > 0
-                ? 1
+                ? ExitCodes.Advertencia
                 : Resultados.Exito;
         }));
 

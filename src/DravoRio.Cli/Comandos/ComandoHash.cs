@@ -105,7 +105,7 @@ internal static class ComandoHash
 
             // Exit code is 1 only when no file could be hashed; partial success still returns
             // success.
-            return huellas.Count > 0 ? Resultados.Exito : 1;
+            return huellas.Count > 0 ? Resultados.Exito : ExitCodes.Advertencia;
         }));
 
         return comando;
@@ -174,7 +174,7 @@ internal static class ComandoHash
 
         // Exit code 1 when no file entries were found across all the archives given, including
         // archives that hold only folders.
-        return filas.Count > 0 ? Resultados.Exito : 1;
+        return filas.Count > 0 ? Resultados.Exito : ExitCodes.Advertencia;
     }
 
     private static void Mostrar(Huella huella, Salida salida)

@@ -75,11 +75,11 @@ internal static class ComandoListar
                         permisos = e.ModoUnix
                     })
                 });
-                return 0;
+                return Resultados.Exito;
             }
 
             ImprimirTabla(ruta, deteccion, entradas);
-            return 0;
+            return Resultados.Exito;
         }));
 
         return comando;

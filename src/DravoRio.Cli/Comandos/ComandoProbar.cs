@@ -88,10 +88,10 @@ internal static class ComandoProbar
             // 0 only when everything was checked. A failure wins over skipped entries.
             if (resultadoFinal.EntradasConError > 0)
             {
-                return 3;
+                return ExitCodes.ErrorCrc;
             }
 
-            return resultadoFinal.EntradasOmitidas > 0 ? 1 : 0;
+            return resultadoFinal.EntradasOmitidas > 0 ? ExitCodes.Advertencia : Resultados.Exito;
         }));
 
         return comando;

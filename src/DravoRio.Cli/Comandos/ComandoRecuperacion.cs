@@ -50,7 +50,7 @@ internal static class ComandoRecuperacion
                 salida.Linea("Guardalo junto al archivo: con 'dravorio r' podras reparar danos pequenos.");
             }
 
-            return 0;
+            return Resultados.Exito;
         }));
 
         return comando;
@@ -136,7 +136,7 @@ internal static class ComandoRecuperacion
 
         // Only Reparado counts as success; too much damage, a record from another archive or any
         // other state ends with exit code 3.
-        return resultado.Estado == EstadoDeRecuperacion.Reparado ? 0 : 3;
+        return resultado.Estado == EstadoDeRecuperacion.Reparado ? Resultados.Exito : ExitCodes.ErrorCrc;
     }
 
     private static async Task<int> ComprobarConRegistroAsync(string ruta, Salida salida, CancellationToken ct)
@@ -165,7 +165,7 @@ internal static class ComandoRecuperacion
 
         // Check mode returns 1 for anything other than intact, even when the damage could be
         // repaired, because nothing was changed.
-        return resultado.Estado == EstadoDeRecuperacion.Intacto ? 0 : 1;
+        return resultado.Estado == EstadoDeRecuperacion.Intacto ? Resultados.Exito : ExitCodes.Advertencia;
     }
 
     private static async Task<int> ReconstruirZipAsync(string ruta, string? destinoPedido, Salida salida, CancellationToken ct)
@@ -211,7 +211,7 @@ internal static class ComandoRecuperacion
 
         // Discarded entries make the rebuild partial, so it exits with 1 even though an output
         // file was written.
-        return resultado.Descartadas > 0 ? 1 : 0;
+        return resultado.Descartadas > 0 ? ExitCodes.Advertencia : Resultados.Exito;
     }
 
     private static string ConSufijoReparado(string ruta)

@@ -112,7 +112,7 @@ internal static class ComandoSfx
                         }
                         : null,
                 });
-                return 0;
+                return Resultados.Exito;
             }
 
             salida.Linea(
@@ -142,7 +142,7 @@ internal static class ComandoSfx
                              + "distribuirlo; anadirle el archivo invalida cualquier firma anterior.");
             }
 
-            return 0;
+            return Resultados.Exito;
         }));
 
         return comando;

@@ -162,7 +162,7 @@ internal static class ComandoShell
                 pasos = hecho.Pasos.Select(p => new { que = p.Que, donde = p.Donde }),
                 avisos = hecho.Avisos,
             });
-            return 0;
+            return Resultados.Exito;
         }
 
         salida.Linea(hecho.Simulado
@@ -189,6 +189,6 @@ internal static class ComandoShell
                          + "administrador ni para una cosa ni para la otra.");
         }
 
-        return 0;
+        return Resultados.Exito;
     }
 }
