@@ -9,7 +9,7 @@ using DravoRio.Core.Options;
 
 namespace DravoRio.Cli.Comandos;
 
-/// <summary>Comando z/l/list: el contenido de un archivo comprimido sin extraerlo.</summary>
+/// <summary>Comando l/list: el contenido de un archivo comprimido sin extraerlo.</summary>
 internal static class ComandoListar
 {
     /// <summary>Construye el comando y su manejador.</summary>
