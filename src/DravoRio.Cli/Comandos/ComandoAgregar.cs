@@ -57,8 +57,8 @@ internal static class ComandoAgregar
             var origenes = resultado.GetValue(rutas) ?? [];
             var salida = new Salida(resultado.GetValue(comunes.Json), resultado.GetValue(comunes.Silencioso));
 
-            var archivos = new ArchiveManager(null);
-            var proveedor = archivos.AbrirParaEscribir(ruta);
+            var gestor = new ArchiveManager(null);
+            var proveedor = gestor.AbrirParaEscribir(ruta);
             var opciones = new ArchiveOptions
             {
                 Nivel = OpcionesComunes.AlNivel(resultado.GetValue(comunes.Nivel)),

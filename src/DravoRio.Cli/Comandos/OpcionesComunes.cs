@@ -192,28 +192,28 @@ internal sealed class OpcionesComunes
             return 0;
         }
 
-        var sin = texto.Trim().ToLowerInvariant();
+        var normalizado = texto.Trim().ToLowerInvariant();
         long multiplicador = 1;
-        if (sin.EndsWith('k'))
+        if (normalizado.EndsWith('k'))
         {
             multiplicador = 1024;
         }
-        else if (sin.EndsWith('m'))
+        else if (normalizado.EndsWith('m'))
         {
             multiplicador = 1024 * 1024;
         }
-        else if (sin.EndsWith('g'))
+        else if (normalizado.EndsWith('g'))
         {
             multiplicador = 1024L * 1024 * 1024;
         }
-        else if (sin.EndsWith('t'))
+        else if (normalizado.EndsWith('t'))
         {
             multiplicador = 1024L * 1024 * 1024 * 1024;
         }
 
         // The suffix letter is stripped only when one was found. Otherwise the whole string must
         // parse as a plain number.
-        var digitos = multiplicador == 1 ? sin : sin[..^1];
+        var digitos = multiplicador == 1 ? normalizado : normalizado[..^1];
         if (!long.TryParse(digitos, System.Globalization.CultureInfo.InvariantCulture, out var bruto) || bruto < 0)
         {
             throw new DravoRioException($"'{texto}' no es un tamano valido. Usa un numero con sufijo opcional k, m, g o t.");
