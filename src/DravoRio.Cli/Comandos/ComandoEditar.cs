@@ -142,8 +142,7 @@ internal static class ComandoEditar
                 {
                     // Deletion failures are added as issues rather than thrown, so the summary is
                     // still printed and the exit code reflects them.
-                    var (n, borradoErrores) = BorradoDeOrigenes.Borrar(movidos);
-                    borrados = n;
+                    (borrados, var borradoErrores) = BorradoDeOrigenes.Borrar(movidos);
                     incidencias.AddRange(borradoErrores);
                 }
 
