@@ -142,8 +142,7 @@ internal static class ComandoEditar
                 {
                     // Deletion failures are added as issues rather than thrown, so the summary is
                     // still printed and the exit code reflects them.
-                    var (n, borradoErrores) = BorradoDeOrigenes.Borrar(movidos);
-                    borrados = n;
+                    (borrados, var borradoErrores) = BorradoDeOrigenes.Borrar(movidos);
                     incidencias.AddRange(borradoErrores);
                 }
 
@@ -327,6 +326,6 @@ internal static class ComandoEditar
         }
         // Exit code 1 if any issue is an error, including deletion errors merged in by the move
         // verb.
-        return cambios.HuboErrores ? 1 : 0;
+        return cambios.HuboErrores ? ExitCodes.Advertencia : Resultados.Exito;
     }
 }
