@@ -1,7 +1,7 @@
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml;
+namespace DravoRio.App.Estilos;
 
 /// <summary>
 /// Los estilos compartidos de DravoRio: carga Estilos.axaml y le añade los de

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml
+namespace DravoRio.App.Estilos
 {
     public partial class Estilos
     {
