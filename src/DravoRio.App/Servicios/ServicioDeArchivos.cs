@@ -118,7 +118,7 @@ public sealed class ServicioDeArchivos : IServicioDeArchivos
         {
             // No password is passed, so parity repair relies only on the recovery record.
             var recuperacion = await RegistroDeRecuperacion
-                .RepararAsync(ruta, (string?)null, ct)
+                .RepararAsync(ruta, null, ct)
                 .ConfigureAwait(false);
 
             // Correct with zero rebuilt chunks means the archive was already intact; any state not
