@@ -620,8 +620,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             // CancellationToken.None is passed, so OperationCanceledException only arrives if the
             // operation raises it itself. ConfigureAwait(true) keeps the rest on the UI context,
             // because it sets properties bound to the view.
-            string resultado = await operacion(CancellationToken.None).ConfigureAwait(true);
-            MensajeDeEstado = resultado;
+            MensajeDeEstado = await operacion(CancellationToken.None).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -922,8 +921,7 @@ public sealed partial class VentanaPrincipalViewModel : ObservableObject
             {
                 // The self-extractor is built from the archive just written, with the same cancel
                 // token as the compression.
-                string mensaje = await CrearAutoextraibleAsync(asistente, salida, progreso.Cancelacion);
-                MensajeDeEstado = mensaje;
+                MensajeDeEstado = await CrearAutoextraibleAsync(asistente, salida, progreso.Cancelacion);
             }
 
             // The new archive is opened through CargarAsync, which reports its own errors. Its
