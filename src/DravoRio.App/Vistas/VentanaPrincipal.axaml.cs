@@ -279,7 +279,7 @@ public partial class VentanaPrincipal : Window
     });
 
     /// <summary>
-    /// Construye una fila de la tabla de elementos: icono y símbolo del tipo, tamaño, tamaño comprimido,
+    /// Construye una fila de la tabla de elementos: icono del tipo y nombre, tamaño, tamaño comprimido,
     /// proporción de compresión, fechas e iconos relevantes.
     /// </summary>
     private Control ConstruirFilaDeItem()
@@ -314,16 +314,16 @@ public partial class VentanaPrincipal : Window
             Converter = this.FindResource("IconoDeTipo") as IValueConverter
         });
 
-        var simbolo = new TextBlock();
-        cabecera.Children.Add(simbolo);
-        simbolo.Bind(TextBlock.TextProperty, new Binding("Nombre"));
-        // The character ellipsis shortens long type symbols inside the star column instead of
+        var nombre = new TextBlock();
+        cabecera.Children.Add(nombre);
+        nombre.Bind(TextBlock.TextProperty, new Binding("Nombre"));
+        // The character ellipsis shortens long names inside the star column instead of
         // pushing into the size column.
-        simbolo.TextTrimming = TextTrimming.CharacterEllipsis;
+        nombre.TextTrimming = TextTrimming.CharacterEllipsis;
         // The dynamic resource binding means the colour follows theme changes while the window
         // stays open.
-        simbolo.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DravonixTexto"));
-        simbolo.Bind(ToolTip.TipProperty, new Binding("Ruta"));
+        nombre.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DravonixTexto"));
+        nombre.Bind(ToolTip.TipProperty, new Binding("Ruta"));
 
         // Each column number here must match a definition above; a value of 7 or more lands in the
         // last column.
