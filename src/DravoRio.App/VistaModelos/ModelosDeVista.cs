@@ -85,7 +85,7 @@ public sealed class EntradaViewModel
     /// <summary>Marca corta para una columna de tabla.</summary>
     public string MarcaDeCifrado => Cifrado ? "🔒" : string.Empty;
 
-    /// Nombre del icono en Assets (sin extensión).
+    /// Nombre del icono en Iconos/Tipos (sin extensión).
     public string Icono => EsDirectorio ? "carpeta" : PorExtension(Nombre);
 
     private static string PorExtension(string nombre)
